@@ -1,0 +1,20 @@
+using System.Collections.Generic;
+
+namespace ZapyaEngine
+{
+  /// <summary>
+  /// Stores the user and ack flag, but execution goes to SendDir, which does nothing and returns
+  /// false.
+  /// </summary>
+  public class UICmdGroupResponse : UICmd
+  {
+    public UICmdGroupResponse(object user, bool isAck) : base(UICmdType.GroupResponse, null, null)
+    {
+      Dictionary<string, object> parameters = new Dictionary<string, object>();
+      parameters[UICmdParametersKey.GroupResponseUser] = user;
+      parameters[UICmdParametersKey.GroupResponseIsAck] = isAck;
+      Parameters = parameters;
+      ExecutionDelegate = UICmdDelegates.SendDir;
+    }
+  }
+}
