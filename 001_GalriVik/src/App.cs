@@ -45,7 +45,7 @@ namespace GalriVik
         public App()
         {
             Thread.CurrentThread.CurrentUICulture = new CultureInfo("zh-CN");
-            Logger.Instance.Info(Thread.CurrentThread.CurrentCulture.ToString());
+            loggers.loger.Instance.Info(Thread.CurrentThread.CurrentCulture.ToString());
             this.Startup += new StartupEventHandler(this.App_Startup);
         }
 
@@ -103,7 +103,7 @@ namespace GalriVik
 
         private void App_DispatcherUnhandledException(object sender, DispatcherUnhandledExceptionEventArgs e)
         {
-            Logger.Instance.Error("Unhandled exception caught: " + e.Exception.Message + e.Exception.StackTrace);
+            loggers.loger.Instance.Error("Unhandled exception caught: " + e.Exception.Message + e.Exception.StackTrace);
             // Marking it handled stops WPF's default crash, so the error is logged and the app
             // then shuts down through OnExit.
             e.Handled = true;

@@ -3,16 +3,8 @@ using System;
 using ZapyaEngine;
 using ZapyaEngine.ViewModel;
 
-using ManagedWifi;
 using ZapyaUtilities;
-using ZapyaUtilities.Logger;
 using ZapyaUtilities.PreferenceManager;
-using ZapyaUtilities.CommDefinition;
-using ZapyaUtilities.CommDefinition.MessageForUI;
-using ZapyaUtilities.CommDefinition.NetMessage;
-using ZapyaUtilities.CommSocket;
-using System.ServiceModel;
-using TransApp.IPC;
 
 namespace ZapyaEngine
 {

@@ -132,7 +132,7 @@ namespace GalriVik.ToolLayer
           {
             // Exceptions from sending are logged and swallowed, so a failed message is lost and
             // never retried.
-            CmdServer.Instance.SendCmdToRemote( 8878, msg.Type , msg.Data );
+            TransCmdManager.Instance.SendCmdToRemote( 8878, msg.Type , msg.Data );
           }
         }
       }

@@ -6,7 +6,6 @@ using System.Windows.Controls;
 using GalriVik.ToolLayer;
 using ZapyaUtilities;
 using ZapyaUtilities.ApiClient;
-using ZapyaUtilities.Utils;
 using ZapyaEngine;
 
 namespace GalriVik.View

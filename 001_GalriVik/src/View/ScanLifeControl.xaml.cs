@@ -10,10 +10,8 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Media.Effects;
 using System.Windows.Threading;
 
-using GalriVik.Code;
 using ZapyaUtilities;
 using ZapyaEngine;
-using GalriVik.ViewModel;
 
 
 using Newtonsoft.Json;

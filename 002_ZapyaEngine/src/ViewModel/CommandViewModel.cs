@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Input;
 
 using ZapyaUtilities;
-using ZapyaUtilities.Logger;
 
 namespace ZapyaEngine.ViewModel
 {

@@ -3,7 +3,6 @@ using System.ComponentModel;
 using System.Windows;
 
 using ZapyaUtilities;
-using ZapyaUtilities.Logger;
 
 
 namespace ZapyaEngine.ViewModel
