@@ -204,9 +204,9 @@ namespace ZapyaEngine
 
     private Engine()
     {
-      // EndOfStateID is not in the state table, so Transition from it throws in states[current]
-      // until Start runs.
-      current = StateID.EndOfStateID;
+      // StartProcessCE maps to null, so until Start runs there is no state to exit or to hand
+      // commands, messages and NI events to.
+      current = StateID.StartProcessCE;
       previous = StateID.Idle;
       IsHotspotStarted = false;
       //Create all states and add to dictionary
@@ -269,6 +269,7 @@ namespace ZapyaEngine
     public void Start()
     {
       TransCmd.TransCmdManager.CreateInstance(CmdServerPort);
+      TransCmd.TransCmdManager.Instance.StartCmdServer();
       State.Start();
       niManager.Open();
       //get initial config from ini file

@@ -118,12 +118,10 @@ namespace ZapyaEngine
                             // embedded object; a non-string entry throws, and the whole response
                             // is then rejected.
                             DmUserHandle u = new DmUserHandle(JObject.Parse((string)array[i]));
-                            // The host role is set on every entry, including the entries later
-                            // typed as ordinary users.
-                            u.Role = DmUserHandle.MEMBER_ROLE.MEMBER_ROLE_HOST;
                             // 从当前总成员中分出主机
                             if (u.IpAddr.Equals(packet.SenderIp.ToString()))
                             {
+                                u.Role = DmUserHandle.MEMBER_ROLE.MEMBER_ROLE_HOST;
                                 loger.Instance.Debug("Host username: " + u.DecodedName
                                     + ", IP: " + u.IpAddr);
                                 u.Type = isHotspotGroup ? DmUserHandle.MEMBER_TYPE.MEMBER_TYPE_HOTSPOT : DmUserHandle.MEMBER_TYPE.MEMBER_TYPE_LAN;

@@ -239,11 +239,11 @@ namespace ZapyaEngine
                         // The logout text is built before removal. The broadcast then reaches the
                         // remaining members, and the removed user does not get its own logout.
                         string forwardMsg = LogoutMessageForRemoveUser(userToRemove);
+                        RemoveUserFromGroup(userToRemove);
                         if (!IniFile.Instance.IsAsymmetricMode())
                         {
                             BroadcastLogout(forwardMsg);
                         }
-                        RemoveUserFromGroup(userToRemove);
                     }
                     break;
 
@@ -386,9 +386,11 @@ namespace ZapyaEngine
                 loggers.loger.Instance.Info("Login granted. username: " + user.DecodedName + ", " + granted);
 
                 SendLoginResponseToClient(packet, granted);
-                // Denied packets are added here as well. SendLoginResponseToClient's search runs
-                // before this line, so for a denial it finds nothing to remove.
-                incomingRequests.Add(packet);
+                // Only granted requests wait for the client's confirmation.
+                if (granted)
+                {
+                    incomingRequests.Add(packet);
+                }
             }
             catch (Exception ex)
             {

@@ -24,7 +24,7 @@ namespace ZapyaEngine
 		/// </summary>
 		protected override void Worker_DoWork(StateTransitionCause cause, object var)
 		{
-			bool isOldIpGood = true;
+			bool isOldIpGood = false;
 			Dictionary<string, object> param = (Dictionary<string, object>)var;
 			DmScannedUser user = (DmScannedUser)param["user"];
 			connectingHostName = user.Name;

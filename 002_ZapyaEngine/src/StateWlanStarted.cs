@@ -39,8 +39,8 @@ namespace ZapyaEngine
 			loger.Instance.Debug("[WlanStarted] Enter TimerElapsed");
 			base.TimerElapsed(sender, e);
 			this.timerCnt++;
-			// After 5 timer ticks with nobody joined, the invite counts as failed. timerCnt is
-			// never reset here, so it keeps counting across later ticks.
+			// After 5 timer ticks with nobody joined, the invite counts as failed. timerCnt starts
+			// again on every Entry.
 			if (this.timerCnt >= 5)
 			{
 				if (DmUserHandleManager.Instance.RemoteUserList.Count > 0)
@@ -61,6 +61,7 @@ namespace ZapyaEngine
 		public override void Entry(StateTransitionCause cause, object var)
 		{
 			base.Entry(cause, var);
+			this.timerCnt = 0;
 			// This side is the local host of the group.
 			DmUserHandleManager.Instance.LanMeType = DmUserHandle.MEMBER_TYPE.LOCAL_USER;
 		}

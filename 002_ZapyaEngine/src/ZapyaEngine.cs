@@ -36,7 +36,8 @@ namespace ZapyaEngine
         /// </summary>
         EndOfStateID,
         HotSpotStoping,
-        HotSpotStoped
+        HotSpotStoped,
+        StartProcessCE
     };
 
     /*Refer to table 7.4E-1 Local State Transition Causes of Beam++ Specification*/

@@ -192,9 +192,9 @@ namespace ZapyaEngine
           int type = (int)UIDelegateParameters[UICmdParametersKey.Type];
           int subtype = (int)UIDelegateParameters[UICmdParametersKey.Subtype];
           {
-            // Any type and subtype are passed straight through; result stays false even when the
-            // send succeeds.
+            // Any type and subtype are passed straight through.
             NetworkManager.Instance.SendChatMessage(content, type, subtype);
+            result = true;
           }
         }
       }
@@ -268,7 +268,7 @@ namespace ZapyaEngine
         JObject[] fileTransJs = null;
         fileTransJs = new JObject[1];
         fileTransJs[0] = DmTransferManager.Instance.CreatDirTransferObject(path, cate);
-        if (fileTransJs == null)
+        if (fileTransJs[0] == null)
         {
           return false;
         }

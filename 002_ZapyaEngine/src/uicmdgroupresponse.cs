@@ -3,8 +3,7 @@ using System.Collections.Generic;
 namespace ZapyaEngine
 {
   /// <summary>
-  /// Stores the user and ack flag, but execution goes to SendDir, which does nothing and returns
-  /// false.
+  /// Stores the user and ack flag; execution goes to GroupResponse.
   /// </summary>
   public class UICmdGroupResponse : UICmd
   {
@@ -14,7 +13,7 @@ namespace ZapyaEngine
       parameters[UICmdParametersKey.GroupResponseUser] = user;
       parameters[UICmdParametersKey.GroupResponseIsAck] = isAck;
       Parameters = parameters;
-      ExecutionDelegate = UICmdDelegates.SendDir;
+      ExecutionDelegate = UICmdDelegates.GroupResponse;
     }
   }
 }

@@ -30,9 +30,8 @@ namespace ZapyaEngine.ViewModel
         {
             get
             {
-                // The stored name is read back through DecodeFrom62, while the setter stores the
-                // raw value given.
-                return Utilities.DecodeFrom62(userProfile.DisplayName);
+                // The profile holds the raw name the setter stored.
+                return userProfile.DisplayName;
             }
             set
             {
