@@ -39,6 +39,7 @@ namespace ZapyaNetSharing
                     topmostflag = true;
                 }
             }
+            langchange(languageflag);
 
             // This runs before the duplicate check, so a second copy also reaches this point
             // before it exits below.
@@ -120,6 +121,7 @@ namespace ZapyaNetSharing
                 }
                 num++;
             }
+            list.Reverse(); // remove from the end so the earlier indices do not shift
             foreach (int index in list)
             {
                 mergedDictionaries.RemoveAt(index);

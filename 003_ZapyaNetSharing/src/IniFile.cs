@@ -200,7 +200,7 @@ namespace ZapyaNetSharing
 
             string[] nullSeperatedStrings = null;
             int valLength;
-            IntPtr ptr = Marshal.AllocCoTaskMem(MaxSectionSize);
+            IntPtr ptr = Marshal.AllocCoTaskMem(MaxSectionSize * Marshal.SystemDefaultCharSize);
             try
             {
                 valLength = NativeMethods.GetPrivateProfileSection(sectionName, ptr, MaxSectionSize, m_path);
@@ -254,7 +254,7 @@ namespace ZapyaNetSharing
 
             string[] keyNames = null;
 
-            IntPtr ptr = Marshal.AllocCoTaskMem(MaxSectionSize);
+            IntPtr ptr = Marshal.AllocCoTaskMem(MaxSectionSize * Marshal.SystemDefaultCharSize);
             try
             {
                 // A null key name makes the API return every key name in the section. An empty or
@@ -275,7 +275,7 @@ namespace ZapyaNetSharing
         {
             string[] sectionNames = null;
 
-            IntPtr ptr = Marshal.AllocCoTaskMem(MaxSectionSize);
+            IntPtr ptr = Marshal.AllocCoTaskMem(MaxSectionSize * Marshal.SystemDefaultCharSize);
             try
             {
                 Int32 valLength = NativeMethods.GetPrivateProfileSectionNames(ptr, MaxSectionSize, m_path);
