@@ -4,7 +4,7 @@ using System.Windows.Threading;
 
 using GalriVik.View;
 using GalriVik.DataLayer;
-using RalteroUtilities;
+using ZapyaUtilities;
 using loggers;
 
 namespace GalriVik.ToolLayer
@@ -31,8 +31,8 @@ namespace GalriVik.ToolLayer
       this.context = w;
       // The same handler stored on the manager is then registered with the certify center, so this
       // assignment must come first.
-      RalteroUtilities.CamelLib.BackupManager.Instance.onAuthEventHandler += new RalteroAuth.AuthEventHandleDelegate( onCertEvent );
-      RalteroUtilities.CamelLib.BackupManager.Instance.certifyCenter.RegServerEventHandler( RalteroUtilities.CamelLib.BackupManager.Instance.onAuthEventHandler );
+      ZapyaUtilities.CamelLib.BackupManager.Instance.onAuthEventHandler += new ZapyaAuth.AuthEventHandleDelegate( onCertEvent );
+      ZapyaUtilities.CamelLib.BackupManager.Instance.certifyCenter.RegServerEventHandler( ZapyaUtilities.CamelLib.BackupManager.Instance.onAuthEventHandler );
 
 
       BackupNotifyToUI.Instance.OnDeleteCmdExcute += new BackupNotifyToUI.DeleteCmdExute( showtoast );
@@ -41,13 +41,13 @@ namespace GalriVik.ToolLayer
 
     public void Init()
     {
-      RalteroUtilities.CamelLib.DmBackupData.Instance.CreatBackupHistoryTable();
+      ZapyaUtilities.CamelLib.DmBackupData.Instance.CreatBackupHistoryTable();
     }
 
-    private void onCertEvent( object sender, RalteroAuth.AuthEventArgs arg )
+    private void onCertEvent( object sender, ZapyaAuth.AuthEventArgs arg )
     {
       loger.Instance.Debug( string.Format( "onCertEvent, {0}", arg.code ) );
-      if ( arg.code == RalteroAuth.AuthErrorCode.NO_ERROR )
+      if ( arg.code == ZapyaAuth.AuthErrorCode.NO_ERROR )
       {
         // Auth events can arrive off the UI thread, so the PIN dialog is built and shown through
         // the window's dispatcher.
@@ -69,10 +69,10 @@ namespace GalriVik.ToolLayer
         // 上来就需要输入密码
 
       }
-      else if ( arg.code == RalteroAuth.AuthErrorCode.ALREADY_AUTHED )
+      else if ( arg.code == ZapyaAuth.AuthErrorCode.ALREADY_AUTHED )
       {
       }
-      else if ( arg.code == RalteroAuth.AuthErrorCode.ERROR_WRONG_PASSWORD)
+      else if ( arg.code == ZapyaAuth.AuthErrorCode.ERROR_WRONG_PASSWORD)
       {
       }
     }
@@ -86,8 +86,8 @@ namespace GalriVik.ToolLayer
       // The total count drops before the cancel command runs, so it already excludes this transfer
       // when the command executes.
       DmTransferManager.TotalTransferNum--;
-      RalteroEngine.UICmdTransfer cmd = new RalteroEngine.UICmdTransfer( transfer, 2 );
-      RalteroEngine.Engine.Instance.Execute( cmd );
+      ZapyaEngine.UICmdTransfer cmd = new ZapyaEngine.UICmdTransfer( transfer, 2 );
+      ZapyaEngine.Engine.Instance.Execute( cmd );
       context.Dispatcher.BeginInvoke( ( Action ) ( () =>
       {
         // A warning that is already open suppresses further ones; the close callback clears the

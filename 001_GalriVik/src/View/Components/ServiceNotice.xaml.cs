@@ -4,8 +4,8 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media.Imaging;
 using System.Diagnostics;
-using RalteroUtilities;
-using RalteroEngine;
+using ZapyaUtilities;
+using ZapyaEngine;
 
 namespace GalriVik.View.Components
 {
@@ -28,7 +28,7 @@ namespace GalriVik.View.Components
         {
             try
             {
-                this.close_img.Source = new BitmapImage(new Uri("../../Resource/raltero_common_title_close_focused.png", UriKind.RelativeOrAbsolute));
+                this.close_img.Source = new BitmapImage(new Uri("../../Resource/zapya_common_title_close_focused.png", UriKind.RelativeOrAbsolute));
             }
             catch (Exception)
             {
@@ -44,7 +44,7 @@ namespace GalriVik.View.Components
         {
             try
             {
-                this.close_img.Source = new BitmapImage(new Uri("../../Resource/raltero_common_title_close.png", UriKind.RelativeOrAbsolute));
+                this.close_img.Source = new BitmapImage(new Uri("../../Resource/zapya_common_title_close.png", UriKind.RelativeOrAbsolute));
             }
             catch (Exception)
             {
@@ -108,11 +108,11 @@ namespace GalriVik.View.Components
                 // dispatcher, so it runs after this handler returns.
                 this.Close();
                 // 安装服务
-                if (!Utilities.IsServiceRunning("RalteroService") && !Utilities.IsWindowsXp)
+                if (!Utilities.IsServiceRunning("ZapyaService") && !Utilities.IsWindowsXp)
                 {
                     string strApp = null;
                     string strPath = Process.GetCurrentProcess().MainModule.FileName;
-                    strPath.Replace("\"", "");
+                    strPath = strPath.Replace("\"", "");
                     // The folder is everything before the last backslash of the executable path,
                     // so C:\App\client.exe gives C:\App. With no backslash the index is -1,
                     // Substring throws, and the outer catch ends the handler silently.
@@ -144,7 +144,7 @@ namespace GalriVik.View.Components
                     // service state.
                     this.Dispatcher.BeginInvoke(new Action(() =>
                     {
-                        Engine.Instance.Transition(StateID.PC_CONNECT, StateTransitionCause.SERVICE_CANNOT_USE, null);
+                        Engine.Instance.Transition(StateID.WlanReady, StateTransitionCause.DriverStartHotspotFailed, null);
                     }));
                 }
             }
