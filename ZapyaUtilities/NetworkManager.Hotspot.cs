@@ -176,8 +176,6 @@ namespace ZapyaUtilities
     public void JoinGroup(int subnet, int port)
     {
       string gateway = VirtualWifi.Adapter.Gateway;
-      if (gateway == null && subnet > 0)
-        gateway = "192.168." + subnet + ".1";
       if (gateway == null)
       {
         loger.Instance.Error("join group: no gateway on the Wi-Fi adapter");

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
@@ -400,6 +401,10 @@ namespace ZapyaUtilities
       JObject chat = new JObject();
       chat.Add("type", type);
       chat.Add("subtype", subtype);
+      // A file (type 2) travels as the URL where this PC's file server offers it to that receiver.
+      JObject offer = type == 2 && File.Exists(content) ? DmTransferManager.CreateFileTransferObject(content, true) : null;
+      if (offer != null)
+        content = new UriBuilder((string)offer[DmTransferConsts.KeyUrl]) { Host = from.ToString() }.Uri.AbsoluteUri;
       chat.Add("content", content ?? "");
       chat.Add("from", from.ToString());
       JObject body = new JObject();

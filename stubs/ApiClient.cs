@@ -1,3 +1,6 @@
+// Stands in for the program's web service client (sign-in, analytics events, ads). The service is
+// not rebuilt: no user is signed in, no ads are served, and queued requests are "sent" by writing
+// them to a request log (<LocalApplicationData>/Zapya/log/requests.log) and raising RequestSent.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -6,9 +9,6 @@ using System.Threading;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
-// Stands in for the program's web service client (sign-in, analytics events, ads). The service is
-// not rebuilt: no user is signed in, no ads are served, and queued requests are "sent" by writing
-// them to a request log (<LocalApplicationData>/Zapya/log/requests.log) and raising RequestSent.
 namespace ZapyaUtilities.ApiClient
 {
   /// <summary>The signed-in user of the web service.</summary>

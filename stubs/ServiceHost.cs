@@ -1,10 +1,10 @@
-using System;
-using System.IO;
-
 // Stands in for the Windows service control manager (the "ZapyaService" hotspot service) and for
 // the check of the process list for a competing hotspot program. A started service is kept as a
 // marker file under the user's local application data, so every process of the machine (the
 // engine, the app's dialogs) sees it running. No competing program runs here.
+using System;
+using System.IO;
+
 namespace Stubs
 {
   public static class ServiceHost

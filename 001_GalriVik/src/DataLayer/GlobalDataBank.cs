@@ -123,6 +123,7 @@ namespace GalriVik.DataLayer
 
     public static void ShowToastString( string showmsg )
     {
+      MessageToast.ShowString( showmsg );
     }
 
     /// <summary>

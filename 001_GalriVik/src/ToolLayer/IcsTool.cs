@@ -4,7 +4,7 @@ using System.Diagnostics;
 using System.Collections.Generic;
 using System.Windows;
 
-using RalteroUtilities;
+using ZapyaUtilities;
 
 using TransCmd;
 using loggers;
@@ -64,7 +64,7 @@ namespace GalriVik.ToolLayer
     {
       get
       {
-        Process[] procs = Process.GetProcessesByName( "RalteroInternetSharing" );
+        Process[] procs = Process.GetProcessesByName( "ZapyaInternetSharing" );
         if ( procs.Length > 0 ) { return true; }
         return false;
       }

@@ -6,7 +6,7 @@ using System.Threading;
 using System.Windows;
 
 using loggers;
-using RalteroUtilities;
+using ZapyaUtilities;
 using GalriVik.DataLayer;
 
 namespace GalriVik.ToolLayer
@@ -214,12 +214,12 @@ namespace GalriVik.ToolLayer
       }
     }
 
-    private void ForDialogYes()
+    public void ForDialogYes()
     {
       ShowFullScreen( true );
     }
 
-    private void ForDialogNo()
+    public void ForDialogNo()
     {
       GlobalDataBank.Instance.ResetSharing();
     }

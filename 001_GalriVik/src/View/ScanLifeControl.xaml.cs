@@ -77,7 +77,7 @@ namespace GalriVik.View
 
         /// <summary>
         /// Engine callbacks may arrive off the UI thread, so the visibility change is queued on
-        /// this control's Dispatcher. Any ERROR cause shows the failure view, and AVAILABLE hides
+        /// this control's Dispatcher. Any Failed cause shows the failure view, and WlanReady hides
         /// it. Every other state leaves it as it is.
         /// </summary>
         private void EngineStateChangedHandler(StateID currentState, StateTransitionCause cause, Object var)
@@ -86,17 +86,17 @@ namespace GalriVik.View
             {
                 switch (currentState)
                 {
-                    case StateID.AVAILABLE:
+                    case StateID.WlanReady:
                         FailedHide();
                         break;
-                    case StateID.ERROR:
+                    case StateID.Failed:
                         switch (cause)
                         {
-                            case StateTransitionCause.NO_INTERFACE:
+                            case StateTransitionCause.NetCardAllDisabled:
                                 FailedShow();
                                 break;
 
-                            case StateTransitionCause.NO_IP_ADDRESS:
+                            case StateTransitionCause.StartWlanFailed:
                                 FailedShow();
                                 break;
 

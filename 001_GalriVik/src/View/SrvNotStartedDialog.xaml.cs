@@ -106,15 +106,15 @@ namespace GalriVik.View
 
         private void okBtn_Click(object sender, RoutedEventArgs e)
         {
-            // needRepair selects a repair transition to first run instead of the normal one.
+            // needRepair selects a repair transition to PreStarting instead of the normal one.
             if (needRepair)
             {
-                Engine.Instance.Transition(StateID.FirstRun, StateTransitionCause.Repair, null);
+                Engine.Instance.Transition(StateID.PreStarting, StateTransitionCause.NetworkRepair, null);
             }
             else
             {
-                Engine.Instance.Execute(new UICmdStateTransition(StateID.FirstRun,
-                            StateTransitionCause.NormalBehavior, null));
+                Engine.Instance.Execute(new UICmdStateTransition(StateID.PreStarting,
+                            StateTransitionCause.EngineStart, null));
             }
             this.Close();
         }

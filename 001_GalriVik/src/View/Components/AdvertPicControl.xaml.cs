@@ -30,8 +30,8 @@ namespace GalriVik.View.Components
 
         /// <summary>
         /// Shows the default image at once, then discards the old entries and bitmaps before
-        /// loading new ones in the background. isBegin is not reset here, so Begin will not run a
-        /// second time.
+        /// loading new ones in the background. isBegin is reset here, so Begin runs again for the new
+        /// entries.
         /// </summary>
         public void RefreshAd()
         {
@@ -39,6 +39,7 @@ namespace GalriVik.View.Components
             this.SetDefaultImage();
             this.sourceList.Clear();
             this.imageDic.Clear();
+            this.isBegin = false;
             this.GetAdSource();
         }
 

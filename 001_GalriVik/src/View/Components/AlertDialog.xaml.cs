@@ -3,7 +3,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media.Imaging;
-using RalteroUtilities;
+using ZapyaUtilities;
 
 namespace GalriVik.View.Components
 {
@@ -31,7 +31,7 @@ namespace GalriVik.View.Components
             {
                 // If the focused image cannot be loaded, the exception is swallowed and the
                 // previous image stays in place.
-                this.close_img.Source = new BitmapImage(new Uri("../../Resource/raltero_common_title_close_focused.png", UriKind.RelativeOrAbsolute));
+                this.close_img.Source = new BitmapImage(new Uri("../../Resource/zapya_common_title_close_focused.png", UriKind.RelativeOrAbsolute));
             }
             catch (Exception)
             {
@@ -47,7 +47,7 @@ namespace GalriVik.View.Components
         {
             try
             {
-                this.close_img.Source = new BitmapImage(new Uri("../../Resource/raltero_common_title_close.png", UriKind.RelativeOrAbsolute));
+                this.close_img.Source = new BitmapImage(new Uri("../../Resource/zapya_common_title_close.png", UriKind.RelativeOrAbsolute));
             }
             catch (Exception)
             {

@@ -1,5 +1,5 @@
-using System.Windows;
 using System.Windows.Controls;
+using GalriVik.DataLayer;
 
 namespace GalriVik.View.Components.SwitchButton
 {
@@ -17,6 +17,21 @@ namespace GalriVik.View.Components.SwitchButton
         {
             InitializeComponent();
 
+        }
+
+        private swstate state = swstate.em_off;
+
+        /// <summary>
+        /// The state shown on the switch: on, off, or on the way to one of them.
+        /// </summary>
+        public swstate State
+        {
+            get { return state; }
+            set
+            {
+                state = value;
+                StateText.Text = value == swstate.em_on ? "On" : value == swstate.em_off ? "Off" : "...";
+            }
         }
     }
 }

@@ -1,0 +1,252 @@
+using System;
+using System.Runtime.InteropServices;
+using System.Windows;
+using System.Windows.Input;
+using System.Windows.Interop;
+using Newtonsoft.Json.Linq;
+using GalriVik.DataLayer;
+using GalriVik.Properties;
+using GalriVik.ToolLayer;
+using ZapyaEngine;
+using ZapyaUtilities;
+
+namespace GalriVik.View
+{
+    /// <summary>
+    /// The main window. It sets the engine's delegates, starts the engine once loaded and stops it
+    /// when closed, shows the view for the engine's state, and on its window handle joins the
+    /// clipboard viewer chain and takes the adaptor window's WM_COPYDATA messages.
+    /// </summary>
+    public partial class MainFrame : Window
+    {
+        public static MainFrame Current;
+        private BackupTool backupTool;
+        private ClipbordTool clipbordTool = new ClipbordTool();
+        private QrShareFilesTool qrShareFilesTool;
+        private ChatMessageDialog chatDialog = null;
+        private IntPtr handle = IntPtr.Zero;
+
+        public MainFrame()
+        {
+            InitializeComponent();
+            Current = this;
+            // The adaptor starts the program with the sharing argument to have files shared.
+            if (Array.IndexOf(Environment.GetCommandLineArgs(), GlobalDataBank.m_communication_sharing) > 0)
+            {
+                GlobalDataBank.Instance.m_startuptype = StartupType.adaptorcall_createqrcode;
+            }
+            qrShareFilesTool = new QrShareFilesTool(this);
+            backupTool = new BackupTool(this);
+            backupTool.Init();
+
+            // ScanLifeControl has already added its own handler, so these are added, not set.
+            Engine eng = Engine.Instance;
+            eng.OnStateEnterDelegate += OnStateEnter;
+            eng.OnInteractDelegate += OnInteract;
+            eng.ChatMessageDelegate += OnChatMessage;
+            eng.BringWindowToTopDelegate += BringToTop;
+            eng.FileRecvDelegate += BringToTop;
+        }
+
+        /// <summary>
+        /// AlertDialog's answers are the ones QrShareFilesTool gives to the same question.
+        /// </summary>
+        public void ForDialogYes()
+        {
+            qrShareFilesTool.ForDialogYes();
+        }
+
+        public void ForDialogNo()
+        {
+            qrShareFilesTool.ForDialogNo();
+        }
+
+        protected override void OnSourceInitialized(EventArgs e)
+        {
+            base.OnSourceInitialized(e);
+            handle = new WindowInteropHelper(this).Handle;
+            // App raises the running copy through the handle stored here.
+            Settings settings = new Settings();
+            settings.w = handle.ToInt64();
+            settings.Save();
+            HwndSource.FromHwnd(handle).AddHook(WndProc);
+            clipbordTool.mNextClipboardViewerHnd = new IntPtr(ClipbordTool.SetClipboardViewer(handle.ToInt32()));
+        }
+
+        private void Window_Loaded(object sender, RoutedEventArgs e)
+        {
+            Engine.Instance.Start();
+            // When started to share, the adaptor is asked for the file names; it answers with
+            // them and then with the sharing word (see HandleAdaptorMessage).
+            if (GlobalDataBank.Instance.IsNeedToShare())
+            {
+                ProcessMessageHelper.SendMessage(GlobalDataBank.m_windowname_raltero_adaptor, GlobalDataBank.m_raltero_req_filenames);
+            }
+        }
+
+        private void Window_Closed(object sender, EventArgs e)
+        {
+            ClipbordTool.ChangeClipboardChain(handle, clipbordTool.mNextClipboardViewerHnd);
+            Engine.Instance.Stop();
+        }
+
+        private IntPtr WndProc(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
+        {
+            switch (msg)
+            {
+                case ClipbordTool.WM_DRAWCLIPBOARD:
+                    clipbordTool.HandleClipboard();
+                    ClipbordTool.SendMessage(clipbordTool.mNextClipboardViewerHnd, msg, wParam, lParam);
+                    break;
+                case ClipbordTool.WM_CHANGECBCHAIN:
+                    // The viewer leaving the chain is replaced by the one after it; otherwise the
+                    // message goes on down the chain.
+                    if (wParam == clipbordTool.mNextClipboardViewerHnd)
+                    {
+                        clipbordTool.mNextClipboardViewerHnd = lParam;
+                    }
+                    else
+                    {
+                        ClipbordTool.SendMessage(clipbordTool.mNextClipboardViewerHnd, msg, wParam, lParam);
+                    }
+                    break;
+                case ProcessMessageHelper.WM_COPYDATA:
+                    ProcessMessageHelper.CopyDataStruct cds = (ProcessMessageHelper.CopyDataStruct)Marshal.PtrToStructure(lParam, typeof(ProcessMessageHelper.CopyDataStruct));
+                    HandleAdaptorMessage(cds.lpData);
+                    handled = true;
+                    break;
+            }
+            return IntPtr.Zero;
+        }
+
+        /// <summary>
+        /// A message holding the answer word carries one shared file name; the sharing word says
+        /// the names are all in and the QR code is to be shown.
+        /// </summary>
+        private void HandleAdaptorMessage(string data)
+        {
+            if (data == null)
+            {
+                return;
+            }
+            if (data.Contains(GlobalDataBank.m_raltero_rsp_filenames))
+            {
+                qrShareFilesTool.AddTask(QrShareFileTaskType.RspForFilenames, data);
+            }
+            else if (data.StartsWith(GlobalDataBank.m_communication_sharing))
+            {
+                GlobalDataBank.Instance.m_startuptype = StartupType.adaptorcall_createqrcode;
+                qrShareFilesTool.AddTask(QrShareFileTaskType.NotifySharing, data);
+            }
+        }
+
+        /// <summary>
+        /// Engine callbacks come off the UI thread, so the view change is queued on the dispatcher.
+        /// </summary>
+        private void OnStateEnter(StateID state, StateTransitionCause cause, object var)
+        {
+            Dispatcher.BeginInvoke((Action)(() =>
+            {
+                switch (state)
+                {
+                    case StateID.HotSpotStarting:
+                    case StateID.AllStarting:
+                        StateContent.Content = new CreatingHotspotView();
+                        HotspotSwitch.State = swstate.em_opening;
+                        break;
+                    case StateID.HotSpotStarted:
+                        StateContent.Content = new HotspotCreatedView();
+                        HotspotSwitch.State = swstate.em_on;
+                        break;
+                    case StateID.AllStarted:
+                        StateContent.Content = new AllStartedView();
+                        HotspotSwitch.State = swstate.em_on;
+                        break;
+                    case StateID.HotSpotStoping:
+                        HotspotSwitch.State = swstate.em_closing;
+                        break;
+                    default:
+                        StateContent.Content = null;
+                        HotspotSwitch.State = swstate.em_off;
+                        break;
+                }
+                GlobalDataBank.IsHtospotOn = HotspotSwitch.State == swstate.em_on;
+                if (cause == StateTransitionCause.StartHotspotFailed || cause == StateTransitionCause.StartHotspotTimeout
+                    || cause == StateTransitionCause.DriverStartHotspotFailed)
+                {
+                    HotSptFailDialog.ShowRes("hotspot_failed", "hotspot_failed_tips");
+                }
+            }));
+        }
+
+        /// <summary>
+        /// The engine only sends the command; a state that does not take it leaves the switch as
+        /// it is.
+        /// </summary>
+        private void HotspotSwitch_Click(object sender, MouseButtonEventArgs e)
+        {
+            if (HotspotSwitch.State == swstate.em_off)
+            {
+                Engine.Instance.Execute(new UICmdStateTransition(StateID.AllStarting, StateTransitionCause.UserStartHoptSpot));
+            }
+            else if (HotspotSwitch.State == swstate.em_on)
+            {
+                Engine.Instance.Execute(new UICmdStateTransition(StateID.HotSpotStoping, StateTransitionCause.UserStopHotSpot));
+            }
+        }
+
+        /// <summary>
+        /// A login request is answered with the user's choice; an accepted WLAN invite joins the
+        /// inviting PC's group.
+        /// </summary>
+        private void OnInteract(StateMessage msg, object var)
+        {
+            Dispatcher.BeginInvoke((Action)(() =>
+            {
+                if (msg == StateMessage.LoginReqReceived)
+                {
+                    DmTcpPacket packet = (DmTcpPacket)var;
+                    string name = new DmUserHandle(JObject.Parse(packet.MetaData)).DecodedName;
+                    JoinGroupDialog dialog = new JoinGroupDialog(name) { Owner = this };
+                    dialog.ShowDialog();
+                    Engine.Instance.Execute(new UICmdLoginResponse(packet, dialog.Flag == 1));
+                }
+                else if (msg == StateMessage.WlanInviteReceived)
+                {
+                    DmWlanUser host = (DmWlanUser)var;
+                    JoinGroupDialog dialog = new JoinGroupDialog(host.Nick, false) { Owner = this };
+                    dialog.ShowDialog();
+                    if (dialog.Flag == 1)
+                    {
+                        Engine.Instance.Execute(new UICmdStateTransition(StateID.WlanJoining, StateTransitionCause.UserJoinWlan, host));
+                    }
+                }
+            }));
+        }
+
+        private void OnChatMessage()
+        {
+            Dispatcher.BeginInvoke((Action)(() =>
+            {
+                if (chatDialog == null || !chatDialog.IsDialogShow)
+                {
+                    chatDialog = new ChatMessageDialog();
+                    chatDialog.IsDialogShow = true;
+                    chatDialog.Show();
+                }
+            }));
+        }
+
+        private void BringToTop()
+        {
+            Dispatcher.BeginInvoke((Action)(() =>
+            {
+                if (WindowState == WindowState.Minimized)
+                {
+                    WindowState = WindowState.Normal;
+                }
+                Activate();
+            }));
+        }
+    }
+}
