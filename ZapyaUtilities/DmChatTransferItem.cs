@@ -1,4 +1,3 @@
-using System;
 using Newtonsoft.Json.Linq;
 
 namespace ZapyaUtilities
@@ -28,21 +27,16 @@ namespace ZapyaUtilities
     public string m_title;
 
     public int Type { get; set; }
-    public int SubType { get; set; }
     /// <summary>The text, or for a file what the sender wrote (its path or URL).</summary>
     public string Content { get; set; }
     /// <summary>For a file, where it is: a local path for a sent one, the sender's URL or path for a received one.</summary>
     public string FilePath { get; set; }
     public TransferDirection Direction { get; set; }
-    /// <summary>The sender's address (received items).</summary>
-    public string From { get; set; }
-    public DateTime Time { get; set; }
 
     public DmChatTransferItem()
     {
       Type = TypeText;
       Direction = TransferDirection.DIRECTION_SEND;
-      Time = DateTime.Now;
     }
 
     internal DmChatTransferItem(string content, int type, TransferDirection direction)
@@ -66,12 +60,10 @@ namespace ZapyaUtilities
       DmChatTransferItem item = new DmChatTransferItem();
       item.Direction = TransferDirection.DIRECTION_RECEIVE;
       item.Type = 0;
-      JObject chat = body == null ? null : body["chat"] as JObject;
+      JObject chat = body["chat"] as JObject;
       if (chat == null)
         return item;
       item.Type = chat.Value<int?>("type") ?? 0;
-      item.SubType = chat.Value<int?>("subtype") ?? 0;
-      item.From = chat.Value<string>("from");
       item.SetContent(chat.Value<string>("content"));
       return item;
     }

@@ -33,8 +33,6 @@ namespace ZapyaUtilities
 
     public void AddHistory(DmChatTransferItem item)
     {
-      if (item == null)
-        return;
       lock (history)
       {
         history.Add(item);

@@ -31,7 +31,7 @@ namespace ZapyaUtilities
       MsgHdr.Add("To", to);
       MsgHdr.Add("From", from);
       MsgHdr.Add("Method", method);
-      MsgHdr.Add("Contents", contents ?? new JArray());
+      MsgHdr.Add("Contents", contents);
     }
 
     /// <summary>The header with To, From, Method and Contents; null if the body was not FSP.</summary>

@@ -23,7 +23,6 @@ namespace ZapyaUtilities
     private readonly object sync = new object();
     private readonly List<TcpClient> clients = new List<TcpClient>();
     private TcpListener listener;
-    private Thread acceptThread;
     private int port;
 
     /// <summary>Delay after each chunk sent; 0 in normal use (tests slow transfers down with it).</summary>
@@ -41,7 +40,7 @@ namespace ZapyaUtilities
       {
         lock (sync)
         {
-          return listener != null ? port : ConfiguredPort();
+          return listener != null ? port : IniFile.Instance.GetHttpPort();
         }
       }
     }
@@ -57,40 +56,28 @@ namespace ZapyaUtilities
       }
     }
 
-    private static int ConfiguredPort()
-    {
-      try
-      {
-        return IniFile.Instance.GetHttpPort();
-      }
-      catch (Exception)
-      {
-        return DmTransferConsts.DefaultHttpPort;
-      }
-    }
-
     public void StartServer()
     {
       lock (sync)
       {
         if (listener != null)
           return;
-        TcpListener l = new TcpListener(IPAddress.Any, ConfiguredPort());
+        TcpListener l = new TcpListener(IPAddress.Any, IniFile.Instance.GetHttpPort());
         try
         {
           l.Start();
         }
         catch (SocketException e)
         {
-          loggers.loger.Instance.Error("DmHttpServer: cannot listen on " + ConfiguredPort() + ": " + e.Message);
+          loggers.loger.Instance.Error("DmHttpServer: cannot listen on " + l.LocalEndpoint + ": " + e.Message);
           return;
         }
         listener = l;
         port = ((IPEndPoint)l.LocalEndpoint).Port;
-        acceptThread = new Thread(() => AcceptLoop(l));
-        acceptThread.IsBackground = true;
-        acceptThread.Name = "DmHttpServer";
-        acceptThread.Start();
+        Thread t = new Thread(() => AcceptLoop(l));
+        t.IsBackground = true;
+        t.Name = "DmHttpServer";
+        t.Start();
         loggers.loger.Instance.Info("DmHttpServer listening on port " + port);
       }
     }
@@ -103,7 +90,6 @@ namespace ZapyaUtilities
       {
         l = listener;
         listener = null;
-        acceptThread = null;
       }
       if (l == null)
         return;
@@ -272,8 +258,6 @@ namespace ZapyaUtilities
         {
           if (upload != null && upload.StopRequested)
             return;
-          if (!IsRunning)
-            return;
           int n = fs.Read(buf, 0, (int)Math.Min(buf.Length, left));
           if (n <= 0)
             break;
@@ -296,7 +280,7 @@ namespace ZapyaUtilities
     }
 
     /// <summary>The offer key in "{prefix}{key}[/name][?query]", or null.</summary>
-    internal static string KeyOf(string target)
+    private static string KeyOf(string target)
     {
       if (target == null)
         return null;

@@ -40,7 +40,7 @@ namespace ZapyaUtilities
     public delegate void DmNiEventDelegate(DmNiType type, DmNiStatus status, object var);
 
     /// <summary>How often the adapters are polled.</summary>
-    internal static int PollIntervalMs = 2000;
+    private const int PollIntervalMs = 2000;
 
     private static readonly DmNiEventManager instance = new DmNiEventManager();
     private readonly object sync = new object();
@@ -49,7 +49,6 @@ namespace ZapyaUtilities
     private DmNiStatus lastEthernet;
     private bool detectHotspot;
     private bool hostingAtClose;
-    private int polling;
 
     public event DmNiEventDelegate OnDmNiEvent;
 
@@ -138,10 +137,8 @@ namespace ZapyaUtilities
         return hostingAtClose && !VirtualWifi.Adapter.IsHosting;
     }
 
-    internal void Poll(object state)
+    private void Poll(object state)
     {
-      if (Interlocked.Exchange(ref polling, 1) == 1)
-        return;
       try
       {
         DmNiStatus wifi = WifiStatus;
@@ -168,10 +165,6 @@ namespace ZapyaUtilities
       catch (Exception e)
       {
         loger.Instance.Error("ni poll: " + e.Message);
-      }
-      finally
-      {
-        Interlocked.Exchange(ref polling, 0);
       }
     }
 

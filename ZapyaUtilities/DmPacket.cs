@@ -13,14 +13,14 @@ namespace ZapyaUtilities
   public class DmTcpPacket
   {
     /// <summary>Bodies larger than this are taken as a broken stream.</summary>
-    public const int MaxDataLen = 16 * 1024 * 1024;
+    private const int MaxDataLen = 16 * 1024 * 1024;
 
     public DmTcpPacket(IPAddress sender, IPAddress target, DmPacketHeader header, string metaData)
     {
       SenderIp = sender;
       TargetIp = target;
-      CommandHeader = header ?? new DmPacketHeader();
-      MetaData = metaData ?? "";
+      CommandHeader = header;
+      MetaData = metaData;
     }
 
     public IPAddress SenderIp { get; private set; }

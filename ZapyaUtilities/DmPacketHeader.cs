@@ -1,5 +1,3 @@
-using System;
-
 namespace ZapyaUtilities
 {
   /// <summary>
@@ -69,8 +67,6 @@ namespace ZapyaUtilities
 
     public static DmPacketHeader FromBytes(byte[] b)
     {
-      if (b == null || b.Length < Size)
-        throw new ArgumentException("a packet header takes " + Size + " bytes");
       DmPacketHeader h = new DmPacketHeader();
       h.CmdType = b[0];
       h.TransactionId = (int)GetInt(b, 1);

@@ -72,8 +72,6 @@ namespace ZapyaUtilities
     /// <summary>A transfer built from one file offer, as <see cref="DmTransferManager.CreateFileTransferObject"/> writes it.</summary>
     public static DmTransferHistory FromReceivedMsg(JObject offer)
     {
-      if (offer == null)
-        throw new ArgumentNullException("offer");
       DmTransferHistory h = new DmTransferHistory();
       h.FileName = offer.Value<string>(DmTransferConsts.KeyName);
       h.Size = offer.Value<long?>(DmTransferConsts.KeySize) ?? 0;
@@ -138,14 +136,6 @@ namespace ZapyaUtilities
       lock (list)
       {
         return list.Remove(h);
-      }
-    }
-
-    internal void Clear()
-    {
-      lock (list)
-      {
-        list.Clear();
       }
     }
 

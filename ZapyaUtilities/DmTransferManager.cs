@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Http;
-using System.Net.NetworkInformation;
-using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
@@ -65,9 +63,6 @@ namespace ZapyaUtilities
         FileInfo fi = new FileInfo(path);
         if (!fi.Exists)
           return null;
-        using (FileStream probe = new FileStream(fi.FullName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-        {
-        }
         string key = Guid.NewGuid().ToString("N");
         JObject o = new JObject();
         o[DmTransferConsts.KeyName] = fi.Name;
@@ -75,7 +70,8 @@ namespace ZapyaUtilities
         o[DmTransferConsts.KeyCategory] = GetZapyaCategoryByName(fi.Name);
         o[DmTransferConsts.KeyKey] = key;
         o[DmTransferConsts.KeyDeviceId] = Utilities.GetImei();
-        o[DmTransferConsts.KeyUrl] = MakeUrl(DefaultHost(), key, fi.Name);
+        // Loopback until a send puts in the address this PC has facing the receiver.
+        o[DmTransferConsts.KeyUrl] = MakeUrl(IPAddress.Loopback.ToString(), key, fi.Name);
         o[DmTransferConsts.KeyTime] = Utilities.CurrentTimeMillis();
         o[DmTransferConsts.KeyIsDir] = false;
         if (share)
@@ -174,7 +170,7 @@ namespace ZapyaUtilities
       }
     }
 
-    internal static string MakeUrl(string host, string key, string name)
+    private static string MakeUrl(string host, string key, string name)
     {
       return string.Format("http://{0}:{1}{2}{3}/{4}", host, DmHttpServer.Instance.Port,
         DmTransferConsts.FileUrlPrefix, key, Uri.EscapeDataString(name ?? ""));
@@ -187,26 +183,15 @@ namespace ZapyaUtilities
     internal static JObject ForReceiver(JObject offer, string remoteIp)
     {
       JObject copy = (JObject)offer.DeepClone();
-      string host = null;
-      try
-      {
-        host = LocalIpManager.Instance.ChooseLocalIpByRemote(remoteIp);
-      }
-      catch (Exception e)
-      {
-        loggers.loger.Instance.Warn("ChooseLocalIpByRemote: " + e.Message);
-      }
+      string host = LocalIpManager.Instance.ChooseLocalIpByRemote(remoteIp);
       if (string.IsNullOrEmpty(host))
         return copy;
       SetHost(copy, host);
       JArray files = copy[DmTransferConsts.KeyFiles] as JArray;
       if (files != null)
       {
-        foreach (JToken f in files)
-        {
-          if (f is JObject)
-            SetHost((JObject)f, host);
-        }
+        foreach (JObject f in files)
+          SetHost(f, host);
       }
       return copy;
     }
@@ -221,40 +206,6 @@ namespace ZapyaUtilities
         b.Host = host;
         o[DmTransferConsts.KeyUrl] = b.Uri.AbsoluteUri;
       }
-    }
-
-    /// <summary>
-    /// The address put into an offer when the receiver is not known yet: the hotspot address when
-    /// this PC really has it, else the loopback address. Sends replace it per receiver.
-    /// </summary>
-    private static string DefaultHost()
-    {
-      try
-      {
-        string ip = LocalIpManager.Instance.GetLocalHotspotIp();
-        IPAddress addr;
-        if (!string.IsNullOrEmpty(ip) && IPAddress.TryParse(ip, out addr) && IsLocalAddress(addr))
-          return addr.ToString();
-      }
-      catch (Exception)
-      {
-      }
-      return IPAddress.Loopback.ToString();
-    }
-
-    private static bool IsLocalAddress(IPAddress addr)
-    {
-      foreach (NetworkInterface ni in NetworkInterface.GetAllNetworkInterfaces())
-      {
-        if (ni.OperationalStatus != OperationalStatus.Up)
-          continue;
-        foreach (UnicastIPAddressInformation u in ni.GetIPProperties().UnicastAddresses)
-        {
-          if (u.Address.Equals(addr))
-            return true;
-        }
-      }
-      return false;
     }
 
     /// <summary>Records that this PC offered offer to the peer remoteDeviceId (one upload task).</summary>
@@ -401,33 +352,13 @@ namespace ZapyaUtilities
 
     public void NotifyDataSetChanged()
     {
-      EventHandler handler = DataSetChanged;
-      if (handler == null)
-        return;
-      try
-      {
-        handler(this, EventArgs.Empty);
-      }
-      catch (Exception e)
-      {
-        loggers.loger.Instance.Error("DataSetChanged handler: " + e.Message);
-      }
+      DataSetChanged?.Invoke(this, EventArgs.Empty);
     }
 
     private static void RequestStop(DmTransferHistory h)
     {
       h.StopRequested = true;
-      CancellationTokenSource cts = h.Cancel;
-      if (cts != null)
-      {
-        try
-        {
-          cts.Cancel();
-        }
-        catch (ObjectDisposedException)
-        {
-        }
-      }
+      h.Cancel?.Cancel();
     }
 
     private void StartBackground(DmTransferHistory h)
@@ -454,6 +385,7 @@ namespace ZapyaUtilities
       if (Interlocked.CompareExchange(ref h.Running, 1, 0) != 0)
         return false;
       bool ok = false;
+      // Not disposed: a stop may still cancel it after the run ends.
       CancellationTokenSource cts = new CancellationTokenSource();
       try
       {
@@ -510,7 +442,6 @@ namespace ZapyaUtilities
       finally
       {
         h.Cancel = null;
-        cts.Dispose();
         if (ok)
         {
           h.Status = TransferStatus.Done;
@@ -627,14 +558,7 @@ namespace ZapyaUtilities
       if (pct == h.Progress)
         return;
       h.Progress = pct;
-      try
-      {
-        NetworkManager.Instance.FileTransferProgress = pct;
-      }
-      catch (Exception e)
-      {
-        loggers.loger.Instance.Warn("FileTransferProgress: " + e.Message);
-      }
+      NetworkManager.Instance.FileTransferProgress = pct;
     }
 
     private static void DeletePartials(DmTransferHistory h)
@@ -669,7 +593,7 @@ namespace ZapyaUtilities
       System.Text.StringBuilder sb = new System.Text.StringBuilder();
       foreach (char c in n)
       {
-        if (c < 32 || Array.IndexOf(bad, c) >= 0 || Array.IndexOf(Path.GetInvalidFileNameChars(), c) >= 0)
+        if (c < 32 || Array.IndexOf(bad, c) >= 0)
           sb.Append('_');
         else
           sb.Append(c);
@@ -681,7 +605,7 @@ namespace ZapyaUtilities
     }
 
     /// <summary>folder/name, or "name (n).ext" when that file (or its partial) exists.</summary>
-    internal static string UniquePath(string folder, string name)
+    private static string UniquePath(string folder, string name)
     {
       string path = Path.Combine(folder, name);
       string stem = Path.GetFileNameWithoutExtension(name);

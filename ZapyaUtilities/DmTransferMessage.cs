@@ -37,7 +37,7 @@ namespace ZapyaUtilities
     /// <summary>The message in content, or null when content is not a transfer message.</summary>
     public static DmTransferMessage FromJson(JObject content)
     {
-      if (content == null || content["tm_msg_id"] == null || content["tm_key"] == null)
+      if (content["tm_msg_id"] == null || content["tm_key"] == null)
         return null;
       try
       {

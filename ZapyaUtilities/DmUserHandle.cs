@@ -35,7 +35,7 @@ namespace ZapyaUtilities
       MEMBER_ROLE_HOST = 1,
     }
 
-    public const int DefaultMaxConnInactiveCount = 4;
+    private const int DefaultMaxConnInactiveCount = 4;
 
     private int connInactiveCount;
 
@@ -68,8 +68,6 @@ namespace ZapyaUtilities
     /// <summary>Reads a member from its JSON object (see the class summary).</summary>
     public DmUserHandle(JObject json)
     {
-      if (json == null)
-        throw new ArgumentNullException("json");
       string ip = (string)json["ipaddr"];
       if (string.IsNullOrEmpty(ip))
         throw new FormatException("user object without ipaddr");

@@ -71,8 +71,6 @@ namespace ZapyaUtilities
     /// <summary>Removes every listed user equal to user (a freshly parsed copy will do).</summary>
     public void RemoveUser(DmUserHandle user)
     {
-      if (user == null)
-        return;
       Change(list => list.RemoveAll(u => u.Equals(user)));
     }
 

@@ -44,8 +44,7 @@ namespace ZapyaUtilities
 
     public void AppendBody(JObject user)
     {
-      if (user != null)
-        contents.Add(user);
+      contents.Add(user);
     }
 
     public string Packetize()
@@ -53,7 +52,7 @@ namespace ZapyaUtilities
       JObject jo = new JObject();
       jo.Add("command", Command);
       jo.Add("oper", oper);
-      jo.Add("contents", contents ?? new JArray());
+      jo.Add("contents", contents);
       return jo.ToString();
     }
 

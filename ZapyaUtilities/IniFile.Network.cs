@@ -3,7 +3,7 @@ namespace ZapyaUtilities
   public partial class IniFile
   {
     /// <summary>The group's TCP port when the settings name none.</summary>
-    public const int DefaultTcpPort = 8881;
+    private const int DefaultTcpPort = 8881;
 
     private const string NetworkSection = "Network";
 

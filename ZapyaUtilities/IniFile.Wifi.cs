@@ -1,13 +1,11 @@
 using System.Net;
-using System.Net.NetworkInformation;
-using System.Net.Sockets;
 
 namespace ZapyaUtilities
 {
   public partial class IniFile
   {
     /// <summary>The UDP port of the WLAN discovery listener when the settings name none.</summary>
-    public const int DefaultWlanUdpPort = 8882;
+    private const int DefaultWlanUdpPort = 8882;
 
     private const string WifiSection = "Wifi";
 
@@ -25,17 +23,12 @@ namespace ZapyaUtilities
       WriteValue(WifiSection, "UdpPort", port.ToString());
     }
 
-    /// <summary>
-    /// Where a WLAN scan sends its broadcast. Unset, it is the limited broadcast address, or this
-    /// machine (127.0.0.1) when no interface but loopback is up.
-    /// </summary>
+    /// <summary>Where a WLAN scan sends its broadcast; unset, the limited broadcast address.</summary>
     public string GetWlanBroadcastAddress()
     {
       string value = ReadValue(WifiSection, "BroadcastAddress", "");
       IPAddress ip;
-      if (IPAddress.TryParse(value, out ip))
-        return value;
-      return HasNonLoopbackIPv4() ? IPAddress.Broadcast.ToString() : IPAddress.Loopback.ToString();
+      return IPAddress.TryParse(value, out ip) ? value : IPAddress.Broadcast.ToString();
     }
 
     public void SetWlanBroadcastAddress(string address)
@@ -52,25 +45,6 @@ namespace ZapyaUtilities
     public void SetWifiAdapterPresent(bool present)
     {
       WriteValue(WifiSection, "AdapterPresent", present ? "1" : "0");
-    }
-
-    private static bool HasNonLoopbackIPv4()
-    {
-      try
-      {
-        foreach (NetworkInterface ni in NetworkInterface.GetAllNetworkInterfaces())
-        {
-          if (ni.OperationalStatus != OperationalStatus.Up || ni.NetworkInterfaceType == NetworkInterfaceType.Loopback)
-            continue;
-          foreach (UnicastIPAddressInformation a in ni.GetIPProperties().UnicastAddresses)
-            if (a.Address.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(a.Address))
-              return true;
-        }
-      }
-      catch (NetworkInformationException)
-      {
-      }
-      return false;
     }
   }
 }

@@ -39,8 +39,6 @@ namespace ZapyaUtilities
     /// </summary>
     public IPAddress ChooseLocalIpByRemote(IPAddress remoteIp)
     {
-      if (remoteIp == null)
-        return null;
       if (remoteIp.IsIPv4MappedToIPv6)
         remoteIp = remoteIp.MapToIPv4();
       if (remoteIp.AddressFamily != AddressFamily.InterNetwork)
@@ -82,31 +80,7 @@ namespace ZapyaUtilities
 
     private static uint MaskOf(UnicastIPAddressInformation ua)
     {
-      try
-      {
-        if (ua.IPv4Mask != null && !ua.IPv4Mask.Equals(IPAddress.Any))
-          return Utilities.IPGen(ua.IPv4Mask);
-      }
-      catch (NotImplementedException)
-      {
-      }
-      catch (PlatformNotSupportedException)
-      {
-      }
-      int prefix = 0;
-      try
-      {
-        prefix = ua.PrefixLength;
-      }
-      catch (NotImplementedException)
-      {
-      }
-      catch (PlatformNotSupportedException)
-      {
-      }
-      if (prefix <= 0 || prefix > 32)
-        return 0;
-      return prefix == 32 ? uint.MaxValue : ~(uint.MaxValue >> prefix);
+      return ua.IPv4Mask == null ? 0 : Utilities.IPGen(ua.IPv4Mask);
     }
 
     /// <summary>The source address the system picks toward remote (a UDP connect sends nothing).</summary>

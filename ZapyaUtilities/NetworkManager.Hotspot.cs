@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
@@ -16,7 +15,7 @@ namespace ZapyaUtilities
     public const int HotspotStaticIpSubnet = 137;
 
     /// <summary>The pause between two hotspot scan rounds.</summary>
-    internal static int HotspotScanIntervalMs = 3000;
+    private const int HotspotScanIntervalMs = 3000;
 
     private const string PasswordAlphabet = "abcdefghijkmnpqrstuvwxyz23456789";
 
@@ -38,7 +37,7 @@ namespace ZapyaUtilities
     {
       byte[] hash;
       using (SHA256 sha = SHA256.Create())
-        hash = sha.ComputeHash(Encoding.UTF8.GetBytes("hotspot-key:" + (ssid ?? "")));
+        hash = sha.ComputeHash(Encoding.UTF8.GetBytes("hotspot-key:" + ssid));
       StringBuilder key = new StringBuilder();
       for (int i = 0; i < 10; i++)
         key.Append(PasswordAlphabet[hash[i] % PasswordAlphabet.Length]);
@@ -52,10 +51,7 @@ namespace ZapyaUtilities
       string key = IniFile.Instance.GetHotspotPwd();
       if (key == "")
         key = GeneratePasswordFromSsid(ssid);
-      WifiAdapter adapter = VirtualWifi.Adapter;
-      if (adapter.IsHosting && adapter.HostedSsid == ssid)
-        return (int)StartHotSpotResult.Normal;
-      WifiHostStatus status = adapter.StartHostedNetwork(ssid, key);
+      WifiHostStatus status = VirtualWifi.Adapter.StartHostedNetwork(ssid, key);
       loger.Instance.Info("start hotspot " + ssid + ": " + status);
       switch (status)
       {
@@ -106,7 +102,7 @@ namespace ZapyaUtilities
           try
           {
             ScanHotspotsOnce();
-            if (!cts.IsCancellationRequested && onDone != null)
+            if (!cts.IsCancellationRequested)
               onDone();
           }
           catch (Exception e)
@@ -135,23 +131,17 @@ namespace ZapyaUtilities
     public string[] GetHotspotsScanned()
     {
       lock (hotspotSync)
-      {
-        List<string> ssids = new List<string>();
-        foreach (Wlan.WlanAvailableNetwork n in scannedHotspots)
-          ssids.Add(n.ssid);
-        return ssids.ToArray();
-      }
+        return Array.ConvertAll(scannedHotspots, n => n.ssid);
     }
 
     /// <summary>The scanned entry for ssid (scanning again when the last scan lacks it); an empty entry when unseen.</summary>
     public Wlan.WlanAvailableNetwork GetHotspotStruct(string ssid)
     {
-      Wlan.WlanAvailableNetwork found;
-      if (FindScanned(ssid, out found))
+      Wlan.WlanAvailableNetwork found = FindScanned(ssid);
+      if (found.ssid != null)
         return found;
       ScanHotspotsOnce();
-      FindScanned(ssid, out found);
-      return found;
+      return FindScanned(ssid);
     }
 
     /// <summary>
@@ -192,21 +182,10 @@ namespace ZapyaUtilities
         scannedHotspots = seen;
     }
 
-    private bool FindScanned(string ssid, out Wlan.WlanAvailableNetwork found)
+    private Wlan.WlanAvailableNetwork FindScanned(string ssid)
     {
       lock (hotspotSync)
-      {
-        foreach (Wlan.WlanAvailableNetwork n in scannedHotspots)
-        {
-          if (n.ssid == ssid)
-          {
-            found = n;
-            return true;
-          }
-        }
-      }
-      found = new Wlan.WlanAvailableNetwork();
-      return false;
+        return Array.Find(scannedHotspots, n => n.ssid == ssid);
     }
   }
 }

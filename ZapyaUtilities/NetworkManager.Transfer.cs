@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using Newtonsoft.Json.Linq;
 
 namespace ZapyaUtilities
@@ -24,11 +23,8 @@ namespace ZapyaUtilities
     /// <summary>Offers files (objects from DmTransferManager) to every remote member.</summary>
     public void SendFilesToRemote(JObject[] files, string[] paths)
     {
-      foreach (DmUserHandle user in DmUserHandleManager.Instance.RemoteUserList.ToArray())
-      {
-        if (user != null)
-          SendFilesToTarget(files, user, paths);
-      }
+      foreach (DmUserHandle user in DmUserHandleManager.Instance.RemoteUserList)
+        SendFilesToTarget(files, user, paths);
     }
 
     /// <summary>
@@ -46,8 +42,6 @@ namespace ZapyaUtilities
         string imei = to.UserProfile != null ? to.UserProfile.Imei : null;
         foreach (JObject f in files)
         {
-          if (f == null)
-            continue;
           JObject offer = DmTransferManager.ForReceiver(f, to.IpAddr);
           contents.Add(offer);
           DmTransferManager.Instance.AddUploadTask(offer, imei, to.DecodedName);

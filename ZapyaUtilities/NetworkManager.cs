@@ -59,7 +59,7 @@ namespace ZapyaUtilities
     public event EvictMemberReceivedEventHandler EvictMemberReceived;
     /// <summary>
     /// A client's connection closed without this side closing it. The user is the registered
-    /// member of that IP, else the one its login request named, else a handle holding only the IP.
+    /// member of that IP, else the one its login request named; a client that sent neither is not reported.
     /// </summary>
     public event DmClientDisconnectDelegate OnClientDisconnected;
 
@@ -67,9 +67,7 @@ namespace ZapyaUtilities
 
     internal void OnPropertyChanged(string name)
     {
-      PropertyChangedEventHandler handler = PropertyChanged;
-      if (handler != null)
-        handler(this, new PropertyChangedEventArgs(name));
+      PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
     }
 
     #region listening (host side)
@@ -112,16 +110,7 @@ namespace ZapyaUtilities
         clients.Clear();
       }
       if (l != null)
-      {
-        try
-        {
-          l.Stop();
-        }
-        catch (SocketException e)
-        {
-          loggers.loger.Instance.Debug("NetworkManager: stop listener, " + e.Message);
-        }
-      }
+        l.Stop();
       foreach (Connection c in open)
         c.Close();
     }
@@ -135,11 +124,9 @@ namespace ZapyaUtilities
         {
           client = l.AcceptTcpClient();
         }
-        catch (Exception e)
+        catch (Exception e) when (e is SocketException || e is ObjectDisposedException || e is InvalidOperationException)
         {
-          if (e is SocketException || e is ObjectDisposedException || e is InvalidOperationException)
-            return;
-          throw;
+          return;
         }
         Connection conn;
         try
@@ -174,8 +161,6 @@ namespace ZapyaUtilities
     /// <summary>Closes the connection to the client at ip; no OnClientDisconnected follows.</summary>
     public void DisconnectSpecificClient(IPAddress ip)
     {
-      if (ip == null)
-        return;
       Connection conn;
       lock (sync)
       {
@@ -201,11 +186,7 @@ namespace ZapyaUtilities
       {
         IAsyncResult ar = client.BeginConnect(hostIp, port, null, null);
         if (!ar.AsyncWaitHandle.WaitOne(ConnectTimeoutMs))
-        {
-          client.Close();
-          loggers.loger.Instance.Error("NetworkManager: connect to " + hostIp + ":" + port + " timed out");
-          return;
-        }
+          throw new TimeoutException("timed out");
         client.EndConnect(ar);
         conn = new Connection(client, false);
       }
@@ -216,14 +197,8 @@ namespace ZapyaUtilities
         return;
       }
 
-      Connection old;
       lock (sync)
-      {
-        old = hostConnection;
         hostConnection = conn;
-      }
-      if (old != null)
-        old.Close();
       StartReader(conn);
 
       try
@@ -257,8 +232,6 @@ namespace ZapyaUtilities
     /// <summary>Host to client: sends the packet on the connection of the client at packet.TargetIp.</summary>
     public void DoSendCommandToClient(DmTcpPacket packet)
     {
-      if (packet == null)
-        return;
       Connection conn = FindClient(packet.TargetIp);
       if (conn == null)
       {
@@ -271,8 +244,6 @@ namespace ZapyaUtilities
     /// <summary>Client to host: sends the packet on the connection to the host.</summary>
     public void DoSendCommandToHost(DmTcpPacket packet)
     {
-      if (packet == null)
-        return;
       Connection conn = hostConnection;
       if (conn == null)
       {
@@ -285,8 +256,6 @@ namespace ZapyaUtilities
     /// <summary>Tells a client it has been evicted (type 6), before the host drops it.</summary>
     public void SendEvictMessage(DmUserHandle user)
     {
-      if (user == null)
-        return;
       try
       {
         IPAddress ip = IPAddress.Parse(user.IpAddr);
@@ -298,7 +267,7 @@ namespace ZapyaUtilities
         }
         JObject body = new JObject();
         body.Add("command", "Evict");
-        body.Add("commandContent", LocalUserJson(user.IpAddr));
+        body.Add("commandContent", JObject.Parse(DmUserHandleManager.Instance.GetLocalUserByRemote(user.IpAddr).ConvertToJsonString(true)));
         DmPacketHeader header = NewHeader((byte)DmPacketType.DM_EVICT, ip);
         Send(conn, new DmTcpPacket(conn.Local, ip, header, body.ToString()));
       }
@@ -327,7 +296,7 @@ namespace ZapyaUtilities
           foreach (DmUserHandle user in DmUserHandleManager.Instance.RemoteUserList.ToArray())
           {
             IPAddress ip;
-            if (user == null || !IPAddress.TryParse(user.IpAddr, out ip) || ip.Equals(toHost.Remote)
+            if (!IPAddress.TryParse(user.IpAddr, out ip) || ip.Equals(toHost.Remote)
               || (host != null && user.IpAddr == host.IpAddr))
               continue;
             Send(toHost, new DmTcpPacket(toHost.Local, ip, NewHeader((byte)DmPacketType.DM_FWD, ip), body));
@@ -338,7 +307,7 @@ namespace ZapyaUtilities
         foreach (DmUserHandle user in DmUserHandleManager.Instance.RemoteUserList.ToArray())
         {
           IPAddress ip;
-          if (user == null || !IPAddress.TryParse(user.IpAddr, out ip))
+          if (!IPAddress.TryParse(user.IpAddr, out ip))
             continue;
           Connection conn = FindClient(ip);
           if (conn == null)
@@ -359,8 +328,6 @@ namespace ZapyaUtilities
     /// <summary>Sends a transfer-control message (DmTransferMessage JSON) to one user as an FSP MESSAGE.</summary>
     public void SendTransferMessage(string json, bool asHost, DmUserHandle to)
     {
-      if (to == null || json == null)
-        return;
       try
       {
         JArray contents = new JArray();
@@ -412,19 +379,6 @@ namespace ZapyaUtilities
       return body.ToString();
     }
 
-    private static JObject LocalUserJson(string remoteIp)
-    {
-      try
-      {
-        return JObject.Parse(DmUserHandleManager.Instance.GetLocalUserByRemote(remoteIp).ConvertToJsonString(true));
-      }
-      catch (Exception e)
-      {
-        loggers.loger.Instance.Debug("NetworkManager: no local user toward " + remoteIp + ", " + e.Message);
-        return new JObject();
-      }
-    }
-
     private static DmPacketHeader NewHeader(byte cmdType, IPAddress ip)
     {
       DmPacketHeader header = new DmPacketHeader();
@@ -449,8 +403,6 @@ namespace ZapyaUtilities
 
     private Connection FindClient(IPAddress ip)
     {
-      if (ip == null)
-        return null;
       lock (sync)
       {
         Connection conn;
@@ -515,12 +467,13 @@ namespace ZapyaUtilities
       loggers.loger.Instance.Info("NetworkManager: connection " + conn.Remote + " closed" + (byUs ? " here" : " by the peer"));
       if (!conn.IsHostSide || byUs)
         return;
+      DmUserHandle user = DisconnectedUser(conn);
       DmClientDisconnectDelegate handler = OnClientDisconnected;
-      if (handler != null)
+      if (handler != null && user != null)
       {
         try
         {
-          handler(DisconnectedUser(conn));
+          handler(user);
         }
         catch (Exception e)
         {
@@ -546,9 +499,7 @@ namespace ZapyaUtilities
           loggers.loger.Instance.Debug("NetworkManager: unreadable login of " + ip + ", " + e.Message);
         }
       }
-      JObject bare = new JObject();
-      bare.Add("ipaddr", ip);
-      return new DmUserHandle(bare);
+      return null;
     }
 
     private void Dispatch(Connection conn, DmTcpPacket packet)
@@ -558,50 +509,27 @@ namespace ZapyaUtilities
       {
         case (byte)DmPacketType.DM_LOGIN_DENIED:
         case (byte)DmPacketType.DM_LOGIN_GRANTED:
-          {
-            LoginResponseEventHandler h = LoginResponseReceived;
-            if (h != null)
-              h(this, new LoginResponseEventArgs(packet, type == (byte)DmPacketType.DM_LOGIN_GRANTED));
-          }
+          LoginResponseReceived?.Invoke(this, new LoginResponseEventArgs(packet, type == (byte)DmPacketType.DM_LOGIN_GRANTED));
           break;
         case (byte)DmPacketType.DM_CHAT:
-          {
-            ChatMessageReceivedEventHandler h = ChatMessageReceived;
-            if (h != null)
-              h(this, new ChatMessageReceivedEventArgs(packet));
-          }
+          ChatMessageReceived?.Invoke(this, new ChatMessageReceivedEventArgs(packet));
           break;
         case (byte)DmPacketType.DM_USER_MSG:
-          {
-            UserProtocolMsgReceivedEventHandler h = UserProtocolMsgReceived;
-            if (h != null)
-              h(this, new UserProtocolMsgReceivedEventArgs(packet));
-          }
+          UserProtocolMsgReceived?.Invoke(this, new UserProtocolMsgReceivedEventArgs(packet));
           break;
         case (byte)DmPacketType.DM_LOGIN_REQUEST:
-          RaiseLoginRequest(conn, packet);
+          conn.LoginJson = packet.MetaData;
+          LoginRequestReceived?.Invoke(this, new LoginRequestReceivedEventArgs(packet));
           break;
         case (byte)DmPacketType.DM_EVICT:
-          {
-            EvictMemberReceivedEventHandler h = EvictMemberReceived;
-            if (h != null)
-              h(this, new EvictMemberReceivedEventArgs(packet));
-          }
+          EvictMemberReceived?.Invoke(this, new EvictMemberReceivedEventArgs(packet));
           break;
         case (byte)DmPacketType.DM_FWD:
         case (byte)DmPacketType.DM_FWD_RELAYED:
-          {
-            FwdMessageReceivedEventHandler h = FwdMessageReceived;
-            if (h != null)
-              h(this, new FwdMessageReceivedEventArgs(packet));
-          }
+          FwdMessageReceived?.Invoke(this, new FwdMessageReceivedEventArgs(packet));
           break;
         case (byte)DmCmdType.CMD_TYPE_COMMAND:
-          {
-            FspMessageReceivedEventHandler h = FspMessageReceived;
-            if (h != null)
-              h(this, new FspMessageReceivedEventArgs(packet));
-          }
+          FspMessageReceived?.Invoke(this, new FspMessageReceivedEventArgs(packet));
           break;
         case (byte)DmPacketType.DM_USER_PROTOCOL:
           DispatchCommand(conn, packet);
@@ -620,54 +548,21 @@ namespace ZapyaUtilities
       switch (command)
       {
         case "ConfirmLogin":
-          {
-            LoginConfirmationReceivedEventHandler h = LoginConfirmationReceived;
-            if (h != null)
-              h(this, new LoginConfirmationReceivedEventArgs(packet));
-          }
+          LoginConfirmationReceived?.Invoke(this, new LoginConfirmationReceivedEventArgs(packet));
           break;
         case "ClientHeartBeat":
-          {
-            ClientHeartBeatReceivedEventHandler h = CilentHeartBeatReceived;
-            if (h != null)
-              h(this, new HeartBeatReceivedEventArgs(packet));
-          }
+          CilentHeartBeatReceived?.Invoke(this, new HeartBeatReceivedEventArgs(packet));
           break;
         case "HostHeartBeat":
-          {
-            HostHeartBeatReceivedEventHandler h = HostHeartBeatReceived;
-            if (h != null)
-              h(this, new HeartBeatReceivedEventArgs(packet));
-          }
+          HostHeartBeatReceived?.Invoke(this, new HeartBeatReceivedEventArgs(packet));
           break;
         case "Logout":
-          {
-            LogoutMsgReceivedEventHandler h = LogoutMsgReceived;
-            if (h != null)
-              h(this, new LogoutMsgReceivedEventArgs(packet));
-          }
-          break;
-        case null:
-          // A user object with no command is a login request.
-          RaiseLoginRequest(conn, packet);
+          LogoutMsgReceived?.Invoke(this, new LogoutMsgReceivedEventArgs(packet));
           break;
         default:
           loggers.loger.Instance.Warn("NetworkManager: unknown command " + command + " from " + conn.Remote);
           break;
       }
-    }
-
-    private void RaiseLoginRequest(Connection conn, DmTcpPacket packet)
-    {
-      if (!conn.IsHostSide)
-      {
-        loggers.loger.Instance.Warn("NetworkManager: login request from the host " + conn.Remote + " ignored");
-        return;
-      }
-      conn.LoginJson = packet.MetaData;
-      LoginRequestReceivedEventHandler h = LoginRequestReceived;
-      if (h != null)
-        h(this, new LoginRequestReceivedEventArgs(packet));
     }
     #endregion
 

@@ -13,46 +13,36 @@ namespace ZapyaUtilities
   /// </summary>
   public static class PcControl
   {
-    public const string CMD_KEEP_AWAKE = "keep_awake";
-    public const string CMD_SHUTDOWN = "shutdown";
-    public const string CMD_CANCEL_SHUTDOWN = "cancel_shutdown";
+    private const string CMD_KEEP_AWAKE = "keep_awake";
+    private const string CMD_SHUTDOWN = "shutdown";
+    private const string CMD_CANCEL_SHUTDOWN = "cancel_shutdown";
 
     /// <summary>The shutdown delay when the command gives none, as the UI's own shutdown uses.</summary>
-    public const int DefaultShutdownDelay = 100;
+    private const int DefaultShutdownDelay = 100;
 
     public static void HandleControlCmd(JObject content)
     {
-      if (content == null)
-        return;
       string cmd = ((string)content["cmd"] ?? "").Trim().ToLowerInvariant();
-      try
+      switch (cmd)
       {
-        switch (cmd)
-        {
-          case CMD_KEEP_AWAKE:
-            {
-              JToken enable = content["enable"];
-              OsHost.SetKeepAwake(enable == null || (bool)enable);
-              break;
-            }
-          case CMD_SHUTDOWN:
-            {
-              JToken delay = content["delay"];
-              int seconds = delay == null ? DefaultShutdownDelay : Math.Max(0, (int)delay);
-              OsHost.Shutdown(seconds);
-              break;
-            }
-          case CMD_CANCEL_SHUTDOWN:
-            OsHost.CancelShutdown();
+        case CMD_KEEP_AWAKE:
+          {
+            JToken enable = content["enable"];
+            OsHost.SetKeepAwake(enable == null || (bool)enable);
             break;
-          default:
-            loger.Instance.Info("unknown pc control command: " + cmd);
+          }
+        case CMD_SHUTDOWN:
+          {
+            JToken delay = content["delay"];
+            OsHost.Shutdown(delay == null ? DefaultShutdownDelay : Math.Max(0, (int)delay));
             break;
-        }
-      }
-      catch (Exception ex)
-      {
-        loger.Instance.Error("pc control command failed: " + ex.Message);
+          }
+        case CMD_CANCEL_SHUTDOWN:
+          OsHost.CancelShutdown();
+          break;
+        default:
+          loger.Instance.Info("unknown pc control command: " + cmd);
+          break;
       }
     }
   }

@@ -77,15 +77,7 @@ namespace ZapyaUtilities
     /// <summary>The scan folder: the setting, else the save path.</summary>
     private static string ScanFolder()
     {
-      string folder = null;
-      try
-      {
-        folder = IniFile.Instance.GetScanfold();
-      }
-      catch (Exception e)
-      {
-        loggers.loger.Instance.Warn("GetScanfold: " + e.Message);
-      }
+      string folder = IniFile.Instance.GetScanfold();
       if (string.IsNullOrEmpty(folder) || !Directory.Exists(folder))
         folder = ZapyaFolderManager.ZapyaFolder;
       return folder;
@@ -94,11 +86,8 @@ namespace ZapyaUtilities
     private static List<ResourceItem> Scan(Func<string, bool> wanted)
     {
       List<ResourceItem> items = new List<ResourceItem>();
-      string root = ScanFolder();
-      if (string.IsNullOrEmpty(root) || !Directory.Exists(root))
-        return items;
       Stack<string> dirs = new Stack<string>();
-      dirs.Push(root);
+      dirs.Push(ScanFolder());
       int seen = 0;
       while (dirs.Count > 0 && seen < MaxFiles)
       {

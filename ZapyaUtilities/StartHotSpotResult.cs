@@ -1,17 +1,12 @@
 namespace ZapyaUtilities
 {
   /// <summary>
-  /// Result codes of starting the hotspot. NetworkManager.StartHotspot returns Normal, Timeout,
-  /// DriverFailed, NoWifiNetCard or Somebody; the engine makes Error, ServiceNotStarted and
-  /// OpponentRunning itself.
+  /// Result codes of NetworkManager.StartHotspot; the engine makes 2, 5 and 6 itself.
   /// </summary>
   public enum StartHotSpotResult
   {
     Normal = 0,
     Timeout = 1,
-    Error = 2,
-    ServiceNotStarted = 5,
-    OpponentRunning = 6,
     /// <summary>The adapter refused to host the network.</summary>
     DriverFailed = 7,
     /// <summary>No Wi-Fi adapter is present or enabled.</summary>

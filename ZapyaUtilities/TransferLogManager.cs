@@ -1,4 +1,3 @@
-using System;
 using Newtonsoft.Json.Linq;
 
 namespace ZapyaUtilities
@@ -10,7 +9,7 @@ namespace ZapyaUtilities
   public class TransferLogManager
   {
     /// <summary>The request path the statistics are queued under.</summary>
-    public const string RequestPath = "transfer/log";
+    private const string RequestPath = "transfer/log";
 
     private static readonly TransferLogManager instance = new TransferLogManager();
     private readonly object sync = new object();
@@ -79,14 +78,7 @@ namespace ZapyaUtilities
         log["total_transfer_num"] = DmTransferManager.TotalTransferNum;
         batchId = null;
       }
-      try
-      {
-        ZapyaUtilities.ApiClient.RequestManager.Instance.AddRequest(RequestPath, log.ToString(Newtonsoft.Json.Formatting.None));
-      }
-      catch (Exception e)
-      {
-        loggers.loger.Instance.Error("EndTransferLog: " + e.Message);
-      }
+      ZapyaUtilities.ApiClient.RequestManager.Instance.AddRequest(RequestPath, log.ToString(Newtonsoft.Json.Formatting.None));
     }
   }
 }

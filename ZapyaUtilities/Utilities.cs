@@ -74,8 +74,6 @@ namespace ZapyaUtilities
     /// </summary>
     public static uint IPGen(IPAddress ip)
     {
-      if (ip == null)
-        throw new ArgumentNullException("ip");
       if (ip.IsIPv4MappedToIPv6)
         ip = ip.MapToIPv4();
       if (ip.AddressFamily != AddressFamily.InterNetwork)

@@ -49,8 +49,6 @@ namespace ZapyaUtilities
     /// <summary>Joins net; key is null for open networks (or to use a saved key).</summary>
     public static ConnectResult ConnectToWifi(Wlan.WlanAvailableNetwork net, string key)
     {
-      if (string.IsNullOrEmpty(net.ssid))
-        return ConnectResult.NETWORK_NOT_FOUND;
       WifiConnectStatus status = Adapter.Connect(net.ssid, key);
       loger.Instance.Info("connect to " + net.ssid + ": " + status);
       switch (status)
@@ -66,10 +64,7 @@ namespace ZapyaUtilities
     /// <summary>Pins the WLAN address; false when the adapter does not take it.</summary>
     public static bool SetStaticIpToWlan(string ip)
     {
-      System.Net.IPAddress parsed;
-      if (!System.Net.IPAddress.TryParse(ip, out parsed))
-        return false;
-      return Adapter.SetStaticAddress(parsed.ToString());
+      return Adapter.SetStaticAddress(ip);
     }
   }
 }

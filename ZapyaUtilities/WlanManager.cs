@@ -45,12 +45,14 @@ namespace ZapyaUtilities
       };
     }
 
-    internal static DmWlanUser FromJson(JObject o)
+    /// <summary>The user a packet from sender carries; without an IP it is the sender's.</summary>
+    internal static DmWlanUser FromJson(JObject o, IPEndPoint sender)
     {
+      string ip = (string)o["ip"];
       return new DmWlanUser
       {
         Nick = (string)o["nick"],
-        Ip = (string)o["ip"],
+        Ip = string.IsNullOrEmpty(ip) ? sender.Address.ToString() : ip,
         Port = (int?)o["port"] ?? 0,
         Imei = (string)o["imei"],
         GroupIp = (string)o["groupIp"],
@@ -101,12 +103,6 @@ namespace ZapyaUtilities
         invites.Add(host);
     }
 
-    internal DmWlanUser[] GetInvites()
-    {
-      lock (invites)
-        return invites.ToArray();
-    }
-
     public void Clear()
     {
       lock (invites)
@@ -140,13 +136,12 @@ namespace ZapyaUtilities
     }
 
     /// <summary>How long a scan round waits for answers.</summary>
-    internal static int ScanWindowMs = 2000;
+    private const int ScanWindowMs = 2000;
 
     private static readonly WlanManager instance = new WlanManager(null);
-    private readonly IniFile ini;
+    private readonly IniFile settings;
     private readonly object sync = new object();
     private UdpClient listener;
-    private Thread listenThread;
     private CancellationTokenSource scanCancel;
 
     public event AcceptWlanInviteEventHandler AcceptWlanInvite;
@@ -159,12 +154,7 @@ namespace ZapyaUtilities
     /// <summary>A manager on other settings (null: the program's), for tests.</summary>
     internal WlanManager(IniFile settings)
     {
-      ini = settings;
-    }
-
-    private IniFile Settings
-    {
-      get { return ini ?? IniFile.Instance; }
+      this.settings = settings ?? IniFile.Instance;
     }
 
     public bool WlanListenerRunning
@@ -177,7 +167,7 @@ namespace ZapyaUtilities
     }
 
     /// <summary>The port the listener is bound to, or 0.</summary>
-    internal int ListenerPort
+    private int ListenerPort
     {
       get
       {
@@ -195,17 +185,15 @@ namespace ZapyaUtilities
         try
         {
           UdpClient u = new UdpClient(AddressFamily.InterNetwork);
-          u.Client.Bind(new IPEndPoint(IPAddress.Any, Settings.GetWlanUdpPort()));
+          u.Client.Bind(new IPEndPoint(IPAddress.Any, settings.GetWlanUdpPort()));
           u.EnableBroadcast = true;
           listener = u;
-          listenThread = new Thread(() => ListenLoop(u)) { IsBackground = true, Name = "WlanListener" };
-          listenThread.Start();
-          loger.Instance.Info("wlan listener on udp " + Settings.GetWlanUdpPort());
+          new Thread(() => ListenLoop(u)) { IsBackground = true, Name = "WlanListener" }.Start();
+          loger.Instance.Info("wlan listener on udp " + settings.GetWlanUdpPort());
         }
         catch (SocketException e)
         {
           loger.Instance.Error("wlan listener failed: " + e.Message);
-          listener = null;
         }
       }
     }
@@ -217,7 +205,6 @@ namespace ZapyaUtilities
       {
         u = listener;
         listener = null;
-        listenThread = null;
       }
       if (u != null)
         u.Close();
@@ -261,7 +248,7 @@ namespace ZapyaUtilities
       {
         IPAddress ip = IPAddress.Parse(to.Ip);
         DmWlanUser me = Me(ip);
-        int port = to.UdpPort > 0 ? to.UdpPort : Settings.GetWlanUdpPort();
+        int port = to.UdpPort > 0 ? to.UdpPort : settings.GetWlanUdpPort();
         using (UdpClient u = new UdpClient(AddressFamily.InterNetwork))
         {
           byte[] data = Packet(op, me);
@@ -300,12 +287,12 @@ namespace ZapyaUtilities
     {
       Dictionary<string, DmWlanUser> found = new Dictionary<string, DmWlanUser>();
       string myImei = Utilities.GetImei();
-      int myPort = Settings.GetTcpPort();
+      int myPort = settings.GetTcpPort();
       using (UdpClient u = new UdpClient(new IPEndPoint(IPAddress.Any, 0)))
       {
         u.EnableBroadcast = true;
         byte[] data = Packet(DmOpCode.WLAN_SCAN, null);
-        u.Send(data, data.Length, new IPEndPoint(IPAddress.Parse(Settings.GetWlanBroadcastAddress()), Settings.GetWlanUdpPort()));
+        u.Send(data, data.Length, new IPEndPoint(IPAddress.Parse(settings.GetWlanBroadcastAddress()), settings.GetWlanUdpPort()));
         DateTime end = DateTime.UtcNow.AddMilliseconds(ScanWindowMs);
         while (!token.IsCancellationRequested)
         {
@@ -327,11 +314,9 @@ namespace ZapyaUtilities
           JObject o;
           if (!TryParse(reply, out o) || (int?)o["op"] != (int)DmOpCode.WLAN_SCAN_REPLY || !(o["user"] is JObject))
             continue;
-          DmWlanUser user = DmWlanUser.FromJson((JObject)o["user"]);
+          DmWlanUser user = DmWlanUser.FromJson((JObject)o["user"], from);
           if (user.Imei == myImei && user.Port == myPort)
             continue; // this PC's own listener
-          if (string.IsNullOrEmpty(user.Ip))
-            user.Ip = from.Address.ToString();
           found[user.Ip + ":" + user.UdpPort] = user;
         }
       }
@@ -387,9 +372,7 @@ namespace ZapyaUtilities
       }
       else if (op == (int)DmOpCode.WLAN_INVITE && o["user"] is JObject)
       {
-        DmWlanUser host = DmWlanUser.FromJson((JObject)o["user"]);
-        if (string.IsNullOrEmpty(host.Ip))
-          host.Ip = from.Address.ToString();
+        DmWlanUser host = DmWlanUser.FromJson((JObject)o["user"], from);
         loger.Instance.Info("wlan invite from " + host.Nick + " " + host.Ip);
         InviteMessageManager.Instance.Add(host);
         AcceptWlanInviteEventHandler handler = AcceptWlanInvite;
@@ -411,9 +394,9 @@ namespace ZapyaUtilities
         groupIp = ip;
       return new DmWlanUser
       {
-        Nick = Settings.GetDisplayName(),
+        Nick = settings.GetDisplayName(),
         Ip = ip,
-        Port = Settings.GetTcpPort(),
+        Port = settings.GetTcpPort(),
         Imei = Utilities.GetImei(),
         GroupIp = groupIp,
         UdpPort = ListenerPort,

@@ -14,7 +14,7 @@ namespace ZapyaUtilities
     private static Dictionary<string, string> subFolder = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
     /// <summary>The names of the sub-folders kept under the save path.</summary>
-    public static readonly string[] SubFolderNames = { "Backup", "Clipboard", "Chat" };
+    private static readonly string[] SubFolderNames = { "Backup", "Clipboard", "Chat" };
 
     /// <summary>The save path: set by SetZapyaFolder, else read from the settings.</summary>
     public static string ZapyaFolder
@@ -76,15 +76,7 @@ namespace ZapyaUtilities
 
     private static string SavePathFromSettings()
     {
-      string path = null;
-      try
-      {
-        path = IniFile.Instance.GetFileSavePath();
-      }
-      catch (Exception e)
-      {
-        loggers.loger.Instance.Warn("GetFileSavePath: " + e.Message);
-      }
+      string path = IniFile.Instance.GetFileSavePath();
       if (string.IsNullOrEmpty(path) || path == "N/A")
         path = Utilities.GetDefaultFileSavePath();
       return path;
@@ -99,8 +91,6 @@ namespace ZapyaUtilities
     /// <summary>False when the disk of the transfer's destination lacks the room for what is left of it.</summary>
     public static bool CheckDestDisk(DmTransferHistory h)
     {
-      if (h == null)
-        return false;
       try
       {
         long needed = Math.Max(0, h.Size - h.TransferredSize);
@@ -115,7 +105,7 @@ namespace ZapyaUtilities
     }
 
     /// <summary>Free bytes on the disk holding folder (the mount with the longest matching root); -1 when unknown.</summary>
-    internal static long FreeSpace(string folder)
+    private static long FreeSpace(string folder)
     {
       string full = Path.GetFullPath(folder);
       DriveInfo best = null;

@@ -9,44 +9,21 @@ namespace Stubs
 {
   public static class ServiceHost
   {
-    private static readonly object fileLock = new object();
-
     private static string Folder
     {
       get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Zapya", "services"); }
     }
 
-    private static string MarkerPath(string serviceName)
-    {
-      if (string.IsNullOrEmpty(serviceName) || serviceName.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0)
-        throw new ArgumentException("bad service name: " + serviceName);
-      return Path.Combine(Folder, serviceName + ".running");
-    }
-
     public static bool IsRunning(string serviceName)
     {
-      lock (fileLock)
-      {
-        try
-        {
-          return File.Exists(MarkerPath(serviceName));
-        }
-        catch (ArgumentException)
-        {
-          return false;
-        }
-      }
+      return File.Exists(Path.Combine(Folder, serviceName + ".running"));
     }
 
     /// <summary>Makes the named service run.</summary>
     public static void Start(string serviceName)
     {
-      lock (fileLock)
-      {
-        string path = MarkerPath(serviceName);
-        Directory.CreateDirectory(Folder);
-        File.WriteAllText(path, DateTime.UtcNow.ToString("o"));
-      }
+      Directory.CreateDirectory(Folder);
+      File.WriteAllText(Path.Combine(Folder, serviceName + ".running"), DateTime.UtcNow.ToString("o"));
     }
 
     public static bool IsCompetingHotspotRunning()

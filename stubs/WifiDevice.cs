@@ -22,8 +22,6 @@ namespace NativeWifi
       /// <summary>The network's SSID; null for an empty entry.</summary>
       public string ssid;
       public bool securityEnabled;
-      /// <summary>Signal quality, 0-100.</summary>
-      public uint wlanSignalQuality;
     }
   }
 
@@ -41,19 +39,20 @@ namespace NativeWifi
     KeyMismatch,
     NotFound,
     NoAdapter,
-    Busy,
   }
 
   public class WifiAdapter
   {
     /// <summary>The address every adapter and hosted network has on this machine.</summary>
-    public const string LoopbackAddress = "127.0.0.1";
+    private const string LoopbackAddress = "127.0.0.1";
 
     private const int LockTimeoutMs = 5000;
 
     private readonly object sync = new object();
     private readonly Dictionary<string, string> profiles = new Dictionary<string, string>();
     private readonly string id;
+    private readonly string airFile;
+    private volatile bool present = true;
     private string hostedSsid;
     private string connectedSsid;
     private string staticAddress;
@@ -66,14 +65,9 @@ namespace NativeWifi
 
     public WifiAdapter(string airFile)
     {
-      AirFile = airFile;
+      this.airFile = airFile;
       id = Process.GetCurrentProcess().Id + ":" + Guid.NewGuid().ToString("N");
-      present = true;
     }
-
-    public string AirFile { get; private set; }
-
-    private volatile bool present;
 
     /// <summary>Whether the adapter is present and enabled. Turning it off drops every link.</summary>
     public bool Present
@@ -91,18 +85,14 @@ namespace NativeWifi
       }
     }
 
-    /// <summary>The SSID this adapter hosts, or null.</summary>
-    public string HostedSsid
-    {
-      get { lock (sync) return Present ? hostedSsid : null; }
-    }
-
     /// <summary>True while the hosted network is still in the air.</summary>
     public bool IsHosting
     {
       get
       {
-        string ssid = HostedSsid;
+        string ssid;
+        lock (sync)
+          ssid = Present ? hostedSsid : null;
         if (ssid == null)
           return false;
         Entry e;
@@ -183,7 +173,7 @@ namespace NativeWifi
       {
         if (e.Owner == id)
           continue;
-        seen.Add(new Wlan.WlanAvailableNetwork { ssid = e.Ssid, securityEnabled = e.Key.Length > 0, wlanSignalQuality = 100 });
+        seen.Add(new Wlan.WlanAvailableNetwork { ssid = e.Ssid, securityEnabled = e.Key.Length > 0 });
       }
       return seen.ToArray();
     }
@@ -280,7 +270,7 @@ namespace NativeWifi
       {
         try
         {
-          using (FileStream fs = new FileStream(AirFile, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None))
+          using (FileStream fs = new FileStream(airFile, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None))
           {
             List<Entry> list = new List<Entry>();
             string text;

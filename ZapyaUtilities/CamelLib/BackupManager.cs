@@ -56,15 +56,7 @@ namespace ZapyaUtilities.CamelLib
 
     private static DmUserHandle FindUser(string fromIp)
     {
-      try
-      {
-        return DmUserHandleManager.Instance.FindUserByIpAddress(fromIp);
-      }
-      catch (Exception ex)
-      {
-        loger.Instance.Warn("backup: user lookup failed: " + ex.Message);
-        return null;
-      }
+      return DmUserHandleManager.Instance.FindUserByIpAddress(fromIp);
     }
 
     private static string DeviceIdOf(DmUserHandle user, JObject content)
@@ -90,29 +82,25 @@ namespace ZapyaUtilities.CamelLib
 
     internal void AnswerAuth(string toIp, string result)
     {
-      string pcId = "";
-      try
-      {
-        pcId = Utilities.GetImei();
-      }
-      catch (Exception ex)
-      {
-        loger.Instance.Warn("backup: no device id: " + ex.Message);
-      }
-      Answer(toIp, XTransferFunc.FUNC_AUTH, new JObject { ["result"] = result, ["device_id"] = pcId });
+      Answer(toIp, XTransferFunc.FUNC_AUTH, new JObject { ["result"] = result, ["device_id"] = Utilities.GetImei() });
     }
 
-    private bool CheckBound(string fromIp, string deviceId, XTransferFunc function)
+    private static bool IsBound(string deviceId)
     {
-      bool bound = false;
       try
       {
-        bound = DmBackupData.Instance.IsBound(deviceId);
+        return DmBackupData.Instance.IsBound(deviceId);
       }
       catch (Exception ex)
       {
         loger.Instance.Error("backup: bound check failed: " + ex.Message);
+        return false;
       }
+    }
+
+    private bool CheckBound(string fromIp, string deviceId, XTransferFunc function)
+    {
+      bool bound = IsBound(deviceId);
       if (!bound)
       {
         loger.Instance.Info("backup: refused " + (int)function + " from unbound device at " + fromIp);
@@ -135,16 +123,7 @@ namespace ZapyaUtilities.CamelLib
         loger.Instance.Warn("backup: auth request without a device id from " + fromIp);
         return;
       }
-      bool bound = false;
-      try
-      {
-        bound = DmBackupData.Instance.IsBound(id);
-      }
-      catch (Exception ex)
-      {
-        loger.Instance.Error("backup: bound check failed: " + ex.Message);
-      }
-      if (bound)
+      if (IsBound(id))
       {
         AnswerAuth(fromIp, AuthResultAlreadyAuthed);
         certifyCenter.Raise(AuthErrorCode.ALREADY_AUTHED, id);
@@ -382,15 +361,7 @@ namespace ZapyaUtilities.CamelLib
         }
         else
         {
-          try
-          {
-            NetworkManager.Instance.SendFilesToTarget(offers.ToArray(), user, null);
-          }
-          catch (Exception ex)
-          {
-            loger.Instance.Error("backup: restore send failed: " + ex.Message);
-            offers.Clear();
-          }
+          NetworkManager.Instance.SendFilesToTarget(offers.ToArray(), user, null);
         }
       }
       Answer(fromIp, XTransferFunc.FUNC_GET_FILE, new JObject { ["result"] = "ok", ["count"] = offers.Count });

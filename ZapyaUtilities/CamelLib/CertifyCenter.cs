@@ -37,17 +37,7 @@ namespace ZapyaUtilities.CamelLib
 
     internal void Raise(AuthErrorCode code, string id)
     {
-      AuthEventHandleDelegate handler = serverHandler ?? manager.onAuthEventHandler;
-      if (handler == null)
-        return;
-      try
-      {
-        handler(manager, new AuthEventArgs(code, id));
-      }
-      catch (Exception ex)
-      {
-        loger.Instance.Error("auth event handler failed: " + ex.Message);
-      }
+      (serverHandler ?? manager.onAuthEventHandler)?.Invoke(manager, new AuthEventArgs(code, id));
     }
 
     /// <summary>A device at ip asks to bind and shows pin; the PC user is asked for it.</summary>
