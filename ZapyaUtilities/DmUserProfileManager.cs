@@ -21,8 +21,8 @@ namespace ZapyaUtilities
 
     /// <summary>
     /// This PC's profile: the stored display name (else the device name, else the host name), the
-    /// device id, and "PC" as platform. The same object is returned every time, so a name set on
-    /// it is what the group sees next.
+    /// device id, and "PC" as platform. The same object is returned every time, its name read
+    /// again from the settings, so a name changed there is what the group sees next.
     /// </summary>
     public DmUserProfile GetMe()
     {
@@ -31,16 +31,16 @@ namespace ZapyaUtilities
         if (me == null)
         {
           DmUserProfile p = new DmUserProfile();
-          string name = IniFile.Instance.GetDisplayName();
-          if (name == "")
-            name = IniFile.Instance.GetLocalDeviceName();
-          if (name == "")
-            name = Dns.GetHostName();
-          p.DisplayName = name;
           p.Imei = Utilities.GetImei();
           p.ZapyaPlatform = "PC";
           me = p;
         }
+        string name = IniFile.Instance.GetDisplayName();
+        if (name == "")
+          name = IniFile.Instance.GetLocalDeviceName();
+        if (name == "")
+          name = Dns.GetHostName();
+        me.DisplayName = name;
         return me;
       }
     }

@@ -110,7 +110,19 @@ namespace ZapyaUtilities
       return IsTrue(ReadValue(SettingSection, AsymmetricModeKey));
     }
 
-    /// <summary>"Yes" or "No": do not warn again that closing turns the hotspot off.</summary>
+    /// <summary>"Yes" when the user asked not to be warned again before the hotspot is turned off.</summary>
+    public string GetNoRemindTurnoffHotspotWarn()
+    {
+      return ReadValue(SettingSection, NoRemindTurnoffHotspotKey);
+    }
+
+    /// <summary>"Yes" when the user asked not to be warned again before the window closes.</summary>
+    public string GetNoRemindCloseWindowWarn()
+    {
+      return ReadValue(SettingSection, NoRemindCloseWindowKey);
+    }
+
+    /// <summary>"Yes" or "No": do not warn again that turning the hotspot off stops internet sharing.</summary>
     public void SetNoRemindTurnoffHopstpoWarn(string value)
     {
       WriteValue(SettingSection, NoRemindTurnoffHotspotKey, value);

@@ -545,7 +545,7 @@ public class EngineTests
   }
 
   [Fact]
-  public void LocalUserNameAndPasswordReadBackAsSet()
+  public void LocalUserNameAndPasswordReachTheNextHotspotAndTheGroup()
   {
     LocalUserViewModel me = LocalUserViewModel.Instance;
     string oldName = me.UserName, oldPassword = me.Password, oldSetting = IniFile.Instance.GetDisplayName();
@@ -558,6 +558,19 @@ public class EngineTests
       Assert.Equal("secret-42", me.Password);
       Assert.Equal("Zoë 测试", IniFile.Instance.GetDisplayName());
       Assert.Equal("secret-42", IniFile.Instance.GetHotspotPwd());
+
+      // The name box writes the setting alone; the hotspot, its QR code and the handle follow.
+      IniFile.Instance.SetDisplayName("Renamed");
+      ToWlanReady();
+      Eng.Execute(new UICmdStateTransition(StateID.AllStarting, StateTransitionCause.UserStartHoptSpot));
+      WaitState(StateID.AllStarted);
+      Assert.Equal("secret-42", Eng.HotspotPwd);
+      Assert.Equal(WifiConnectStatus.Connected, fx.OtherPc.Connect(Eng.SsidName, "secret-42"));
+      fx.OtherPc.Disconnect();
+      Assert.Equal("Renamed", SSIDTranslator.GenerateSsidInfo(Eng.SsidName).displayName);
+      Assert.Equal("Renamed", DmUserHandleManager.Instance.GetLocalUserByRemote("127.0.0.1").DecodedName);
+      Eng.Execute(new UICmdStateTransition(StateID.HotSpotStoping, StateTransitionCause.UserStopHotSpot));
+      WaitState(StateID.WlanReady);
     }
     finally
     {

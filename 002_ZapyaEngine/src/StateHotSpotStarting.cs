@@ -44,6 +44,10 @@ namespace ZapyaEngine
                     }
                 }
 
+                // The QR code shows what this hotspot hosts, so a name or password changed since
+                // the engine started is taken up here.
+                Engine.Instance.SsidName = NetworkManager.Instance.GenerateHotspotSSID();
+                Engine.Instance.HotspotPwd = IniFile.Instance.GetHotspotPwd();
                 result = NetworkManager.Instance.StartHotspot();
             }
             catch (Exception ex)

@@ -60,7 +60,7 @@ namespace GalriVik.ToolLayer
     /// <summary>
     /// ICS counts as running when any process with this name exists, whatever its state.
     /// </summary>
-    private bool IsIcsOn
+    public bool IsIcsOn
     {
       get
       {

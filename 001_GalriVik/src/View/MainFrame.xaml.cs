@@ -1,5 +1,8 @@
 using System;
+using System.Collections.Generic;
+using System.ComponentModel;
 using System.Runtime.InteropServices;
+using System.Threading;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Interop;
@@ -7,6 +10,8 @@ using Newtonsoft.Json.Linq;
 using GalriVik.DataLayer;
 using GalriVik.Properties;
 using GalriVik.ToolLayer;
+using GalriVik.View.Components;
+using TransCmd;
 using ZapyaEngine;
 using ZapyaUtilities;
 
@@ -23,6 +28,11 @@ namespace GalriVik.View
         private BackupTool backupTool;
         private ClipbordTool clipbordTool = new ClipbordTool();
         private QrShareFilesTool qrShareFilesTool;
+        private IcsTool icsTool = new IcsTool();
+        // The sharing notice waits here while the hotspot it turned on starts.
+        private string pendingSharing = null;
+        // The members that were in the group, or were sent the files, since the sharing began.
+        private List<DmUserHandle> sharedTo = new List<DmUserHandle>();
         private ChatMessageDialog chatDialog = null;
         private IntPtr handle = IntPtr.Zero;
 
@@ -84,9 +94,17 @@ namespace GalriVik.View
             }
         }
 
+        private void Window_Closing(object sender, CancelEventArgs e)
+        {
+            e.Cancel = !ConfirmIcsWarn("icswarn_close_zapya", IniFile.Instance.GetNoRemindCloseWindowWarn());
+        }
+
         private void Window_Closed(object sender, EventArgs e)
         {
             ClipbordTool.ChangeClipboardChain(handle, clipbordTool.mNextClipboardViewerHnd);
+            // Internet sharing closes with the app, as it does when the hotspot stops; IcsTool
+            // drops the notice when that process is not running.
+            icsTool.AddMsg(TransCmdType.CMD_TYPE_NOTIFY, "close window");
             Engine.Instance.Stop();
         }
 
@@ -121,7 +139,8 @@ namespace GalriVik.View
 
         /// <summary>
         /// A message holding the answer word carries one shared file name; the sharing word says
-        /// the names are all in and the QR code is to be shown.
+        /// the names are all in and the QR code is to be shown, once the hotspot is on (it is
+        /// turned on here when off). The members already in the group are not sent the files.
         /// </summary>
         private void HandleAdaptorMessage(string data)
         {
@@ -136,7 +155,21 @@ namespace GalriVik.View
             else if (data.StartsWith(GlobalDataBank.m_communication_sharing))
             {
                 GlobalDataBank.Instance.m_startuptype = StartupType.adaptorcall_createqrcode;
-                qrShareFilesTool.AddTask(QrShareFileTaskType.NotifySharing, data);
+                lock (sharedTo)
+                {
+                    sharedTo.Clear();
+                    sharedTo.AddRange(DmUserHandleManager.Instance.RemoteUserList);
+                }
+                if (GlobalDataBank.IsHtospotOn)
+                {
+                    qrShareFilesTool.AddTask(QrShareFileTaskType.NotifySharing, data);
+                    return;
+                }
+                pendingSharing = data;
+                if (HotspotSwitch.State == swstate.em_off)
+                {
+                    Engine.Instance.Execute(new UICmdStateTransition(StateID.AllStarting, StateTransitionCause.UserStartHoptSpot));
+                }
             }
         }
 
@@ -171,6 +204,14 @@ namespace GalriVik.View
                         break;
                 }
                 GlobalDataBank.IsHtospotOn = HotspotSwitch.State == swstate.em_on;
+                // The full-screen button works while a QR code is shown.
+                ScanLifeControl.Current.m_btnenable = GlobalDataBank.IsHtospotOn;
+                ScanLifeControl.Current.InitFullScreenButton();
+                if (GlobalDataBank.IsHtospotOn && pendingSharing != null)
+                {
+                    qrShareFilesTool.AddTask(QrShareFileTaskType.NotifySharing, pendingSharing);
+                    pendingSharing = null;
+                }
                 if (cause == StateTransitionCause.StartHotspotFailed || cause == StateTransitionCause.StartHotspotTimeout
                     || cause == StateTransitionCause.DriverStartHotspotFailed)
                 {
@@ -181,7 +222,7 @@ namespace GalriVik.View
 
         /// <summary>
         /// The engine only sends the command; a state that does not take it leaves the switch as
-        /// it is.
+        /// it is. Turning the hotspot off while internet sharing runs asks first.
         /// </summary>
         private void HotspotSwitch_Click(object sender, MouseButtonEventArgs e)
         {
@@ -189,7 +230,8 @@ namespace GalriVik.View
             {
                 Engine.Instance.Execute(new UICmdStateTransition(StateID.AllStarting, StateTransitionCause.UserStartHoptSpot));
             }
-            else if (HotspotSwitch.State == swstate.em_on)
+            else if (HotspotSwitch.State == swstate.em_on
+                && ConfirmIcsWarn("icswarn", IniFile.Instance.GetNoRemindTurnoffHotspotWarn()))
             {
                 Engine.Instance.Execute(new UICmdStateTransition(StateID.HotSpotStoping, StateTransitionCause.UserStopHotSpot));
             }
@@ -237,8 +279,61 @@ namespace GalriVik.View
             }));
         }
 
+        /// <summary>
+        /// While internet sharing runs and the matching setting is not "Yes", ICSWarn asks with
+        /// the given title; only Continue goes on.
+        /// </summary>
+        private bool ConfirmIcsWarn(string title, string noRemind)
+        {
+            if (noRemind == "Yes" || !icsTool.IsIcsOn)
+            {
+                return true;
+            }
+            ICSWarn warn = new ICSWarn { Owner = this };
+            warn.setTitle(Application.Current.TryFindResource(title) as string);
+            return warn.ShowDialog() == true;
+        }
+
+        /// <summary>
+        /// While files are shared, each member that joins is sent them once. The engine calls
+        /// this just before it lists the member, so the list is looked at for a few seconds.
+        /// </summary>
+        private void ShareToNewMembers()
+        {
+            string[] files;
+            lock (GlobalDataBank.m_obj_filenames)
+            {
+                files = GlobalDataBank.Instance.m_filenames.ToArray();
+            }
+            if (!GlobalDataBank.Instance.IsNeedToShare() || files.Length == 0)
+            {
+                return;
+            }
+            ThreadPool.QueueUserWorkItem(o =>
+            {
+                for (int i = 0; i < 10; i++)
+                {
+                    Thread.Sleep(300);
+                    foreach (DmUserHandle member in DmUserHandleManager.Instance.RemoteUserList)
+                    {
+                        lock (sharedTo)
+                        {
+                            if (sharedTo.Contains(member))
+                            {
+                                continue;
+                            }
+                            sharedTo.Add(member);
+                        }
+                        Engine.Instance.Execute(new UICmdSendFile(files, member));
+                        return;
+                    }
+                }
+            });
+        }
+
         private void BringToTop()
         {
+            ShareToNewMembers();
             Dispatcher.BeginInvoke((Action)(() =>
             {
                 if (WindowState == WindowState.Minimized)
