@@ -245,36 +245,68 @@ namespace ZapyaUtilities
           return;
 
         DmTransferHistory upload = DmTransferManager.Instance.FindUpload(deviceId, key);
+        // A batch's file counts after the batch's files already served in full; the batch is Done
+        // when every one of them was.
+        int item = -1;
+        long before = 0;
         if (upload != null)
         {
           upload.StopRequested = false;
           upload.Status = TransferStatus.Running;
+          item = upload.Items.FindIndex(i => i.Key == key);
+          lock (upload.DoneItems)
+          {
+            foreach (int d in upload.DoneItems)
+              before += d != item ? upload.Items[d].Size : 0;
+          }
           DmTransferManager.Instance.NotifyDataSetChanged();
         }
-        fs.Seek(from, SeekOrigin.Begin);
-        byte[] buf = new byte[ChunkSize];
-        long left = count;
-        while (left > 0)
+        bool served = false;
+        try
         {
-          if (upload != null && upload.StopRequested)
-            return;
-          int n = fs.Read(buf, 0, (int)Math.Min(buf.Length, left));
-          if (n <= 0)
-            break;
-          s.Write(buf, 0, n);
-          left -= n;
-          if (upload != null && !upload.IsDir && upload.Items.Count == 0)
-            DmTransferManager.SetProgress(upload, from + count - left);
-          int delay = ThrottleDelayMs;
-          if (delay > 0)
-            Thread.Sleep(delay);
+          fs.Seek(from, SeekOrigin.Begin);
+          byte[] buf = new byte[ChunkSize];
+          long left = count;
+          while (left > 0)
+          {
+            if (upload != null && upload.StopRequested)
+              return;
+            int n = fs.Read(buf, 0, (int)Math.Min(buf.Length, left));
+            if (n <= 0)
+              break;
+            s.Write(buf, 0, n);
+            left -= n;
+            if (upload != null)
+              DmTransferManager.SetProgress(upload, before + from + count - left);
+            int delay = ThrottleDelayMs;
+            if (delay > 0)
+              Thread.Sleep(delay);
+          }
+          s.Flush();
+          served = left == 0 && to == length - 1;
+          if (upload != null && served)
+          {
+            lock (upload.DoneItems)
+            {
+              if (item >= 0)
+                upload.DoneItems.Add(item);
+              if (upload.DoneItems.Count < upload.Items.Count)
+                return;
+            }
+            upload.Status = TransferStatus.Done;
+            TransferLogManager.Instance.RecordFile(TransferType.Send, upload.Size, true);
+            DmTransferManager.Instance.NotifyDataSetChanged();
+          }
         }
-        s.Flush();
-        if (upload != null && left == 0 && to == length - 1 && !upload.IsDir && upload.Items.Count == 0)
+        finally
         {
-          upload.Status = TransferStatus.Done;
-          TransferLogManager.Instance.RecordFile(TransferType.Send, length, true);
-          DmTransferManager.Instance.NotifyDataSetChanged();
+          // A download that ended early (the receiver stopped it without a message, or the
+          // connection broke) leaves the upload as one its receiver stopped.
+          if (upload != null && !served && upload.Status == TransferStatus.Running)
+          {
+            upload.Status = TransferStatus.STATUS_CANCELED;
+            DmTransferManager.Instance.NotifyDataSetChanged();
+          }
         }
       }
     }

@@ -57,6 +57,7 @@ namespace ZapyaUtilities
     internal int Running;
     internal CancellationTokenSource Cancel;
     internal volatile bool Deleted;
+    // The batch's files downloaded in full, or for an upload served in full.
     internal readonly HashSet<int> DoneItems = new HashSet<int>();
     internal readonly Dictionary<int, string> ItemPaths = new Dictionary<int, string>();
     /// <summary>Where the last download run started in the file (more than 0 when it resumed).</summary>

@@ -465,6 +465,36 @@ public class EngineTests
   }
 
   [Fact]
+  public async Task SentBatchIsDoneOnTheSenderOnceThePeerFetchedEveryFile()
+  {
+    StartHotspot();
+    string[] photos = Enumerable.Range(1, 4).Select(i => Path.Combine(fx.Dir, "photo" + i + ".jpg")).ToArray();
+    foreach (string photo in photos)
+      File.WriteAllBytes(photo, RandomBytes(40 * 1024));
+    using (EnginePeer lou = Join("Lou"))
+    {
+      Eng.Execute(new UICmdSendFile(photos, Member(lou)));
+
+      JObject batch = lou.WaitForFsp(DmFspMsg.Invite);
+      Assert.True((bool)batch[DmTransferConsts.KeyIsDir]);
+      DmTransferHistory sent = DmTransferHistoryManager.Instance.GetAll().Single(h => h.Key == (string)batch[DmTransferConsts.KeyKey]);
+      JArray files = (JArray)batch[DmTransferConsts.KeyFiles];
+      using (HttpClient http = new HttpClient(new HttpClientHandler { UseProxy = false }))
+      {
+        for (int i = 0; i < files.Count; i++)
+        {
+          Assert.NotEqual(TransferStatus.Done, sent.Status);
+          HttpRequestMessage get = new HttpRequestMessage(HttpMethod.Get, (string)files[i][DmTransferConsts.KeyUrl]);
+          get.Headers.Add(DmTransferConsts.DeviceIdHeader, lou.Imei);
+          Assert.Equal(40 * 1024, (await (await http.SendAsync(get)).Content.ReadAsByteArrayAsync()).Length);
+          WaitUntil(() => sent.TransferredSize == (i + 1) * 40 * 1024, "the bytes served counted");
+        }
+      }
+      WaitUntil(() => sent.Status == TransferStatus.Done && sent.Progress == 100, "the batch done on the sender");
+    }
+  }
+
+  [Fact]
   public void ReceivedFileIsSavedAndItsTransferPausedAndDeleted()
   {
     StartHotspot();

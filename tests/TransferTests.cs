@@ -115,6 +115,23 @@ public class TransferTests : IDisposable
   }
 
   [Fact]
+  public void UploadWhoseDownloadEndsEarlyIsNoLongerRunning()
+  {
+    string src = SourceFile("clip.mp4", 4 * 1024 * 1024);
+    JObject offer = DmTransferManager.CreateFileTransferObject(src, true);
+    DmTransferHistory upload = DmTransferManager.Instance.AddUploadTask(offer, Utilities.GetImei(), "Me");
+    DmTransferHistory download = DmTransferHistory.FromReceivedMsg(offer);
+    DmHttpServer.Instance.ThrottleDelayMs = 20;
+
+    DmTransferManager.Instance.AddDownloadTask(download, false);
+    WaitFor(() => upload.Status == TransferStatus.Running && upload.Progress > 0, "the upload running");
+    // The receiver deletes its download without a message, as its delete-all does.
+    DmTransferManager.Instance.DeleteTask(download, true);
+
+    WaitFor(() => upload.Status == TransferStatus.STATUS_CANCELED, "the upload no longer running");
+  }
+
+  [Fact]
   public void CheckDestDiskRefusesMoreThanTheFreeSpace()
   {
     JObject offer = new JObject { ["name"] = "big.iso", ["key"] = "k", ["url"] = "http://127.0.0.1/" };

@@ -33,8 +33,8 @@ namespace ZapyaNetSharing
             this.Close();
         }
         /// <summary>
-        /// If sending the command throws, CloseWindow is skipped and the error is logged. The
-        /// dialog closes either way.
+        /// The service is told when it can be; a failed send is only logged, and the window and
+        /// the dialog close either way.
         /// </summary>
         private void OnBtnCloseClick(object sender, RoutedEventArgs e)
         {
@@ -42,12 +42,12 @@ namespace ZapyaNetSharing
             try
             {
                 TransCmd.TransCmdManager.Instance.SendCmdToRemote(8879, TransCmd.TransCmdType.TAC_Shuttdown, "close window");
-                MainWindow.Current.CloseWindow();
             }
             catch (Exception ex)
             {
                 loger.Instance.Error(ex.Message);
             }
+            MainWindow.Current.CloseWindow();
             this.Close();
         }
 
