@@ -465,6 +465,27 @@ public class EngineTests
   }
 
   [Fact]
+  public void SentFolderReachesThePeerAsOneOfferPerFile()
+  {
+    StartHotspot();
+    string folder = Path.Combine(fx.Dir, "album");
+    Directory.CreateDirectory(Path.Combine(folder, "empty"));
+    File.WriteAllBytes(Path.Combine(folder, "a.txt"), RandomBytes(1000));
+    File.WriteAllBytes(Path.Combine(folder, "b.pdf"), RandomBytes(2000));
+    using (EnginePeer mia = Join("Mia"))
+    {
+      Eng.Execute(new UICmdSendDir(folder));
+
+      DmTcpPacket invite = mia.WaitFor(p => p.CommandHeader.CmdType == (byte)DmCmdType.CMD_TYPE_COMMAND
+        && (string)EnginePeer.Body(p)["MsgHdr"]["Method"] == DmFspMsg.Invite, "FSP INVITE");
+      var names = EnginePeer.Body(invite)["MsgHdr"]["Contents"].Select(offer => (string)offer["name"]).OrderBy(n => n);
+      Assert.Equal(new[] { "a.txt", "b.pdf" }, names);
+      foreach (string nothing in new[] { Path.Combine(folder, "empty"), Path.Combine(folder, "missing") })
+        Assert.False(UICmdDelegates.SendDir(new UICmdSendDir(nothing).Parameters));
+    }
+  }
+
+  [Fact]
   public async Task SentBatchIsDoneOnTheSenderOnceThePeerFetchedEveryFile()
   {
     StartHotspot();

@@ -159,9 +159,34 @@ namespace ZapyaEngine
       return true;
     }
 
+    /// <summary>
+    /// Sends the files under the folder the way SendFiles does, to the SendDirTarget user when one
+    /// is given, else to every remote. A missing or empty folder sends nothing and returns false.
+    /// </summary>
     public static bool SendDir(object parameters)
     {
       bool result = false;
+      Dictionary<string, object> UICmdParameters = parameters as Dictionary<string, object>;
+      object path, target, asHost;
+      if (UICmdParameters == null || !UICmdParameters.TryGetValue(UICmdParametersKey.SendDirPath, out path)
+        || !Directory.Exists(path as string))
+      {
+        return result;
+      }
+      string[] files = Directory.GetFiles((string)path, "*", SearchOption.AllDirectories);
+      if (files.Length == 0)
+      {
+        return result;
+      }
+      UICmdParameters.TryGetValue(UICmdParametersKey.SendDirTarget, out target);
+      Dictionary<string, object> fileParameters = new Dictionary<string, object>();
+      fileParameters[UICmdParametersKey.SendFilePath] = files;
+      fileParameters[UICmdParametersKey.SendFileTarget] = target;
+      if (UICmdParameters.TryGetValue(UICmdParametersKey.SendDirAsHost, out asHost))
+      {
+        fileParameters[UICmdParametersKey.SendFileAsHost] = asHost;
+      }
+      result = SendFiles(fileParameters);
       return result;
     }
 

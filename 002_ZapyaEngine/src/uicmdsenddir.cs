@@ -6,7 +6,7 @@ namespace ZapyaEngine
   public class UICmdSendDir : UICmd
   {
     /// <summary>
-    /// Stores one directory path; the SendDir handler does nothing with it and returns false.
+    /// Stores one directory path; the SendDir handler sends the files under it to every remote.
     /// </summary>
     public UICmdSendDir(string path) : base(UICmdType.SendDir, null, null)
     {
