@@ -385,12 +385,13 @@ namespace ZapyaEngine
                 user.Type = DmUserHandle.MEMBER_TYPE.NORMAL_USER;
                 loggers.loger.Instance.Info("Login granted. username: " + user.DecodedName + ", " + granted);
 
-                SendLoginResponseToClient(packet, granted);
-                // Only granted requests wait for the client's confirmation.
+                // Only granted requests wait for the client's confirmation. They are queued
+                // before the response is sent, so a quick confirmation always finds its request.
                 if (granted)
                 {
                     incomingRequests.Add(packet);
                 }
+                SendLoginResponseToClient(packet, granted);
             }
             catch (Exception ex)
             {
