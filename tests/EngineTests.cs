@@ -586,6 +586,12 @@ public class EngineTests
         BackupManager.Instance.certifyCenter.BindFrom(lena.Imei, "4821");
         Assert.Equal("ok", (string)lena.WaitForFsp(DmFspMsg.Message)["result"]);
       }
+      // A backup from a device outside the group is answered, not dropped.
+      using (EnginePeer otto = EnginePeer.Connect(NextIp(), fx.TcpPort, "Otto"))
+      {
+        otto.SendFsp(DmFspMsg.Message, new JObject { ["function"] = (int)XTransferFunc.FUNC_START_BACKUP, ["id"] = otto.Imei, ["platform"] = "Android" });
+        Assert.Equal("not_authed", (string)otto.WaitForFsp(DmFspMsg.Message)["result"]);
+      }
     }
     finally
     {
@@ -593,6 +599,35 @@ public class EngineTests
       DmBackupData.Instance.DbPath = oldDb;
       Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
     }
+  }
+
+  private sealed class BlockingState : State
+  {
+    public readonly ManualResetEventSlim Running = new ManualResetEventSlim(), Go = new ManualResetEventSlim();
+    public int Runs;
+
+    public BlockingState() : base(StateID.Idle, null)
+    {
+    }
+
+    protected override void Worker_DoWork(StateTransitionCause cause, object var)
+    {
+      Running.Set();
+      Go.Wait();
+      Interlocked.Increment(ref Runs);
+    }
+  }
+
+  [Fact]
+  public void StateEntriesQueuedWhileTheWorkerIsBusyAllRun()
+  {
+    BlockingState busy = new BlockingState();
+    busy.Entry(StateTransitionCause.EngineStart);
+    Assert.True(busy.Running.Wait(EnginePeer.WaitMs));
+    for (int i = 0; i < 8; i++)
+      busy.Entry(StateTransitionCause.EngineStart);
+    busy.Go.Set();
+    WaitUntil(() => busy.Runs == 9, "every queued entry run");
   }
 
   [Fact]

@@ -26,9 +26,8 @@ namespace ZapyaEngine
         static State()
         {
             stateQueue = new Queue<State>();
-            // The semaphore count tracks queued states, capped at 5; a Release past that cap
-            // throws SemaphoreFullException, so no more than five entries may be pending at once.
-            stateSem = new Semaphore(0, 5);
+            // The semaphore count tracks queued states, so any number of entries may be pending.
+            stateSem = new Semaphore(0, int.MaxValue);
             stateThread = new System.Threading.Thread(StateThreadProc);
             stateThread.Name = "StateTransitionThread";
         }

@@ -317,7 +317,10 @@ namespace ZapyaEngine
                     catch(Exception e1)
                     {
                         string msg = e1.Message;
-                        user.UserProfile.ZapyaPlatform = "";
+                        if (user != null)
+                        {
+                            user.UserProfile.ZapyaPlatform = "";
+                        }
                     }
                     ThreadPool.QueueUserWorkItem((object obj) =>
                     {

@@ -221,10 +221,9 @@ namespace ZapyaEngine
         protected void TimerElapsed(object sender, System.Timers.ElapsedEventArgs e)
         {
             // Called from a thread-pool thread by System.Timers.Timer, so it can run at the same
-            // time as HandleMessage on another thread.
-            this.missHeartBeatCount++;
+            // time as HandleMessage on another thread: the counter is changed atomically.
             // 失去连接
-            if (this.missHeartBeatCount > 4)
+            if (System.Threading.Interlocked.Increment(ref this.missHeartBeatCount) > 4)
             {
                 loger.Instance.Debug("Host heart beat missed 4 times, needs to quit the group");
                 this.Transition(StateID.Idle, StateTransitionCause.UserQuitGroup, null);
@@ -297,7 +296,7 @@ namespace ZapyaEngine
         /// </summary>
         protected void ReceivedHostHeartBeat()
         {
-            this.missHeartBeatCount = 0;            // 将未接收到心跳信息计数器设置为0
+            System.Threading.Interlocked.Exchange(ref this.missHeartBeatCount, 0);            // 将未接收到心跳信息计数器设置为0
         }
 
         /// <summary>
