@@ -218,6 +218,12 @@ namespace ZapyaNetSharing
                 // The split is at the first '=', so "a=b=c" gives key "a" and value "b=c".
                 // Duplicate keys are kept in file order.
                 int equalsIndex = nullSeperatedStrings[i].IndexOf('=');
+                if (equalsIndex < 0)
+                {
+                    // A line without '=' is a key with an empty value.
+                    retVal.Add(new KeyValuePair<string, string>(nullSeperatedStrings[i], ""));
+                    continue;
+                }
 
                 string key = nullSeperatedStrings[i].Substring(0, equalsIndex);
                 string val = nullSeperatedStrings[i].Substring(equalsIndex + 1, nullSeperatedStrings[i].Length - equalsIndex - 1);

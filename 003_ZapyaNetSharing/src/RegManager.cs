@@ -49,11 +49,13 @@ namespace ZapyaNetSharing
                 // HKCR\*\shell.
                 if (name == strKeyName)
                 {
+                    subKey.Close();
                     key.Close();
                     return true;
                 }
             }
 
+            subKey.Close();
             key.Close();
             return false;
         }
@@ -91,8 +93,10 @@ namespace ZapyaNetSharing
 
                                 RegistryKey ProgramFilesKeyName = ProgramFilesKey.OpenSubKey(name);
                                 installPath = (String)ProgramFilesKeyName.GetValue(InstallDirKeyName);
+                                ProgramFilesKeyName.Close();
                             }
                         }
+                        ProgramFilesKey.Close();
                     }
                     catch (Exception err)
                     {
@@ -118,8 +122,10 @@ namespace ZapyaNetSharing
                                 // the native view when both exist. With several matches in one
                                 // view, the last one listed wins.
                                 installPath = (String)ProgramFilesKeyName.GetValue(InstallDirKeyName);
+                                ProgramFilesKeyName.Close();
                             }
                         }
+                        ProgramFilesKey.Close();
                     }
                     catch (Exception err)
                     {
