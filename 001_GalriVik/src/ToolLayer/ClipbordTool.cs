@@ -129,6 +129,7 @@ namespace GalriVik.ToolLayer
                             // JPEG has no alpha channel, so transparency in the copied image is
                             // not kept.
                             bitmap.Save(filepath, ImageFormat.Jpeg);
+                            bitmap.Dispose();
                             Engine.Instance.Execute(new UICmdSendChatMsg(filepath, 2, 1));
                             if (ProcessMessageHelper.WindowExists("ChatMessageDialog") != IntPtr.Zero)
                             {

@@ -52,8 +52,9 @@ namespace GalriVik.ToolLayer
                 IntPtr.Zero, System.Windows.Int32Rect.Empty, System.Windows.Media.Imaging.BitmapSizeOptions.FromEmptyOptions());
             // GetHbitmap creates an unmanaged GDI bitmap that the garbage collector does not
             // track. The BitmapSource holds its own copy of the pixels, so the handle is deleted
-            // straight away to avoid leaking a GDI handle.
+            // and the GDI+ bitmap disposed straight away to avoid leaking them.
             DeleteObject(ip);
+            dimg.Dispose();
             return bitmapSource;
         }
     }

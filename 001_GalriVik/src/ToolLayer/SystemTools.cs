@@ -68,6 +68,7 @@ namespace GalriVik.ToolLayer
                 p.StartInfo.Arguments = "/s /t 100";
                 p.StartInfo.CreateNoWindow = true;
                 p.Start();
+                p.Dispose();
             }
             catch (System.Exception ex)
             {

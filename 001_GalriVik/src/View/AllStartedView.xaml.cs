@@ -49,10 +49,10 @@ namespace GalriVik.View
                 // Called before reading the SSID and password from the engine.
                 HotspotScanWork.Instance.GetHotspotsScanned();
                 string ssidname = Engine.Instance.SsidName;
-                string key = ZapyaSecureManager.Instance.Base64Encrypt(Engine.Instance.HotspotPwd);
+                string key = Uri.EscapeDataString(ZapyaSecureManager.Instance.Base64Encrypt(Engine.Instance.HotspotPwd));
                 string ipHashId = getKey(ZapyaSecureManager.Instance.ToMD5(ssidname));
                 string userId = ApiConfig.Instance.UserId;
-                string t = string.Format("sid={0}&t=4&k={1}&ps={2}&u={3}", ssidname, ipHashId, key, userId);
+                string t = string.Format("sid={0}&t=4&k={1}&ps={2}&u={3}", Uri.EscapeDataString(ssidname), ipHashId, key, Uri.EscapeDataString(userId));
 
                 url = string.Format("http://{0}:9876/download/?{1}", LocalIpManager.Instance.GetLocalHotspotIp(), t);
 
@@ -67,8 +67,8 @@ namespace GalriVik.View
             }
             catch (Exception e)
             {
-                // Any failure leaves the QR image unchanged and nothing is logged.
-                string s = e.Message;
+                // Any failure leaves the QR image unchanged and is logged.
+                loggers.loger.Instance.Error(e.Message);
             }
         }
 

@@ -35,6 +35,7 @@ namespace GalriVik.View
         private System.Collections.Generic.Queue<DmChatTransferItem> m_workqueue = new System.Collections.Generic.Queue<DmChatTransferItem>();
 
         public bool IsDialogShow = false;
+        private System.Timers.Timer tm;
         public ChatMessageDialog()
         {
             InitializeComponent();
@@ -70,8 +71,8 @@ namespace GalriVik.View
 
             // Polls every 10 ms and draws at most one queued item per tick, so a burst of 5 items
             // takes about 50 ms to appear. Elapsed runs on a thread pool thread, hence the
-            // Dispatcher hop.
-            System.Timers.Timer tm = new System.Timers.Timer();
+            // Dispatcher hop. Window_Closed disposes it.
+            tm = new System.Timers.Timer();
             tm.Interval = 10;
             tm.Elapsed += tm_Elapsed;
             tm.Start();
@@ -257,7 +258,7 @@ namespace GalriVik.View
             string filepath = "";
             // Only type 2 records open. For items that are not sent, filepath stays empty, so
             // File.Exists is false and nothing opens.
-            if (item.Type == 2)
+            if (item != null && item.Type == 2)
             {
                 if (item.Direction == TransferDirection.DIRECTION_SEND)
                 {
@@ -299,7 +300,7 @@ namespace GalriVik.View
             lock (Records_ListView)
             {
                 DmChatTransferItem item = Records_ListView.SelectedItem as DmChatTransferItem;
-                if (item.Type == 2)
+                if (item != null && item.Type == 2)
                 {
                     SaveFileDialog dlg = new SaveFileDialog();
                     dlg.AddExtension = true;
@@ -313,7 +314,10 @@ namespace GalriVik.View
                         workitem = delegate(object obj)
                         {
                             string fileName = dlg.FileName;
-                            SaveFileFromUrl(fileName, item.FilePath);
+                            if (!SaveFileFromUrl(fileName, item.FilePath))
+                            {
+                                this.Dispatcher.BeginInvoke(new Action(delegate () { MessageBox.Show("文件保存失败"); }));
+                            }
                         };
                         System.Threading.ThreadPool.QueueUserWorkItem(workitem);
                     }
@@ -323,7 +327,7 @@ namespace GalriVik.View
 
         /// <summary>
         /// Streams the URL's response to fileName in 10 KB chunks, overwriting any existing file.
-        /// When Read returns 0, a zero-length write ends the loop. Errors are logged.
+        /// When Read returns 0, a zero-length write ends the loop. Errors are logged and give false.
         /// </summary>
         private bool SaveFileFromUrl(string fileName , string url)
         {
@@ -334,23 +338,25 @@ namespace GalriVik.View
                 DmHttpClient.LeaveDotsAndSlashesEscaped(theResponse);
                 loger.Instance.Debug("save image from:" + theResponse);
                 System.Net.HttpWebRequest hwr = (System.Net.HttpWebRequest)System.Net.HttpWebRequest.Create(theResponse);
-                System.Net.HttpWebResponse res = (System.Net.HttpWebResponse)hwr.GetResponse();
-                Stream st = res.GetResponseStream();
-
-                FileStream fs = new FileStream(fileName, System.IO.FileMode.Create);
-                byte[] by = new byte[1024 * 10];
-                int resultint;
-                do
+                using (System.Net.HttpWebResponse res = (System.Net.HttpWebResponse)hwr.GetResponse())
+                using (Stream st = res.GetResponseStream())
+                using (FileStream fs = new FileStream(fileName, System.IO.FileMode.Create))
                 {
-                    resultint = st.Read(by, 0, by.Length);
-                    fs.Write(by, 0, resultint);
-                } while (resultint > 0);
-                fs.Close();
-                st.Close();
+                    byte[] by = new byte[1024 * 10];
+                    int resultint;
+                    do
+                    {
+                        resultint = st.Read(by, 0, by.Length);
+                        fs.Write(by, 0, resultint);
+                    } while (resultint > 0);
+                    fs.Close();
+                    st.Close();
+                }
             }
             catch (Exception e)
             {
                 loger.Instance.Error(e.Message + e.StackTrace);
+                return false;
             }
             return true;
         }
@@ -408,6 +414,10 @@ namespace GalriVik.View
 
         private void Window_Closed(object sender, EventArgs e)
         {
+            // A close by an emptied history or by the system skips OnCloseWindow, so the
+            // manager's handler and the timer are released here too.
+            DmChatTransferManager.Instance.PropertyChanged -= DataPropertyChanged;
+            tm.Dispose();
             if (null != hWndSource)
             {
                 // hWndSource is null if Loaded never ran, so the hook is removed only when it was

@@ -67,11 +67,13 @@ namespace GalriVik.View
                 Match match1 = Regex.Match(((ZapyaUtilities.DmChatTransferItem)item).Content,
                        strUrlRegex, RegexOptions.IgnoreCase | RegexOptions.Singleline);
 
+                // Anchored at both ends, so only text that is a link as a whole matches; the
+                // query part is atomic, so a miss at the end does not retry every split of a word.
                 string strUrlRegex2 = @"(^((\w)+[.]){1,})" +
                  @"((net|com|cn|org|cc|tv|[0-9]{1,3})" +
                  @"(((\/[\~]*|\\[\~]*)(\w)+)|[.](\w)+)*" +
-                 @"(((([?](\w)+){1}[=]*))*((\w)+){1}" +
-                 @"([\&](\w)+[\=](\w)+)*)*)";
+                 @"(?>(((([?](\w)+){1}[=]*))*((\w)+){1}" +
+                 @"([\&](\w)+[\=](\w)+)*)*))$";
 
                 Match match2 = Regex.Match(((ZapyaUtilities.DmChatTransferItem)item).Content,
                        strUrlRegex2, RegexOptions.IgnoreCase | RegexOptions.Singleline);

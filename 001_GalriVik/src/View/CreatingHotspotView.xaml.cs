@@ -25,9 +25,12 @@ namespace GalriVik.View
             DispatcherTimer dt = new DispatcherTimer();
             dt.Tick += new EventHandler(dispatcherTimer_Tick);
             // The image stays blank until the first tick 500 ms in, then cycles frames 1, 2, 3
-            // every 500 ms.
+            // every 500 ms. The timer stops while the view is unloaded and starts again when it
+            // is loaded.
             dt.Interval = TimeSpan.FromMilliseconds(500);
             dt.Start();
+            this.Loaded += (sender, e) => dt.Start();
+            this.Unloaded += (sender, e) => dt.Stop();
         }
 
         private void InitList()

@@ -255,13 +255,15 @@ namespace GalriVik.View
             loggers.loger.Instance.Debug(String.Format("**** ((((bf Name: {0} )))) ****", name));
 
             // Over 30 units, one trailing char is dropped. Assigning Text raises TextChanged
-            // again, so trimming repeats one char at a time until the name fits.
+            // again, so trimming repeats one char at a time until the name fits; name then takes
+            // back the fitted text, so this level saves that and not its own longer name.
             if (count > 30)
             {
                 name = name.Substring(0, name.Length - 1);
                 loggers.loger.Instance.Debug(String.Format("**** ((((aft Name: {0} )))) ****", name));
                 TBxName.Text = name;
                 TBxName.Text = name;
+                name = TBxName.Text;
                   // A red notice tells the user the name was cut.
                   TBLNameDescNotice.Foreground = new SolidColorBrush(Colors.Red);
                 TBxName.Visibility = Visibility.Collapsed;

@@ -59,6 +59,14 @@ namespace GalriVik.View
                     installTimer.Start();
                 }
                 );
+            // A close from the title bar before the service starts ends the checks too.
+            this.Closed += (obj, arg) =>
+                {
+                    if (installTimer != null)
+                    {
+                        installTimer.Dispose();
+                    }
+                };
         }
 
         /// <summary>
@@ -82,7 +90,7 @@ namespace GalriVik.View
                 this.Dispatcher.BeginInvoke((Action)(() =>
                         {                           
                             installTimer.Stop();
-                            this.StartServiceBarAnim.Stop();
+                            this.StartServiceBarAnim.Stop(this);
                             this.StartingNote.Visibility = Visibility.Hidden;
                             this.StartSuccessNote.Visibility = Visibility.Visible;
                             this.StartSrvBarImage.Visibility = Visibility.Hidden;

@@ -51,29 +51,37 @@ namespace GalriVik.View.Components
         {
             System.Threading.ThreadPool.QueueUserWorkItem(delegate(object obj)
             {
-                JArray jarray = EventApi.AddRequestAD();
-                // A null reply adds nothing and leaves rollNum unchanged. With no entries Begin is
-                // never called and the default image stays.
-                if (jarray != null)
+                try
                 {
-                    for (int i = 0; i < jarray.Count; i++)
+                    JArray jarray = EventApi.AddRequestAD();
+                    // A null reply adds nothing and leaves rollNum unchanged. With no entries Begin is
+                    // never called and the default image stays.
+                    if (jarray != null)
                     {
-                        JObject obj2 = JObject.Parse(jarray[i].ToString());
-                        AdvertPicControl.SourceItem item = new AdvertPicControl.SourceItem(obj2);
-                        this.sourceList.Add(item);
+                        for (int i = 0; i < jarray.Count; i++)
+                        {
+                            JObject obj2 = JObject.Parse(jarray[i].ToString());
+                            AdvertPicControl.SourceItem item = new AdvertPicControl.SourceItem(obj2);
+                            this.sourceList.Add(item);
+                        }
+                        this.rollNum = this.sourceList.Count;
                     }
-                    this.rollNum = this.sourceList.Count;
-                }
-                loger.Instance.Debug("AdvertPicControl:get ad source, count:" + this.sourceList.Count);
-                if (this.sourceList.Count > 0)
-                {
-                    // Only Begin is marshalled back through the Dispatcher, because it touches the
-                    // Image elements and the storyboards.
-                    this.GetAllImg();
-                    this.Dispatcher.Invoke(new Action(delegate()
+                    loger.Instance.Debug("AdvertPicControl:get ad source, count:" + this.sourceList.Count);
+                    if (this.sourceList.Count > 0)
                     {
-                        this.Begin();
-                    }), new object[0]);
+                        // Only Begin is marshalled back through the Dispatcher, because it touches the
+                        // Image elements and the storyboards.
+                        this.GetAllImg();
+                        this.Dispatcher.Invoke(new Action(delegate()
+                        {
+                            this.Begin();
+                        }), new object[0]);
+                    }
+                }
+                catch (Exception ex)
+                {
+                    // A failed request or a malformed entry keeps the default image.
+                    loger.Instance.Error(ex.Message);
                 }
             });
         }
@@ -119,7 +127,7 @@ namespace GalriVik.View.Components
             BitmapImage result;
             try
             {
-                WebClient webClient = new WebClient();
+                using (WebClient webClient = new WebClient())
                 using (MemoryStream memoryStream = new MemoryStream(webClient.DownloadData(iconUrl)))
                 {
                     BitmapImage bitmapImage = new BitmapImage();

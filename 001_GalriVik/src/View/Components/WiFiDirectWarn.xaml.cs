@@ -60,11 +60,13 @@ namespace GalriVik.View.Components
         }
         private void OnDragClick(object sender, MouseButtonEventArgs e)
         {
+            // The close image sits inside this header; a press on it starts no drag, so its
+            // release reaches OnCloseClick.
+            if (close_img.IsMouseOver) return;
             try
             {
                 // Starts a modal drag loop. It throws if the left button is already up, which the
-                // catch absorbs. The close image sits inside this header, so a press on it starts
-                // a drag before its release can reach OnCloseClick.
+                // catch absorbs.
                 DragMove();
             }
             catch (System.Exception) { }

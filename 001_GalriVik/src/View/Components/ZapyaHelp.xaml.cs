@@ -42,10 +42,9 @@ namespace GalriVik.View.Components
             img_girl.Source = new BitmapImage(new Uri(@"../../Resource/girl-mouseenter.png", UriKind.RelativeOrAbsolute));
             try
             {
-                // The help folder comes from the process working directory, not the executable's
-                // folder, so launching from elsewhere makes the lookup miss; TrimEnd avoids a
-                // doubled backslash when the directory is a drive root.
-                string helpchmdir = string.Format(@"{0}\tools", Directory.GetCurrentDirectory().TrimEnd('\\'));
+                // The help folder is under the application's folder, whatever the working
+                // directory; TrimEnd avoids a doubled backslash, as the base directory ends in one.
+                string helpchmdir = string.Format(@"{0}\tools", AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\'));
                 string helpchmPath = string.Format(@"{0}\helper_zh_cn.chm", helpchmdir);
                 // When the help file is absent the click does nothing, and any failure starting it
                 // is swallowed below, so the mascot never raises an error.

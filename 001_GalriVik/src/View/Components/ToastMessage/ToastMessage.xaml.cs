@@ -68,6 +68,8 @@ namespace GalriVik.View.Components.ToastMessage
 
         private void OnCloseWindow(object sender, MouseButtonEventArgs e)
         {
+            // A manual close stops the timer, so it queues no later close.
+            this.tm.Stop();
             try
             {
                 this.Close();
