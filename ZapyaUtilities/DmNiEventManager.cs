@@ -18,15 +18,14 @@ namespace ZapyaUtilities
   }
 
   /// <summary>
-  /// An adapter's status. DM_NIC_ is the same value as DM_NIC_DISABLED, and CONNECTED the same as
-  /// DM_NIC_ENABLED (the callers use both names for "usable").
+  /// An adapter's status. CONNECTED is the same value as DM_NIC_ENABLED (the callers use both names
+  /// for "usable").
   /// </summary>
   public enum DmNiStatus
   {
     DM_NIC_ENABLED = 0,
     CONNECTED = DM_NIC_ENABLED,
     DM_NIC_DISABLED = 1,
-    DM_NIC_ = DM_NIC_DISABLED,
     DM_NOT_VISIBLE = 2,
     ENGINE_QUIT = 3,
   }

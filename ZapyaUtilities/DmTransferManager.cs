@@ -94,7 +94,7 @@ namespace ZapyaUtilities
     /// One object for a batch of files of one category; each file is offered on its own and listed
     /// under "files". Unreadable files are left out; null when none is readable.
     /// </summary>
-    public JObject CreatDirTransferObject(string[] paths, string category)
+    public JObject CreateDirTransferObject(string[] paths, string category)
     {
       if (paths == null)
         return null;

@@ -46,7 +46,7 @@ namespace ZapyaUtilities
     /// <summary>The host's HostHeartBeat (type 10).</summary>
     public event HostHeartBeatReceivedEventHandler HostHeartBeatReceived;
     /// <summary>A client's ClientHeartBeat (type 10).</summary>
-    public event ClientHeartBeatReceivedEventHandler CilentHeartBeatReceived;
+    public event ClientHeartBeatReceivedEventHandler ClientHeartBeatReceived;
     /// <summary>A group join/leave/change notice from the host (type 4).</summary>
     public event UserProtocolMsgReceivedEventHandler UserProtocolMsgReceived;
     /// <summary>An FSP message (DmCmdType.CMD_TYPE_COMMAND).</summary>
@@ -551,7 +551,7 @@ namespace ZapyaUtilities
           LoginConfirmationReceived?.Invoke(this, new LoginConfirmationReceivedEventArgs(packet));
           break;
         case "ClientHeartBeat":
-          CilentHeartBeatReceived?.Invoke(this, new HeartBeatReceivedEventArgs(packet));
+          ClientHeartBeatReceived?.Invoke(this, new HeartBeatReceivedEventArgs(packet));
           break;
         case "HostHeartBeat":
           HostHeartBeatReceived?.Invoke(this, new HeartBeatReceivedEventArgs(packet));

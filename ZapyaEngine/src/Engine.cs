@@ -211,8 +211,8 @@ namespace ZapyaEngine
       IsHotspotStarted = false;
       //Create all states and add to dictionary
       states[StateID.Idle] = new StateIdle(this);
-      states[StateID.HotSpotStarting] = new StateHotSpotStarting((IStateContext)this);
-      states[StateID.HotSpotStarted] = new StateHotSpotStarted((IStateContext)this);
+      states[StateID.HotSpotStarting] = new StateHotSpotStarting(this);
+      states[StateID.HotSpotStarted] = new StateHotSpotStarted(this);
       states[StateID.HotSpotJoining] = new StateHotSpotJoining(this);
       states[StateID.HotSpotJoined] = new StateHotSpotJoined(this);
       states[StateID.WlanStarting] = new StateWlanStarting(this);
@@ -227,8 +227,8 @@ namespace ZapyaEngine
       // StartProcessCE maps to null: a transition into it throws on Entry, and Execute,
       // HandleMessage and NI events are then ignored.
       states[StateID.StartProcessCE] = null;
-      states[StateID.HotSpotStoping] = new StateHotSpotStoping((IStateContext)this);
-      states[StateID.HotSpotStoped] = new StateHotSpotStoped((IStateContext)this);
+      states[StateID.HotSpotStoping] = new StateHotSpotStoping(this);
+      states[StateID.HotSpotStoped] = new StateHotSpotStoped(this);
 
       //subscribe events
       NetworkManager.Instance.LogoutMsgReceived += new LogoutMsgReceivedEventHandler(HandleLogoutMsgReceived);
@@ -236,29 +236,29 @@ namespace ZapyaEngine
       NetworkManager.Instance.LoginResponseReceived += new LoginResponseEventHandler(HandleLoginRespReceived);
       NetworkManager.Instance.LoginConfirmationReceived += new LoginConfirmationReceivedEventHandler(HandleLoginConfirmationReceived);
       NetworkManager.Instance.HostHeartBeatReceived += new HostHeartBeatReceivedEventHandler(HandleHostHeartBeatReceived);
-      NetworkManager.Instance.CilentHeartBeatReceived += new ClientHeartBeatReceivedEventHandler(HandleClientHeartBeatReceived);
+      NetworkManager.Instance.ClientHeartBeatReceived += new ClientHeartBeatReceivedEventHandler(HandleClientHeartBeatReceived);
       NetworkManager.Instance.UserProtocolMsgReceived += new UserProtocolMsgReceivedEventHandler(HandleUserProtocolMsgReceived);
       NetworkManager.Instance.FspMessageReceived += new FspMessageReceivedEventHandler(HandleFspMessageReceived);
       NetworkManager.Instance.FwdMessageReceived += new FwdMessageReceivedEventHandler(HandleFwdMessageReceived);
       WlanManager.Instance.AcceptWlanInvite += new AcceptWlanInviteEventHandler(HandleAcceptWlanInvite);
       NetworkManager.Instance.ChatMessageReceived += new ChatMessageReceivedEventHandler(HandleChatMessageReceived);
       NetworkManager.Instance.EvictMemberReceived += new EvictMemberReceivedEventHandler(HandleEvictMemberReceived);
-      NetworkManager.Instance.OnClientDisconnected += new NetworkManager.DmClientDisconnectDelegate(HandlClientDisconnect);
+      NetworkManager.Instance.OnClientDisconnected += new NetworkManager.DmClientDisconnectDelegate(HandleClientDisconnect);
       niManager = DmNiEventManager.Instance;
       niManager.OnDmNiEvent += new DmNiEventManager.DmNiEventDelegate(HandleNiEvent);
     }
 
-    private bool issSsidChecked;
+    private bool isSsidChecked;
 
     public bool IsSsidChecked
     {
       get
       {
-        return issSsidChecked;
+        return isSsidChecked;
       }
       set
       {
-        issSsidChecked = value;
+        isSsidChecked = value;
       }
     }
 
@@ -601,7 +601,7 @@ namespace ZapyaEngine
       }
     }
 
-    private void HandlClientDisconnect(DmUserHandle user)
+    private void HandleClientDisconnect(DmUserHandle user)
     {
       HandleMessage(StateMessage.ClientDisconnected, user);
     }

@@ -2,7 +2,7 @@ using System.Timers;
 
 using ZapyaUtilities;
 
-using LOGGERS = loggers;
+using loggers;
 
 namespace ZapyaEngine
 {
@@ -81,7 +81,7 @@ namespace ZapyaEngine
                         bool listening = WlanManager.Instance.WlanListenerRunning;
                         if (!listening)
                         {
-                            LOGGERS.loger.Instance.Info("wlan not listen");
+                            loger.Instance.Info("wlan not listen");
                             Transition(StateID.HotSpotStarted, StateTransitionCause.LanDisconnected);
                         }
                     }

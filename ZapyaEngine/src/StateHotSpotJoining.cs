@@ -30,8 +30,8 @@ namespace ZapyaEngine
 			connectingHostName = user.Name;
 			string ssid = user.Ssid;
 			string key = null;
-			NativeWifi.Wlan.WlanAvailableNetwork h = NetworkManager.Instance.GetHotspotStruct(ssid);
-			if (h.securityEnabled) {
+			Wlan.WlanAvailableNetwork hotspot = NetworkManager.Instance.GetHotspotStruct(ssid);
+			if (hotspot.securityEnabled) {
 				key = (string)param["pass"];
 			}
 			
@@ -40,15 +40,15 @@ namespace ZapyaEngine
 			// The WLAN addresses from before connecting are kept so that a newly assigned address
 			// can be told apart from old ones.
 			String[] oldIps = LocalIpManager.Instance.GetLocalWlanIp();
-			string oldips = "";
+			string oldIpText = "";
             foreach (string ip in oldIps){
-                oldips += ip + ",";
+                oldIpText += ip + ",";
             }
-			loger.Instance.Info("wlan old ip = " + oldips);
+			loger.Instance.Info("wlan old ip = " + oldIpText);
 			
 			String[] newIps = oldIps;
 			String staticIp = "";
-			string newips = "";
+			string newIpText = "";
 			
 			//step 1: connect ap
 			string connectedHot = VirtualWifi.GetConnectedHotspot();
@@ -57,7 +57,7 @@ namespace ZapyaEngine
 				loger.Instance.Info("already connected to " + ssid);
 				isOldIpGood = true;
 			} else {
-				VirtualWifi.ConnectResult result = VirtualWifi.ConnectToWifi(h, key);
+				VirtualWifi.ConnectResult result = VirtualWifi.ConnectToWifi(hotspot, key);
 				if (result != VirtualWifi.ConnectResult.COMPLETED) {
 					loger.Instance.Info(string.Format("AP {0} connected failed. {1}", ssid, result));
 					// Connection state is restored before moving to Failed, so the machine returns
@@ -103,26 +103,26 @@ namespace ZapyaEngine
 					newIps = LocalIpManager.Instance.GetLocalWlanIp();
 					// Seeing the static address is enough even if it was already among the old
 					// addresses.
-					if (staticIp != "" && newIps.Contains<string>(staticIp)) {
+					if (staticIp != "" && newIps.Contains(staticIp)) {
 						loger.Instance.Debug("static ip already in the ip array");
 						isOldIpGood = true;
 						break;
 					}
-					IEnumerable<string> inter = Enumerable.Except(newIps, oldIps);
-					if (inter == null || Enumerable.Count<string>(inter) <= 0) {
+					IEnumerable<string> addedIps = newIps.Except(oldIps);
+					if (addedIps == null || addedIps.Count() <= 0) {
 						loger.Instance.Info(string.Format("no new wlan IP. retry {0}", i));
 						Thread.Sleep(4000);
 						continue;
 					}
-					newips = "";
-					foreach (string ip in inter){
-						newips += ip + ",";
+					newIpText = "";
+					foreach (string ip in addedIps){
+						newIpText += ip + ",";
 					}
-					loger.Instance.Info(string.Format("new wlan IP are {0}", newips));
+					loger.Instance.Info(string.Format("new wlan IP are {0}", newIpText));
 					// With a static address set, a new address only ends the loop when it is the
 					// static one; otherwise the loop tries again.
 					if (staticIp != "") {
-						foreach (string ip in inter){
+						foreach (string ip in addedIps){
 							if (ip == staticIp)
 							{
 								isOldIpGood = true;

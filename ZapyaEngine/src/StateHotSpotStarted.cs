@@ -2,7 +2,7 @@ using System.Timers;
 
 using ZapyaUtilities;
 
-using LOGGERS = loggers;
+using loggers;
 
 namespace ZapyaEngine
 {

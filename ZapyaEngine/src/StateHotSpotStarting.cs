@@ -2,7 +2,7 @@ using System;
 
 using ZapyaUtilities;
 
-using LOGGERS = loggers;
+using loggers;
 
 namespace ZapyaEngine
 {
@@ -52,7 +52,7 @@ namespace ZapyaEngine
             }
             catch (Exception ex)
             {
-                LOGGERS.loger.Instance.Error(ex.Message);
+                loger.Instance.Error(ex.Message);
             }
 
             return result;
@@ -90,7 +90,7 @@ namespace ZapyaEngine
             }
             catch (Exception ex)
             {
-                LOGGERS.loger.Instance.Error(ex.Message);
+                loger.Instance.Error(ex.Message);
             }
         }
 

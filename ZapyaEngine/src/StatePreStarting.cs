@@ -27,38 +27,38 @@ namespace ZapyaEngine
                     return;
                 }
                 // 只有0网卡的处理 
-                else if((niManager.WifiStatus == ZapyaUtilities.DmNiStatus.DM_NIC_ || niManager.WifiStatus == ZapyaUtilities.DmNiStatus.DM_NOT_VISIBLE))
+                else if((niManager.WifiStatus == ZapyaUtilities.DmNiStatus.DM_NIC_DISABLED || niManager.WifiStatus == ZapyaUtilities.DmNiStatus.DM_NOT_VISIBLE))
                 {
                     
-                    if((niManager.EthernetStatus == ZapyaUtilities.DmNiStatus.DM_NIC_  || niManager.EthernetStatus == ZapyaUtilities.DmNiStatus.DM_NOT_VISIBLE))
+                    if((niManager.EthernetStatus == ZapyaUtilities.DmNiStatus.DM_NIC_DISABLED  || niManager.EthernetStatus == ZapyaUtilities.DmNiStatus.DM_NOT_VISIBLE))
                     {
                         Transition(StateID.Failed, StateTransitionCause.NetCardAllDisabled, null);
                     }
                 }
-                // On XP, when neither adapter is enabled but Wi-Fi is not in the DM_NIC_ or
+                // On XP, when neither adapter is enabled but Wi-Fi is not in the DM_NIC_DISABLED or
                 // not-visible status, no transition is made at all.
                 return;
             }
             else
             {
                 
-                // Outside XP, DM_NIC_ and DM_NOT_VISIBLE both count as unavailable; any mix not
+                // Outside XP, DM_NIC_DISABLED and DM_NOT_VISIBLE both count as unavailable; any mix not
                 // matched below falls through to EngineStart.
-                if((niManager.WifiStatus == ZapyaUtilities.DmNiStatus.DM_NIC_ || niManager.WifiStatus == ZapyaUtilities.DmNiStatus.DM_NOT_VISIBLE)
-                    && (niManager.EthernetStatus == ZapyaUtilities.DmNiStatus.DM_NIC_ || niManager.EthernetStatus == ZapyaUtilities.DmNiStatus.DM_NOT_VISIBLE))
+                if((niManager.WifiStatus == ZapyaUtilities.DmNiStatus.DM_NIC_DISABLED || niManager.WifiStatus == ZapyaUtilities.DmNiStatus.DM_NOT_VISIBLE)
+                    && (niManager.EthernetStatus == ZapyaUtilities.DmNiStatus.DM_NIC_DISABLED || niManager.EthernetStatus == ZapyaUtilities.DmNiStatus.DM_NOT_VISIBLE))
                 {
                     Transition(StateID.Failed, StateTransitionCause.NetCardAllDisabled, null);
                     return;
                 }
                 //wifi disabled，eth可用，给界面提示，讨论决定，不开热点，可以正常使用，走step1
-                if((niManager.WifiStatus == ZapyaUtilities.DmNiStatus.DM_NIC_ || niManager.WifiStatus == ZapyaUtilities.DmNiStatus.DM_NOT_VISIBLE)
+                if((niManager.WifiStatus == ZapyaUtilities.DmNiStatus.DM_NIC_DISABLED || niManager.WifiStatus == ZapyaUtilities.DmNiStatus.DM_NOT_VISIBLE)
                     && niManager.EthernetStatus == ZapyaUtilities.DmNiStatus.DM_NIC_ENABLED)
                 {
                     Transition(StateID.WlanReady, StateTransitionCause.WifiDisabled, null);
                     return;
                 }
                 //eth disabled，wifi可用
-                if((niManager.EthernetStatus == ZapyaUtilities.DmNiStatus.DM_NIC_ || niManager.EthernetStatus == ZapyaUtilities.DmNiStatus.DM_NOT_VISIBLE)
+                if((niManager.EthernetStatus == ZapyaUtilities.DmNiStatus.DM_NIC_DISABLED || niManager.EthernetStatus == ZapyaUtilities.DmNiStatus.DM_NOT_VISIBLE)
                     && niManager.WifiStatus == ZapyaUtilities.DmNiStatus.DM_NIC_ENABLED)
                 {
                     Transition(StateID.WlanReady, StateTransitionCause.WifiEnabled, null);

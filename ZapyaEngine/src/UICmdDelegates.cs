@@ -20,7 +20,7 @@ namespace ZapyaEngine
     /// audio or image files batch and three or fewer go one by one.
     /// </summary>
     public const int BatchTransferStart = 3;
-    public static FileSendEventCenter fsec = new FileSendEventCenter();
+    public static FileSendEventCenter fileSendEventCenter = new FileSendEventCenter();
     /// <summary>
     /// 设置状态机的转换
     /// </summary>
@@ -292,7 +292,7 @@ namespace ZapyaEngine
       {
         JObject[] fileTransJs = null;
         fileTransJs = new JObject[1];
-        fileTransJs[0] = DmTransferManager.Instance.CreatDirTransferObject(path, cate);
+        fileTransJs[0] = DmTransferManager.Instance.CreateDirTransferObject(path, cate);
         if (fileTransJs[0] == null)
         {
           return false;
@@ -322,7 +322,7 @@ namespace ZapyaEngine
     public static bool SendFiles(object parameters)
     {
       FileSendEventArgs fse = new FileSendEventArgs();
-      fsec.OnFileSendEvent(fse);
+      fileSendEventCenter.OnFileSendEvent(fse);
       bool result = false;
       if (parameters != null)
       {

@@ -128,17 +128,17 @@ namespace ZapyaEngine.ViewModel
 			this.hotspots.Clear();
 			for (int i = 0; i < ssid.Length; i++)
 			{
-				bool shouldBeAdd = false;
+				bool alreadyAdded = false;
 				// hotspots was cleared above, so this only drops SSIDs repeated within the input.
 				foreach (DmScannedUser user in hotspots)
 				{
 				    if (user.Ssid.Equals(ssid[i]))
 				    {
-				        shouldBeAdd = true;
+				        alreadyAdded = true;
 				        break;
 				    }
 				}
-			    if (!shouldBeAdd)
+			    if (!alreadyAdded)
 			    {
 			        DmScannedUser dmUser = new DmScannedUser();
 			        dmUser.Type = DmScannedUser.UserType.INVITING;
