@@ -312,7 +312,7 @@ namespace ZapyaEngine
     {
       niManager.Close();
 
-      //stop background lsiteners
+      //stop background listeners
       DmHttpServer.Instance.StopServer();
       WlanManager.Instance.StopWlanListener();
       NetworkManager.Instance.StopTcpListening();

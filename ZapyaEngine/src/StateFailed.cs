@@ -54,7 +54,6 @@ namespace ZapyaEngine
         /// <param name="var"></param>
         public override void HandleNiEvent(DmNiType type, DmNiStatus status, object var)
         {
-            var manager = Context.GetNiManager();
             // Every network event except a Wi-Fi-to-Ethernet change restarts from Idle, whatever
             // the status value is.
             if (type != DmNiType.DM_NI_Wifi_To_Eth)

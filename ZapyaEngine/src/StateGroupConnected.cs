@@ -71,20 +71,14 @@ namespace ZapyaEngine
         {
             try
             {
-                bool isMeHost = DmUserHandleManager.Instance.IsMeHost();
-                string shadeIp = packet.SenderIp.ToString();
-
-                string results = packet.MetaData;
-
                 //string judgment message type
-                JObject jsonbody = JObject.Parse(results);
+                JObject jsonbody = JObject.Parse(packet.MetaData);
                 if (jsonbody.Property("chat") != null)
                 {
-                    DmChatTransferItem item = new DmChatTransferItem();
-                    item = DmChatTransferItem.FromReceivedMsg(jsonbody);
-                    // Only types 1 and 2 go into history and notify the UI; other chat items are
+                    DmChatTransferItem item = DmChatTransferItem.FromReceivedMsg(jsonbody);
+                    // Only files and texts go into history and notify the UI; other chat items are
                     // dropped.
-                    if (item.Type == 2 || item.Type == 1)
+                    if (item.Type == DmChatTransferItem.TypeFile || item.Type == DmChatTransferItem.TypeText)
                     {
                         DmChatTransferManager.Instance.AddHistory(item);
                         Engine.Instance.ChatMessageDelegate();
@@ -124,19 +118,19 @@ namespace ZapyaEngine
         {
             try
             {
-                string zapyaTempDirPth = string.Format("{0}\\Temp\\ZapyaTemp\\Chat\\",
+                string zapyaTempDirPath = string.Format("{0}\\Temp\\ZapyaTemp\\Chat\\",
                             System.Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData)
                             );
 
-                if (System.IO.Directory.Exists(zapyaTempDirPth))
+                if (System.IO.Directory.Exists(zapyaTempDirPath))
                 {
-                    System.IO.DirectoryInfo di = new DirectoryInfo(zapyaTempDirPth);
+                    System.IO.DirectoryInfo di = new DirectoryInfo(zapyaTempDirPath);
                     FileInfo[] fiArr = di.GetFiles();
                     // Deletes the folder only when it holds files at top level; a folder holding
                     // only subfolders stays.
                     if (fiArr.Length > 0)
                     {
-                        System.IO.Directory.Delete(zapyaTempDirPth, true);
+                        System.IO.Directory.Delete(zapyaTempDirPath, true);
                     }
                 }
             }
@@ -212,9 +206,8 @@ namespace ZapyaEngine
                         history.TransFileType = (int)jobj["zapya_ext_type"];
                         history.RemotePlatform = user.UserProfile.ZapyaPlatform;
                     }
-                    catch (Exception e1)
+                    catch (Exception)
                     {
-                        string msg = e1.Message;
                         history.TransFileType = 0;
                     }
                     DmTransferManager.Instance.AddDownloadTask(history, true);
@@ -224,7 +217,7 @@ namespace ZapyaEngine
                         // When the destination disk check fails, the task already added is removed
                         // again and the running total is rolled back.
                         DmTransferManager.TotalTransferNum--;
-                        UICmdTransfer cmd = new UICmdTransfer(history, 2);
+                        UICmdTransfer cmd = new UICmdTransfer(history, UICmdTransfer.CMD_DELETE);
                         Engine.Instance.Execute(cmd);
                         BackupNotifyToUI.Instance.OnDeleteCmdExcute();
                     }
@@ -293,11 +286,11 @@ namespace ZapyaEngine
                     this.Transition(StateID.Idle, StateTransitionCause.UserQuitGroup);
                     return;
                 }
-                else if (fun == 13001)
+                else if (fun == (int)XTransferFunc.FUNC_PC_CONTROL)
                 {
                     PcControl.HandleControlCmd(content);
                 }
-                else if(fun == 13002)
+                else if(fun == (int)XTransferFunc.FUNC_AUTH)
                 {
                     BackupManager.Instance.HandleXAuthMsg(fromIp, content);
                     loggers.loger.Instance.Debug(content.ToString());
@@ -314,9 +307,8 @@ namespace ZapyaEngine
                         user.UserProfile.ZapyaPlatform = platform.Trim(new char[] { ' ' }).Replace(" ", "");
                         
                     }
-                    catch(Exception e1)
+                    catch(Exception)
                     {
-                        string msg = e1.Message;
                         if (user != null)
                         {
                             user.UserProfile.ZapyaPlatform = "";
@@ -355,9 +347,8 @@ namespace ZapyaEngine
                                 Directory.Move(oldFolderPath, newFolderPath);
                             }
                         }
-                        catch(Exception e1)
+                        catch(Exception)
                         {
-                            string msg = e1.Message;
                         }
                         
 
@@ -383,31 +374,31 @@ namespace ZapyaEngine
 
             loggers.loger.Instance.Info(content.ToString());
 
-            DmTransferMessage msg1 = DmTransferMessage.FromJson(content);
-            if (msg1 == null)
+            DmTransferMessage transferMsg = DmTransferMessage.FromJson(content);
+            if (transferMsg == null)
             {
                 return;
             }
 
-            string transferKey = msg1.mKey;
-            if (msg1.mMessageId == (int)XMessageId.FILE_CANCEL_SENDING_REQUEST)
+            string transferKey = transferMsg.mKey;
+            if (transferMsg.mMessageId == (int)XMessageId.FILE_CANCEL_SENDING_REQUEST)
             {
                 // someone cancel a dowload request
                 DmTransferHistory historyTmp = null;
                 // Canceled uploads are skipped so StopUploadTask runs at most once per task.
                 if ((DmTransferHistoryManager.Instance.FindRunningHistory(
-                    msg1.mDeviceId, transferKey, out historyTmp))
+                    transferMsg.mDeviceId, transferKey, out historyTmp))
                     && historyTmp.Status != TransferStatus.STATUS_CANCELED
                     )
                 {
                     DmTransferManager.Instance.StopUploadTask(historyTmp);
                 }
             }
-            else if (msg1.mMessageId == (int)XMessageId.FILE_CANCEL_REQUEST)
+            else if (transferMsg.mMessageId == (int)XMessageId.FILE_CANCEL_REQUEST)
             {
                 // someone cancel a dowload request
                 DmTransferHistory historyTmp = null;
-                if (DmTransferHistoryManager.Instance.FindRunningHistory(msg1.mDeviceId, transferKey, out historyTmp))
+                if (DmTransferHistoryManager.Instance.FindRunningHistory(transferMsg.mDeviceId, transferKey, out historyTmp))
                 {
                    
                     // The running total is lowered before the task is deleted, matching the

@@ -459,10 +459,10 @@ namespace ZapyaEngine
 
                 // The source address is chosen per remote IP, so a machine with several adapters
                 // sends from the address that reaches the host.
-                string s_ip = LocalIpManager.Instance.ChooseLocalIpByRemote(toUser.IpAddr);
-                IPAddress src_ip = IPAddress.Parse(s_ip);
+                string localIp = LocalIpManager.Instance.ChooseLocalIpByRemote(toUser.IpAddr);
+                IPAddress local = IPAddress.Parse(localIp);
                 DmTcpPacket packet = new DmTcpPacket(
-                    src_ip, 
+                    local, 
                     IPAddress.Parse(toUser.IpAddr), header, metadata);
 
                 loger.Instance.Debug(string.Format("send logout pkt. {0}->{1}", packet.SenderIp, packet.TargetIp));

@@ -269,7 +269,7 @@ namespace ZapyaEngine
             // from RemoteUserList, and doing that inside the foreach would invalidate the
             // enumeration.
             List<DmUserHandle> disconnectedUserList = new List<DmUserHandle>();
-            // Presumably this advances every client's inactive count. A heartbeat resets the count
+            // This advances every client's inactive count. A heartbeat resets the count
             // to zero.
             DmUserHandleManager.Instance.MarkClientHeartBeatCount();
             foreach (DmUserHandle user in DmUserHandleManager.Instance.RemoteUserList)
@@ -484,8 +484,7 @@ namespace ZapyaEngine
                     string data = groupMsg.Packetize();
                     byte[] payload = Encoding.UTF8.GetBytes(data);
                     DmPacketHeader header = new DmPacketHeader();
-                    // Command type 4 carries group join and leave notices.
-                    header.CmdType = 4;
+                    header.CmdType = (byte)DmPacketType.DM_USER_MSG;
                     header.TransactionId = DmTransctionIdManager.Instance.GetNextTransactionId();
                     header.DataLen = payload.Length;
                     // IPGen encodes the recipient's IP into the header.
@@ -526,9 +525,9 @@ namespace ZapyaEngine
 
                 byte[] payload = Encoding.UTF8.GetBytes(data);
                 DmPacketHeader header = new DmPacketHeader();
-                // Logout and heartbeat share command type 10. The "command" field in the JSON body
+                // Logout and heartbeat share one command type. The "command" field in the JSON body
                 // tells them apart.
-                header.CmdType = 10;
+                header.CmdType = (byte)DmPacketType.DM_USER_PROTOCOL;
                 header.TransactionId = DmTransctionIdManager.Instance.GetNextTransactionId();
                 header.DataLen = payload.Length;
                 header.IpAddr = Utilities.IPGen(IPAddress.Parse(toUser.IpAddr));
@@ -560,7 +559,7 @@ namespace ZapyaEngine
 
                 byte[] payload = Encoding.UTF8.GetBytes(data);
                 DmPacketHeader header = new DmPacketHeader();
-                header.CmdType = 10;
+                header.CmdType = (byte)DmPacketType.DM_USER_PROTOCOL;
                 header.TransactionId = DmTransctionIdManager.Instance.GetNextTransactionId();
                 header.DataLen = payload.Length;
                 header.IpAddr = Utilities.IPGen(IPAddress.Parse(toUser.IpAddr));
@@ -621,11 +620,10 @@ namespace ZapyaEngine
                 string respForLogin = output.ToString();
                 byte[] payload = Encoding.UTF8.GetBytes(respForLogin);
                 DmPacketHeader header = new DmPacketHeader();
-                // Type 2 means granted and type 1 means denied. The transaction ID is echoed so
-                // the client can pair the reply with its request.
-                header.CmdType = granted ? (byte)2 : (byte)1;
+                // The transaction ID is echoed so the client can pair the reply with its request.
+                header.CmdType = (byte)(granted ? DmPacketType.DM_LOGIN_GRANTED : DmPacketType.DM_LOGIN_DENIED);
                 header.TransactionId = incomingReq.CommandHeader.TransactionId;
-                header.LastCmd = 5;
+                header.LastCmd = (byte)DmPacketType.DM_LOGIN_REQUEST;
                 header.DataLen = payload.Length;
                 header.IpAddr = Utilities.IPGen(incomingReq.SenderIp);
                 string localIp = LocalIpManager.Instance.ChooseLocalIpByRemote(incomingReq.SenderIp.ToString());
@@ -661,9 +659,8 @@ namespace ZapyaEngine
                     {
                         byte[] payload = Encoding.UTF8.GetBytes(packet.MetaData);
                         DmPacketHeader header = new DmPacketHeader();
-                        // Command type 11 carries the relayed message, with the original sender's
-                        // IP written into the header.
-                        header.CmdType = 11;
+                        // The relayed message carries the original sender's IP in the header.
+                        header.CmdType = (byte)DmPacketType.DM_FWD_RELAYED;
                         header.TransactionId = DmTransctionIdManager.Instance.GetNextTransactionId();
                         header.DataLen = payload.Length;
                         header.IpAddr = Utilities.IPGen(packet.SenderIp);

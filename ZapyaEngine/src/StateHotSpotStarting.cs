@@ -34,11 +34,9 @@ namespace ZapyaEngine
                     return 6;
                 }
 
-                bool bIsRunning = Utilities.IsServiceRunning("ZapyaService");
-                if (!bIsRunning)
+                if (!Utilities.IsServiceRunning("ZapyaService"))
                 {
-                    bool bSc = Utilities.StartService("ZapyaService");
-                    if (!bSc)
+                    if (!Utilities.StartService("ZapyaService"))
                     {
                         return 5;
                     }
@@ -68,19 +66,19 @@ namespace ZapyaEngine
                 // failed.
                 Engine.Instance.StartHotspotResult = result;
 
-                if (result == 0)
+                if (result == (int)StartHotSpotResult.Normal)
                 {
                     // The original cause is carried into HotSpotStarted, which changes how its
                     // Entry behaves.
                     Transition(StateID.HotSpotStarted, Cause);
                 }
-                else if (result == 1)
+                else if (result == (int)StartHotSpotResult.Timeout)
                 {
                     Transition(StateID.Failed, StateTransitionCause.StartHotspotTimeout);
                 }
-                else if (result == 7)
+                else if (result == (int)StartHotSpotResult.DriverFailed)
                 {
-                    // A driver failure with code 7 falls back to WlanReady instead of Failed.
+                    // A driver failure falls back to WlanReady instead of Failed.
                     Transition(StateID.WlanReady, StateTransitionCause.DriverStartHotspotFailed);
                 }
                 else

@@ -65,10 +65,9 @@ namespace ZapyaEngine
         protected override void Worker_DoWork(StateTransitionCause cause, object var)
         {
             // 检查无线局域网监听
-            var res = WlanManager.Instance.WlanListenerRunning;
             // If the WLAN listener is not running, invites cannot arrive, so the state moves to
             // Failed.
-            if (!res)
+            if (!WlanManager.Instance.WlanListenerRunning)
             {
                 this.Transition(StateID.Failed, StateTransitionCause.StartWlanFailed, null);
                 return;

@@ -76,9 +76,9 @@ namespace ZapyaEngine
       Dictionary<string, object> UICmdParameters = (Dictionary<string, object>)parameters;
       bool bAsHost = (bool)UICmdParameters[UICmdParametersKey.TransferMessageAsHost];
       int transferCmdFromUI = (int)UICmdParameters[UICmdParametersKey.TransferMessageCmd];
-      // Command 1001 removes every task on the given side; any other command value is accepted and
-      // does nothing.
-      if (transferCmdFromUI == 1001)
+      // CMD_DELETE_ALL removes every task on the given side; any other command value is accepted
+      // and does nothing.
+      if (transferCmdFromUI == UICmdTransfer.CMD_DELETE_ALL)
       {
         DmTransferManager.Instance.DeleteAllTask(bAsHost);
       }
@@ -93,12 +93,11 @@ namespace ZapyaEngine
         DmTransferHistory info = (DmTransferHistory)UICmdParameters[UICmdParametersKey.TransferHistory];
         bool bAsHost = (bool)UICmdParameters[UICmdParametersKey.TransferMessageAsHost];
         int transferCmdFromUI = (int)UICmdParameters[UICmdParametersKey.TransferMessageCmd];
-        string targetName = info.TargetPath;
         // The peer is sent forward slashes as the title, whatever separator the local target path
         // uses.
-        targetName = targetName.Replace("\\", "/");
-        // Command 101 only restarts the download locally; no message goes to the peer.
-        if (transferCmdFromUI == 101)
+        string targetName = info.TargetPath.Replace("\\", "/");
+        // CMD_START only restarts the download locally; no message goes to the peer.
+        if (transferCmdFromUI == UICmdTransfer.CMD_START)
         {
           DmTransferManager.Instance.StartDownloadTask(info);
         }
@@ -112,18 +111,18 @@ namespace ZapyaEngine
           else
             msgToSendBack = new DmTransferMessage(1);
 
-          // Only pause (3) and delete (2) set a message id; any other command still sends a
-          // message with the default id and parameters.
+          // Only pause and delete set a message id; any other command still sends a message with
+          // the default id and parameters.
           switch (transferCmdFromUI)
           {
-            case 3:
+            case UICmdTransfer.CMD_STOP:
               DmTransferManager.Instance.StopDownloadTask(info);
-              msgToSendBack.mMessageId = 3;
+              msgToSendBack.mMessageId = (int)XMessageId.FILE_CANCEL_SENDING_REQUEST;
               msgToSendBack.mParam = (int)DmOperateType.MANUAL;
               break;
-            case 2:
+            case UICmdTransfer.CMD_DELETE:
               DmTransferManager.Instance.DeleteTask(info, true);
-              msgToSendBack.mMessageId = 2;
+              msgToSendBack.mMessageId = (int)XMessageId.FILE_CANCEL_REQUEST;
               msgToSendBack.mParam = (int)DmOperateType.MANUAL;
               break;
           }
@@ -192,8 +191,7 @@ namespace ZapyaEngine
 
     public static bool GroupResponse(object parameters)
     {
-      bool result = false;
-      return result;
+      return false;
     }
 
     /// <summary>
@@ -245,8 +243,7 @@ namespace ZapyaEngine
       }
       try
       {
-        JObject[] fileTransJs = null;
-        fileTransJs = new JObject[path.Length];
+        JObject[] fileTransJs = new JObject[path.Length];
         for (int i = 0; i < path.Length; i++)
         {
           string filePath = path[i];
@@ -290,8 +287,7 @@ namespace ZapyaEngine
       }
       try
       {
-        JObject[] fileTransJs = null;
-        fileTransJs = new JObject[1];
+        JObject[] fileTransJs = new JObject[1];
         fileTransJs[0] = DmTransferManager.Instance.CreateDirTransferObject(path, cate);
         if (fileTransJs[0] == null)
         {
@@ -321,8 +317,7 @@ namespace ZapyaEngine
     /// </summary>
     public static bool SendFiles(object parameters)
     {
-      FileSendEventArgs fse = new FileSendEventArgs();
-      fileSendEventCenter.OnFileSendEvent(fse);
+      fileSendEventCenter.OnFileSendEvent(new FileSendEventArgs());
       bool result = false;
       if (parameters != null)
       {
@@ -342,26 +337,25 @@ namespace ZapyaEngine
           List<string> others = new List<string>();
           // With 3 or fewer paths nothing is grouped; e.g. 5 files with 4 images send the images
           // as one batch and the last file alone.
-          if (path.Length > 3)
+          if (path.Length > BatchTransferStart)
           {
-            foreach (string tmp in path)
+            foreach (string filePath in path)
             {
-              string tmp1 = tmp;
-              tmp1 = tmp1.Replace(Path.DirectorySeparatorChar, '/');
+              string fileName = filePath.Replace(Path.DirectorySeparatorChar, '/');
               // Only the file name after the last slash is given to the category lookup.
-              tmp1 = tmp1.Substring(tmp1.LastIndexOf('/') + 1);
-              string category = DmTransferManager.GetZapyaCategoryByName(tmp1);
+              fileName = fileName.Substring(fileName.LastIndexOf('/') + 1);
+              string category = DmTransferManager.GetZapyaCategoryByName(fileName);
               if (category == "audio")
               {
-                audios.Add(tmp);
+                audios.Add(filePath);
               }
               else if (category == "image")
               {
-                images.Add(tmp);
+                images.Add(filePath);
               }
               else
               {
-                others.Add(tmp);
+                others.Add(filePath);
               }
             }
             if (audios.Count > BatchTransferStart)
