@@ -260,8 +260,7 @@ namespace ZapyaEngine
                     return 6;
                 }
 
-                bool isService = Utilities.IsServiceRunning("ZapyaService");
-                if (!isService)
+                if (!Utilities.IsServiceRunning("ZapyaService"))
                 {
                     if (!Utilities.StartService("ZapyaService"))
                     {

@@ -51,10 +51,10 @@ namespace ZapyaEngine
                     break;
                 case StateMessage.LoginAckRespReceived:
                     {
-                        DmTcpPacket req_packet = var as DmTcpPacket;
+                        DmTcpPacket ackPacket = var as DmTcpPacket;
                         // The confirmation is sent before switching to the joined state, so the
                         // host sees ConfirmLogin before any heartbeat from this client.
-                        if(req_packet != null && this.HandleAckLoginRespFromHost(req_packet,true))
+                        if(ackPacket != null && this.HandleAckLoginRespFromHost(ackPacket,true))
                         {
                             this.SendLoginConfirmationToHost();
                             this.TransitionToJoinedState();
@@ -66,16 +66,16 @@ namespace ZapyaEngine
                 case StateMessage.LoginNackRespReceived:
                     {
 
-                        DmTcpPacket resp_packet = var as DmTcpPacket;
+                        DmTcpPacket nackPacket = var as DmTcpPacket;
 
-                        if( resp_packet == null )
+                        if( nackPacket == null )
                         {
                             this.Transition(StateID.Failed, StateTransitionCause.JoinGroupNackError, connectingHostName);
                             break;
                         }
                         // The reason is only logged; the resulting transition is the same whatever
                         // value comes back, including -1.
-                        int reason = this.HandleNackLoginRespFromHost(resp_packet);
+                        int reason = this.HandleNackLoginRespFromHost(nackPacket);
                         
                         loger.Instance.Info("join group rejected. reason=" + reason);
                         this.Transition(StateID.Failed,

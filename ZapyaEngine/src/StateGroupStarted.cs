@@ -298,9 +298,7 @@ namespace ZapyaEngine
             output.Add("command", "Logout");
             output.Add("userMessage", "Client leaving");
             output.Add("commandContent", JObject.Parse(jsonUser));
-            string data = output.ToString();
-
-            return data;
+            return output.ToString();
         }
 
         /// <summary>
