@@ -2,7 +2,7 @@ namespace ZapyaUtilities
 {
   /// <summary>
   /// Notices from the transfer and backup code to the UI. The members are public delegate fields
-  /// (not events), because the engine invokes OnDeleteCmdExcute from outside this class.
+  /// (not events), because the engine invokes OnDeleteCmdExecute from outside this class.
   /// </summary>
   public class BackupNotifyToUI
   {
@@ -18,7 +18,7 @@ namespace ZapyaUtilities
     }
 
     /// <summary>An incoming file was dropped because its destination disk check failed.</summary>
-    public DeleteCmdExute OnDeleteCmdExcute;
+    public DeleteCmdExute OnDeleteCmdExecute;
 
     /// <summary>A backup transfer has to be cancelled (its destination is not usable).</summary>
     public DeleteTransfer OnDeleteTransfer;

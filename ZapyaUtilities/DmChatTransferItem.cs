@@ -3,15 +3,13 @@ using Newtonsoft.Json.Linq;
 namespace ZapyaUtilities
 {
   /// <summary>
-  /// The direction of a chat item. Both spellings of each value are in use; they are the same
-  /// value. DIRECTION_SEND is 1, the chat type of text, because callers pass it as that type.
+  /// The direction of a chat item. DIRECTION_SEND is 1, the chat type of text, because callers
+  /// pass it as that type.
   /// </summary>
   public enum TransferDirection
   {
     DIRECTION_SEND = 1,
-    TRANSFER_SEND = DIRECTION_SEND,
     DIRECTION_RECEIVE = 2,
-    TRANSFER_RECEIVE = DIRECTION_RECEIVE,
   }
 
   /// <summary>

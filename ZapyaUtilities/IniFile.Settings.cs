@@ -123,7 +123,7 @@ namespace ZapyaUtilities
     }
 
     /// <summary>"Yes" or "No": do not warn again that turning the hotspot off stops internet sharing.</summary>
-    public void SetNoRemindTurnoffHopstpoWarn(string value)
+    public void SetNoRemindTurnoffHotspotWarn(string value)
     {
       WriteValue(SettingSection, NoRemindTurnoffHotspotKey, value);
     }

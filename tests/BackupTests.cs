@@ -26,7 +26,7 @@ public class BackupTests : IDisposable
     Directory.CreateDirectory(Path.Combine(dir, "src"));
     oldDbPath = DmBackupData.Instance.DbPath;
     DmBackupData.Instance.DbPath = Path.Combine(dir, "backup.db");
-    DmBackupData.Instance.CreatBackupHistoryTable();
+    DmBackupData.Instance.CreateBackupHistoryTable();
 
     oldSend = BackupManager.Instance.sendFspMessage;
     BackupManager.Instance.sendFspMessage = (ip, method, contents) =>

@@ -169,7 +169,7 @@ public class TransferTests : IDisposable
       DmChatTransferItem item = DmChatTransferItem.FromReceivedMsg(JObject.Parse(chat.MetaData));
       Assert.Equal("hello 你好", item.Content);
       Assert.Equal(1, item.Type);
-      Assert.Equal(TransferDirection.TRANSFER_RECEIVE, item.Direction);
+      Assert.Equal(TransferDirection.DIRECTION_RECEIVE, item.Direction);
     }
     finally
     {

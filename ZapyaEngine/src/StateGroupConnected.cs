@@ -219,7 +219,7 @@ namespace ZapyaEngine
                         DmTransferManager.TotalTransferNum--;
                         UICmdTransfer cmd = new UICmdTransfer(history, UICmdTransfer.CMD_DELETE);
                         Engine.Instance.Execute(cmd);
-                        BackupNotifyToUI.Instance.OnDeleteCmdExcute();
+                        BackupNotifyToUI.Instance.OnDeleteCmdExecute();
                     }
                 }
             }

@@ -64,7 +64,7 @@ namespace ZapyaUtilities.CamelLib
     }
 
     /// <summary>Creates the backup history table (and the bound devices table) when missing.</summary>
-    public void CreatBackupHistoryTable()
+    public void CreateBackupHistoryTable()
     {
       try
       {
@@ -97,14 +97,14 @@ namespace ZapyaUtilities.CamelLib
       }
       catch (Exception ex)
       {
-        loger.Instance.Error("CreatBackupHistoryTable: " + ex.Message);
+        loger.Instance.Error("CreateBackupHistoryTable: " + ex.Message);
       }
     }
 
     /// <summary>Records a backed-up file; a file backed up again at the same place replaces its row.</summary>
     public void AddBackupRecord(DmBackupRecord record)
     {
-      CreatBackupHistoryTable();
+      CreateBackupHistoryTable();
       lock (dbLock)
       {
         using (SqliteConnection conn = Open())
@@ -134,7 +134,7 @@ namespace ZapyaUtilities.CamelLib
     /// <summary>The files kept for a device, oldest first.</summary>
     public List<DmBackupRecord> GetBackupRecords(string deviceId)
     {
-      CreatBackupHistoryTable();
+      CreateBackupHistoryTable();
       List<DmBackupRecord> list = new List<DmBackupRecord>();
       lock (dbLock)
       {
@@ -167,7 +167,7 @@ namespace ZapyaUtilities.CamelLib
     {
       if (string.IsNullOrEmpty(deviceId))
         return false;
-      CreatBackupHistoryTable();
+      CreateBackupHistoryTable();
       lock (dbLock)
       {
         using (SqliteConnection conn = Open())
@@ -180,7 +180,7 @@ namespace ZapyaUtilities.CamelLib
 
     public void AddBound(string deviceId)
     {
-      CreatBackupHistoryTable();
+      CreateBackupHistoryTable();
       lock (dbLock)
       {
         using (SqliteConnection conn = Open())

@@ -70,7 +70,7 @@ namespace GalriVik.DataLayer
     /// </summary>
     public static readonly Object m_obj_filenames = new Object();
     private int filecount = 0;
-    public static bool IsHtospotOn = false;
+    public static bool IsHotspotOn = false;
     public List<String> m_filenames = new List<String>();
 
     public StartupType m_startuptype

@@ -35,13 +35,13 @@ namespace GalriVik.ToolLayer
       ZapyaUtilities.CamelLib.BackupManager.Instance.certifyCenter.RegServerEventHandler( ZapyaUtilities.CamelLib.BackupManager.Instance.onAuthEventHandler );
 
 
-      BackupNotifyToUI.Instance.OnDeleteCmdExcute += new BackupNotifyToUI.DeleteCmdExute( showtoast );
-      BackupNotifyToUI.Instance.OnDeleteTransfer += new BackupNotifyToUI.DeleteTransfer( CancleBackupTranfer );
+      BackupNotifyToUI.Instance.OnDeleteCmdExecute += new BackupNotifyToUI.DeleteCmdExute( showtoast );
+      BackupNotifyToUI.Instance.OnDeleteTransfer += new BackupNotifyToUI.DeleteTransfer( CancelBackupTransfer );
     }
 
     public void Init()
     {
-      ZapyaUtilities.CamelLib.DmBackupData.Instance.CreatBackupHistoryTable();
+      ZapyaUtilities.CamelLib.DmBackupData.Instance.CreateBackupHistoryTable();
     }
 
     private void onCertEvent( object sender, ZapyaAuth.AuthEventArgs arg )
@@ -81,7 +81,7 @@ namespace GalriVik.ToolLayer
     {
       GlobalDataBank.ShowToastResource( "DSTDISKWARN" );
     }
-    private void CancleBackupTranfer( DmTransferHistory transfer )
+    private void CancelBackupTransfer( DmTransferHistory transfer )
     {
       // The total count drops before the cancel command runs, so it already excludes this transfer
       // when the command executes.

@@ -29,19 +29,19 @@ namespace GalriVik.View
         /// </summary>
         public static string getKey(string key)
         {
-            StringBuilder stringBder = new StringBuilder(4);
+            StringBuilder keyBuilder = new StringBuilder(4);
             for (int i = 0; i < key.Length; i += 8)
             {
-                stringBder.Append(key[i]);
+                keyBuilder.Append(key[i]);
             }
-            return stringBder.ToString();
+            return keyBuilder.ToString();
         }
 
         /// <summary>
         /// Builds the hotspot download URL on local port 9876 and renders it as a QR code of the
         /// given size in pixels.
         /// </summary>
-        public void AllStarted(int iweight, int iheight)
+        public void AllStarted(int iwidth, int iheight)
         {
             string url = "";
             try
@@ -57,8 +57,8 @@ namespace GalriVik.View
                 url = string.Format("http://{0}:9876/download/?{1}", LocalIpManager.Instance.GetLocalHotspotIp(), t);
 
                 this.img_qrcode.Height = iheight;
-                this.img_qrcode.Width = iweight;
-                this.img_qrcode.Source = QrCodeTool.CreateQRCode(url, iweight, iheight);
+                this.img_qrcode.Width = iwidth;
+                this.img_qrcode.Source = QrCodeTool.CreateQRCode(url, iwidth, iheight);
 
                 // The password value is masked before logging so the debug log holds "ps=***"
                 // instead of the encoded key.

@@ -86,7 +86,7 @@ namespace GalriVik.View
                 if (m_workqueue.Count > 0)
                 {
                     DmChatTransferItem item = (DmChatTransferItem)m_workqueue.Dequeue();
-                    // Sent items are dequeued without being drawn, because SendUIOpration already
+                    // Sent items are dequeued without being drawn, because SendUIOperation already
                     // drew them. Drawing them here would show them twice.
                     if (item.Direction == TransferDirection.DIRECTION_RECEIVE)
                     {
@@ -174,7 +174,7 @@ namespace GalriVik.View
             // also queues the item, but sent items are not drawn twice.
             Engine.Instance.Execute(new UICmdSendChatMsg(ChatSendTextBox.Text, (int)TransferDirection.DIRECTION_SEND, 0));
             DmChatTransferManager.Instance.AddHistory(ChatSendTextBox.Text, TransferDirection.DIRECTION_SEND);
-            SendUIOpration(ChatSendTextBox.Text);
+            SendUIOperation(ChatSendTextBox.Text);
             // Setting a WPF TextBox's Text to null leaves it empty.
             ChatSendTextBox.Text = null;
         }
@@ -184,7 +184,7 @@ namespace GalriVik.View
         /// <summary>
         /// 重新定义了发送聊天数据的操作，主动手动发送聊天数据
         /// </summary>
-        public void SendUIOpration(string senddata)
+        public void SendUIOperation(string senddata)
         {
             msg_send schatmsg = new msg_send();
             schatmsg.InitData(senddata, null);
@@ -397,7 +397,7 @@ namespace GalriVik.View
                 ProcessMessageHelper.CopyDataStruct cds = (ProcessMessageHelper.CopyDataStruct)Marshal.PtrToStructure(lParam, typeof(ProcessMessageHelper.CopyDataStruct));
                 string strData = cds.lpData;
                 strData = strData.Substring(4);
-                SendUIOpration(strData);
+                SendUIOperation(strData);
             }
             return hwnd;
         }

@@ -86,9 +86,9 @@ namespace GalriVik.View
                     // Template2 for received.
                     if (!match1.Success && !match2.Success)
                     {
-                        if (((ZapyaUtilities.DmChatTransferItem)item).Direction == ZapyaUtilities.TransferDirection.TRANSFER_SEND)
+                        if (((ZapyaUtilities.DmChatTransferItem)item).Direction == ZapyaUtilities.TransferDirection.DIRECTION_SEND)
                             return Template1;
-                        if (((ZapyaUtilities.DmChatTransferItem)item).Direction == ZapyaUtilities.TransferDirection.TRANSFER_RECEIVE)
+                        if (((ZapyaUtilities.DmChatTransferItem)item).Direction == ZapyaUtilities.TransferDirection.DIRECTION_RECEIVE)
                             return Template2;
                         // A direction that is neither send nor receive falls back to the sent
                         // layout.
@@ -96,9 +96,9 @@ namespace GalriVik.View
                     }
                     else
                     {
-                        if (((ZapyaUtilities.DmChatTransferItem)item).Direction == ZapyaUtilities.TransferDirection.TRANSFER_SEND)
+                        if (((ZapyaUtilities.DmChatTransferItem)item).Direction == ZapyaUtilities.TransferDirection.DIRECTION_SEND)
                             return Template3;
-                        if (((ZapyaUtilities.DmChatTransferItem)item).Direction == ZapyaUtilities.TransferDirection.TRANSFER_RECEIVE)
+                        if (((ZapyaUtilities.DmChatTransferItem)item).Direction == ZapyaUtilities.TransferDirection.DIRECTION_RECEIVE)
                             return Template4;
                         return Template3;
                     }
@@ -106,9 +106,9 @@ namespace GalriVik.View
                 else
                 {
                     // Non-text transfers with any other direction fall through to Template1.
-                    if (((ZapyaUtilities.DmChatTransferItem)item).Direction == ZapyaUtilities.TransferDirection.TRANSFER_SEND)
+                    if (((ZapyaUtilities.DmChatTransferItem)item).Direction == ZapyaUtilities.TransferDirection.DIRECTION_SEND)
                         return Template5;
-                    if (((ZapyaUtilities.DmChatTransferItem)item).Direction == ZapyaUtilities.TransferDirection.TRANSFER_RECEIVE)
+                    if (((ZapyaUtilities.DmChatTransferItem)item).Direction == ZapyaUtilities.TransferDirection.DIRECTION_RECEIVE)
                         return Template6;
                 }
             }

@@ -13,20 +13,20 @@ namespace GalriVik.View
     {
         public bool IsDialogShow = false;
         /// <summary>
-        /// Elapsed fires on a thread-pool thread, hence the dispatcher hop in theout.
+        /// Elapsed fires on a thread-pool thread, hence the dispatcher hop in OnTimeout.
         /// </summary>
-        Timer t = new Timer(10 * 1000);
+        Timer closeTimer = new Timer(10 * 1000);
         public HotspotOccupiedTips()
         {
             InitializeComponent();
-            t.Elapsed += new ElapsedEventHandler(theout);//到达时间的时候执行事件；   
+            closeTimer.Elapsed += new ElapsedEventHandler(OnTimeout);//到达时间的时候执行事件；   
             // One shot: the tip closes itself ten seconds after construction.
-            t.AutoReset = false;   //设置是执行一次（false）还是一直执行(true)；   
-            t.Enabled = true;     //是否执行System.Timers.Timer.Elapsed事件；   
-            t.Start();  
+            closeTimer.AutoReset = false;   //设置是执行一次（false）还是一直执行(true)；   
+            closeTimer.Enabled = true;     //是否执行System.Timers.Timer.Elapsed事件；   
+            closeTimer.Start();  
             IsDialogShow = true;
         }
-        private void theout(object source, ElapsedEventArgs e)
+        private void OnTimeout(object source, ElapsedEventArgs e)
         {
             this.Dispatcher.BeginInvoke(new Action(() =>
             {
@@ -40,14 +40,14 @@ namespace GalriVik.View
         private void OnDragMoveWindow(object sender, MouseButtonEventArgs e)
         {
             this.DragMove();
-            t.Close();
+            closeTimer.Close();
         }
 
         private void OnCloseWindow(object sender, MouseButtonEventArgs e)
         {
             // Clearing the flag before closing keeps IsDialogShow true only while the tip is open.
             IsDialogShow = false;
-            t.Close();
+            closeTimer.Close();
             this.Close();
         }
     }

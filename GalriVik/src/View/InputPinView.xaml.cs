@@ -38,7 +38,7 @@ namespace GalriVik.View
         /// Swaps the gray placeholder cover for the real text box and resets the cover to its
         /// neutral gray prompt, undoing any red error state left by NormalFailedChange.
         /// </summary>
-        void PinFocous()
+        void PinFocus()
         {
             bd_cover.BorderBrush = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Colors.Gray);
             PinTextCover.Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Colors.Gray);
@@ -63,7 +63,7 @@ namespace GalriVik.View
            
           
            this.img_doing_auth.Source = new BitmapImage(new System.Uri(@"..\Resource\zapya_auth_doing.png", UriKind.RelativeOrAbsolute));
-            PinFocous();
+            PinFocus();
         }
 
         void onDragMoveWindow(object sender, MouseButtonEventArgs e)
@@ -94,7 +94,7 @@ namespace GalriVik.View
         }
 
         /// <summary>
-        /// Clicking the cover hides the cover border as well, unlike PinFocous, so the text box is
+        /// Clicking the cover hides the cover border as well, unlike PinFocus, so the text box is
         /// left unframed after this path.
         /// </summary>
         private void Grid_MouseDown(object sender, MouseButtonEventArgs e)

@@ -26,7 +26,7 @@ namespace GalriVik.View
     {
         public static MainFrame Current;
         private BackupTool backupTool;
-        private ClipbordTool clipbordTool = new ClipbordTool();
+        private ClipbordTool clipboardTool = new ClipbordTool();
         private QrShareFilesTool qrShareFilesTool;
         private IcsTool icsTool = new IcsTool();
         // The sharing notice waits here while the hotspot it turned on starts.
@@ -80,7 +80,7 @@ namespace GalriVik.View
             settings.w = handle.ToInt64();
             settings.Save();
             HwndSource.FromHwnd(handle).AddHook(WndProc);
-            clipbordTool.mNextClipboardViewerHnd = new IntPtr(ClipbordTool.SetClipboardViewer(handle.ToInt32()));
+            clipboardTool.mNextClipboardViewerHnd = new IntPtr(ClipbordTool.SetClipboardViewer(handle.ToInt32()));
         }
 
         private void Window_Loaded(object sender, RoutedEventArgs e)
@@ -101,7 +101,7 @@ namespace GalriVik.View
 
         private void Window_Closed(object sender, EventArgs e)
         {
-            ClipbordTool.ChangeClipboardChain(handle, clipbordTool.mNextClipboardViewerHnd);
+            ClipbordTool.ChangeClipboardChain(handle, clipboardTool.mNextClipboardViewerHnd);
             // Internet sharing closes with the app, as it does when the hotspot stops; IcsTool
             // drops the notice when that process is not running.
             icsTool.AddMsg(TransCmdType.CMD_TYPE_NOTIFY, "close window");
@@ -113,19 +113,19 @@ namespace GalriVik.View
             switch (msg)
             {
                 case ClipbordTool.WM_DRAWCLIPBOARD:
-                    clipbordTool.HandleClipboard();
-                    ClipbordTool.SendMessage(clipbordTool.mNextClipboardViewerHnd, msg, wParam, lParam);
+                    clipboardTool.HandleClipboard();
+                    ClipbordTool.SendMessage(clipboardTool.mNextClipboardViewerHnd, msg, wParam, lParam);
                     break;
                 case ClipbordTool.WM_CHANGECBCHAIN:
                     // The viewer leaving the chain is replaced by the one after it; otherwise the
                     // message goes on down the chain.
-                    if (wParam == clipbordTool.mNextClipboardViewerHnd)
+                    if (wParam == clipboardTool.mNextClipboardViewerHnd)
                     {
-                        clipbordTool.mNextClipboardViewerHnd = lParam;
+                        clipboardTool.mNextClipboardViewerHnd = lParam;
                     }
                     else
                     {
-                        ClipbordTool.SendMessage(clipbordTool.mNextClipboardViewerHnd, msg, wParam, lParam);
+                        ClipbordTool.SendMessage(clipboardTool.mNextClipboardViewerHnd, msg, wParam, lParam);
                     }
                     break;
                 case ProcessMessageHelper.WM_COPYDATA:
@@ -160,7 +160,7 @@ namespace GalriVik.View
                     sharedTo.Clear();
                     sharedTo.AddRange(DmUserHandleManager.Instance.RemoteUserList);
                 }
-                if (GlobalDataBank.IsHtospotOn)
+                if (GlobalDataBank.IsHotspotOn)
                 {
                     qrShareFilesTool.AddTask(QrShareFileTaskType.NotifySharing, data);
                     return;
@@ -203,11 +203,11 @@ namespace GalriVik.View
                         HotspotSwitch.State = swstate.em_off;
                         break;
                 }
-                GlobalDataBank.IsHtospotOn = HotspotSwitch.State == swstate.em_on;
+                GlobalDataBank.IsHotspotOn = HotspotSwitch.State == swstate.em_on;
                 // The full-screen button works while a QR code is shown.
-                ScanLifeControl.Current.m_btnenable = GlobalDataBank.IsHtospotOn;
+                ScanLifeControl.Current.m_btnenable = GlobalDataBank.IsHotspotOn;
                 ScanLifeControl.Current.InitFullScreenButton();
-                if (GlobalDataBank.IsHtospotOn && pendingSharing != null)
+                if (GlobalDataBank.IsHotspotOn && pendingSharing != null)
                 {
                     qrShareFilesTool.AddTask(QrShareFileTaskType.NotifySharing, pendingSharing);
                     pendingSharing = null;

@@ -40,7 +40,7 @@ namespace GalriVik.View
 
                 // Each toast gets its own one-shot 2.5 second timer that closes that toast.
                 Timer timer = new Timer(2500);
-                timer.Elapsed += new ElapsedEventHandler(t.ToastDisapear);
+                timer.Elapsed += new ElapsedEventHandler(t.ToastDisappear);
                 timer.AutoReset = false;
                 timer.Enabled = true;
                 timer.Start();
@@ -58,7 +58,7 @@ namespace GalriVik.View
             ShowString(s);
         }
 
-        public void ToastDisapear(object source, ElapsedEventArgs e)
+        public void ToastDisappear(object source, ElapsedEventArgs e)
         {
             // The timer fires off the UI thread, so Close is posted to this window's dispatcher.
             this.Dispatcher.BeginInvoke(new Action( () => { this.Close(); }) );

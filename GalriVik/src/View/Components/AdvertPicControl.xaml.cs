@@ -234,8 +234,8 @@ namespace GalriVik.View.Components
                 if (this._storyboard_RightToLeft == null)
                 {
                     this._storyboard_RightToLeft = new Storyboard();
-                    this._storyboard_RightToLeft.Children.Add(this.getDAUKF(0.0, -this.width, this.image1, new PropertyPath("(Canvas.Left)", new object[0])));
-                    this._storyboard_RightToLeft.Children.Add(this.getDAUKF(this.width, 0.0, this.image2, new PropertyPath("(Canvas.Left)", new object[0])));
+                    this._storyboard_RightToLeft.Children.Add(this.CreateKeyFrameAnimation(0.0, -this.width, this.image1, new PropertyPath("(Canvas.Left)", new object[0])));
+                    this._storyboard_RightToLeft.Children.Add(this.CreateKeyFrameAnimation(this.width, 0.0, this.image2, new PropertyPath("(Canvas.Left)", new object[0])));
                     this._storyboard_RightToLeft.FillBehavior = FillBehavior.Stop;
                     this._storyboard_RightToLeft.Completed += this.storyboard_Completed;
                 }
@@ -250,8 +250,8 @@ namespace GalriVik.View.Components
                 if (this._storyboard_LeftToRight == null)
                 {
                     this._storyboard_LeftToRight = new Storyboard();
-                    this._storyboard_LeftToRight.Children.Add(this.getDAUKF(0.0, this.width, this.image1, new PropertyPath("(Canvas.Left)", new object[0])));
-                    this._storyboard_LeftToRight.Children.Add(this.getDAUKF(-this.width, 0.0, this.image2, new PropertyPath("(Canvas.Left)", new object[0])));
+                    this._storyboard_LeftToRight.Children.Add(this.CreateKeyFrameAnimation(0.0, this.width, this.image1, new PropertyPath("(Canvas.Left)", new object[0])));
+                    this._storyboard_LeftToRight.Children.Add(this.CreateKeyFrameAnimation(-this.width, 0.0, this.image2, new PropertyPath("(Canvas.Left)", new object[0])));
                     this._storyboard_LeftToRight.FillBehavior = FillBehavior.Stop;
                     this._storyboard_LeftToRight.Completed += this.storyboard_Completed;
                 }
@@ -266,8 +266,8 @@ namespace GalriVik.View.Components
                 if (this._storyboard_TopToBottom == null)
                 {
                     this._storyboard_TopToBottom = new Storyboard();
-                    this._storyboard_TopToBottom.Children.Add(this.getDAUKF(0.0, this.height, this.image1, new PropertyPath("(Canvas.Top)", new object[0])));
-                    this._storyboard_TopToBottom.Children.Add(this.getDAUKF(-this.height, 0.0, this.image2, new PropertyPath("(Canvas.Top)", new object[0])));
+                    this._storyboard_TopToBottom.Children.Add(this.CreateKeyFrameAnimation(0.0, this.height, this.image1, new PropertyPath("(Canvas.Top)", new object[0])));
+                    this._storyboard_TopToBottom.Children.Add(this.CreateKeyFrameAnimation(-this.height, 0.0, this.image2, new PropertyPath("(Canvas.Top)", new object[0])));
                     this._storyboard_TopToBottom.FillBehavior = FillBehavior.Stop;
                     this._storyboard_TopToBottom.Completed += this.storyboard_Completed;
                 }
@@ -282,8 +282,8 @@ namespace GalriVik.View.Components
                 if (this._storyboard_BottomToTop == null)
                 {
                     this._storyboard_BottomToTop = new Storyboard();
-                    this._storyboard_BottomToTop.Children.Add(this.getDAUKF(0.0, -this.height, this.image1, new PropertyPath("(Canvas.Top)", new object[0])));
-                    this._storyboard_BottomToTop.Children.Add(this.getDAUKF(this.height, 0.0, this.image2, new PropertyPath("(Canvas.Top)", new object[0])));
+                    this._storyboard_BottomToTop.Children.Add(this.CreateKeyFrameAnimation(0.0, -this.height, this.image1, new PropertyPath("(Canvas.Top)", new object[0])));
+                    this._storyboard_BottomToTop.Children.Add(this.CreateKeyFrameAnimation(this.height, 0.0, this.image2, new PropertyPath("(Canvas.Top)", new object[0])));
                     this._storyboard_BottomToTop.FillBehavior = FillBehavior.Stop;
                     this._storyboard_BottomToTop.Completed += this.storyboard_Completed;
                 }
@@ -301,7 +301,7 @@ namespace GalriVik.View.Components
                 if (this._storyboard_Opacity == null)
                 {
                     this._storyboard_Opacity = new Storyboard();
-                    this._storyboard_Opacity.Children.Add(this.getDAUKF(0.0, 1.0, this.image2, new PropertyPath("(Image.Opacity)", new object[0])));
+                    this._storyboard_Opacity.Children.Add(this.CreateKeyFrameAnimation(0.0, 1.0, this.image2, new PropertyPath("(Image.Opacity)", new object[0])));
                     this._storyboard_Opacity.FillBehavior = FillBehavior.Stop;
                     this._storyboard_Opacity.Completed += this.storyboard_Completed;
                 }
@@ -314,7 +314,7 @@ namespace GalriVik.View.Components
         /// ResetStory sets the base value to 'from', the image holds still for TimeHold. Example:
         /// hold 120, change 1 gives 'from' at 120 s and 'to' at 121 s.
         /// </summary>
-        private DoubleAnimationUsingKeyFrames getDAUKF(double from, double to, DependencyObject obj, PropertyPath path)
+        private DoubleAnimationUsingKeyFrames CreateKeyFrameAnimation(double from, double to, DependencyObject obj, PropertyPath path)
         {
             DoubleAnimationUsingKeyFrames doubleAnimationUsingKeyFrames = new DoubleAnimationUsingKeyFrames();
             LinearDoubleKeyFrame item = new LinearDoubleKeyFrame(from, KeyTime.FromTimeSpan(TimeSpan.FromSeconds(this.TimeHold)));
@@ -342,7 +342,7 @@ namespace GalriVik.View.Components
             this.ResetStory();
             if (this.sourceList.Count > 1)
             {
-                this.BeginStoty();
+                this.BeginStory();
             }
         }
 
@@ -359,14 +359,14 @@ namespace GalriVik.View.Components
                 this.ResetStory();
                 if (this.sourceList.Count > 1)
                 {
-                    this.BeginStoty();
+                    this.BeginStory();
                 }
             }
         }
 
-        private void BeginStoty()
+        private void BeginStory()
         {
-            loger.Instance.Debug("AdvertPicControl:BeginStoty, rollnum" + this.rollNum);
+            loger.Instance.Debug("AdvertPicControl:BeginStory, rollnum" + this.rollNum);
             switch (this.StoryType)
             {
             case AdvertPicControl.StoryTypes.RightToLeft:
@@ -393,7 +393,7 @@ namespace GalriVik.View.Components
         /// <summary>
         /// Puts image1 in view and image2 at the animation's start point, then loads the current
         /// entry into image1 and the next into image2. The default branch covers RightToLeft and
-        /// any unlisted value, matching BeginStoty's default.
+        /// any unlisted value, matching BeginStory's default.
         /// </summary>
         private void ResetStory()
         {

@@ -88,7 +88,7 @@ namespace GalriVik.View.Components
                 this.img_noremind.Source = new BitmapImage(new Uri("../../Resource/zapya_common_checkbox_default.png", UriKind.RelativeOrAbsolute));
                 if (this.tb_title.Text.Equals(Application.Current.TryFindResource("icswarn") as string))
                 {
-                    IniFile.Instance.SetNoRemindTurnoffHopstpoWarn("No");
+                    IniFile.Instance.SetNoRemindTurnoffHotspotWarn("No");
                     return;
                 }
                 if (this.tb_title.Text.Equals(Application.Current.TryFindResource("icswarn_close_zapya") as string))
@@ -102,7 +102,7 @@ namespace GalriVik.View.Components
                 this.img_noremind.Source = new BitmapImage(new Uri("../../Resource/zapya_common_checkbox_selected.png", UriKind.RelativeOrAbsolute));
                 if (this.tb_title.Text.Equals(Application.Current.TryFindResource("icswarn") as string))
                 {
-                    IniFile.Instance.SetNoRemindTurnoffHopstpoWarn("Yes");
+                    IniFile.Instance.SetNoRemindTurnoffHotspotWarn("Yes");
                     return;
                 }
                 if (this.tb_title.Text.Equals(Application.Current.TryFindResource("icswarn_close_zapya") as string))

@@ -27,8 +27,8 @@ namespace GalriVik.View.Components.ToastMessage
             {
                 // Hidden while being resized and moved.
                 this.Hide();
-                double dbtemp = System.Windows.SystemParameters.WorkArea.Width;
-                double dbtemp1 = System.Windows.SystemParameters.WorkArea.Height;
+                double workAreaWidth = System.Windows.SystemParameters.WorkArea.Width;
+                double workAreaHeight = System.Windows.SystemParameters.WorkArea.Height;
                 // The 64 px covers the 32 px close row, the text's 16 px bottom margin and
                 // spacing. Text 120 px tall gives 184; under 96 px it stays 160.
                 this.Height = 64 + this.tb_body.ActualHeight;
@@ -37,8 +37,8 @@ namespace GalriVik.View.Components.ToastMessage
                     Height = 160;
                 }
                 // 226 must match the XAML Width; this leaves an 8 px gap inside the work area.
-                this.Left = dbtemp - 226 - 8;
-                this.Top = dbtemp1 - Height - 8;
+                this.Left = workAreaWidth - 226 - 8;
+                this.Top = workAreaHeight - Height - 8;
                 this.Show();
             }catch (Exception ex)
             {
