@@ -3,8 +3,7 @@ using Newtonsoft.Json.Linq;
 namespace ZapyaUtilities
 {
   /// <summary>
-  /// The direction of a chat item. DIRECTION_SEND is 1, the chat type of text, because callers
-  /// pass it as that type.
+  /// The direction of a chat item.
   /// </summary>
   public enum TransferDirection
   {

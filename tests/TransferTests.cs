@@ -163,7 +163,7 @@ public class TransferTests : IDisposable
       nm.JoinWlanGroup(IPAddress.Loopback, port);
       Assert.True(joined.Wait(WaitMs), "no login request");
 
-      nm.SendChatMessage("hello 你好", (int)TransferDirection.DIRECTION_SEND, 0);
+      nm.SendChatMessage("hello 你好", DmChatTransferItem.TypeText, 0);
 
       Assert.True(got.Wait(WaitMs), "no chat message");
       DmChatTransferItem item = DmChatTransferItem.FromReceivedMsg(JObject.Parse(chat.MetaData));

@@ -83,9 +83,6 @@ namespace GalriVik
 
             ApiConfig.Instance.TryLoadUserInfo();
             reqMgr.StartRequestTask();
-            System.Reflection.Assembly asem = System.Reflection.Assembly.GetExecutingAssembly();
-            Version s = asem.GetName().Version;
-            string VersionMajor = s.Major.ToString();
             EventApi.AddEventAsync(1, null);
         }
 

@@ -98,7 +98,7 @@ namespace GalriVik.DataLayer
     public int m_filecount
     {
       get { return filecount; }
-      set { filecount = value; ; }
+      set { filecount = value; }
     }
 
     public void ResetSharing()
@@ -132,7 +132,7 @@ namespace GalriVik.DataLayer
     public static void ShowToastResource( string resmsg )
     {
       string msg = Application.Current.TryFindResource( resmsg ) as string;
-      if ( null != (object)msg )
+      if ( null != msg )
       {
         ShowToastString( msg );
       }

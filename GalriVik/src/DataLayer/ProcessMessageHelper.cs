@@ -60,10 +60,9 @@ namespace GalriVik.DataLayer
         // The byte count uses the ANSI code page to match the LPStr marshaling, plus one for the
         // terminating null. For example, "abc" gives 4.
         cds.cbData = Encoding.Default.GetBytes(strMsg).Length + 1;
-        int anything = 0;
         // With WM_COPYDATA, SendMessage blocks until the target window has processed the message;
         // the return value comes from that window.
-        retVal = SendMessage( hWnd, WM_COPYDATA, (int)anything, ref cds );        
+        retVal = SendMessage( hWnd, WM_COPYDATA, 0, ref cds );        
       }
       return retVal;
     }

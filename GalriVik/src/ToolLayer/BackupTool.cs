@@ -86,7 +86,7 @@ namespace GalriVik.ToolLayer
       // The total count drops before the cancel command runs, so it already excludes this transfer
       // when the command executes.
       DmTransferManager.TotalTransferNum--;
-      ZapyaEngine.UICmdTransfer cmd = new ZapyaEngine.UICmdTransfer( transfer, 2 );
+      ZapyaEngine.UICmdTransfer cmd = new ZapyaEngine.UICmdTransfer( transfer, ZapyaEngine.UICmdTransfer.CMD_DELETE );
       ZapyaEngine.Engine.Instance.Execute( cmd );
       context.Dispatcher.BeginInvoke( ( Action ) ( () =>
       {

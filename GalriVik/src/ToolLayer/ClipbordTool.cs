@@ -64,7 +64,7 @@ namespace GalriVik.ToolLayer
                     // list, then a raw bitmap.
                     if (Clipboard.ContainsText())
                     {
-                        Engine.Instance.Execute(new UICmdSendChatMsg(Clipboard.GetText(), (int)TransferDirection.DIRECTION_SEND, 1));
+                        Engine.Instance.Execute(new UICmdSendChatMsg(Clipboard.GetText(), DmChatTransferItem.TypeText, 1));
                         DmChatTransferManager.Instance.AddHistory(Clipboard.GetText(), TransferDirection.DIRECTION_SEND);
                         if (ProcessMessageHelper.WindowExists("ChatMessageDialog") != IntPtr.Zero)
                         {
@@ -85,7 +85,7 @@ namespace GalriVik.ToolLayer
                                 // the same drop list are skipped silently.
                                 if(DmTransferManager.GetZapyaCategoryByName(directFilePath) == DmTransferConsts.LocalFileCategoryImage)
                                 {
-                                    Engine.Instance.Execute(new UICmdSendChatMsg(directFilePath, 2, 1));
+                                    Engine.Instance.Execute(new UICmdSendChatMsg(directFilePath, DmChatTransferItem.TypeFile, 1));
                                     if (ProcessMessageHelper.WindowExists("ChatMessageDialog") != IntPtr.Zero)
                                     {
                                         ProcessMessageHelper.SendMessage("ChatMessageDialog",
@@ -130,7 +130,7 @@ namespace GalriVik.ToolLayer
                             // not kept.
                             bitmap.Save(filepath, ImageFormat.Jpeg);
                             bitmap.Dispose();
-                            Engine.Instance.Execute(new UICmdSendChatMsg(filepath, 2, 1));
+                            Engine.Instance.Execute(new UICmdSendChatMsg(filepath, DmChatTransferItem.TypeFile, 1));
                             if (ProcessMessageHelper.WindowExists("ChatMessageDialog") != IntPtr.Zero)
                             {
                                 ProcessMessageHelper.SendMessage("ChatMessageDialog",

@@ -80,7 +80,7 @@ namespace GalriVik.ToolLayer
         loger.Instance.Debug( "ICS Work Completed" );
         // Keeps draining one message per run while the process lives; once it is gone, pending
         // messages are dropped rather than kept.
-        if ( IsIcsOn == true )
+        if ( IsIcsOn )
         {
           bool goAhead = false;
           lock ( taskLock )
@@ -114,7 +114,7 @@ namespace GalriVik.ToolLayer
       try
       {
         loger.Instance.Debug( "New ICS Work" );
-        if ( IsIcsOn == false )
+        if ( !IsIcsOn )
         {
           lock ( taskLock ) { msgQueue.Clear(); }
         }

@@ -30,21 +30,18 @@ namespace GalriVik.ToolLayer
             // result.
             if (content.Equals(""))
             { return null; }
-            EncodingOptions options;
-            BarcodeWriter write = null;
             //创建二维码
-                    QrCodeEncodingOptions o = new QrCodeEncodingOptions();
-                    // No ECI segment is written; the text is encoded as UTF-8 bytes.
-                    o.DisableECI = true;
-                    o.CharacterSet = "UTF-8";
-                    o.Width = width;
-                    o.Height = height;
-                    // No quiet-zone border: the code fills the whole width × height.
-                    o.Margin = 0;
-                    options = o;
-            write = new BarcodeWriter();
+            QrCodeEncodingOptions o = new QrCodeEncodingOptions();
+            // No ECI segment is written; the text is encoded as UTF-8 bytes.
+            o.DisableECI = true;
+            o.CharacterSet = "UTF-8";
+            o.Width = width;
+            o.Height = height;
+            // No quiet-zone border: the code fills the whole width × height.
+            o.Margin = 0;
+            BarcodeWriter write = new BarcodeWriter();
             write.Format = BarcodeFormat.QR_CODE;
-            write.Options = options;
+            write.Options = o;
             System.Drawing.Bitmap dimg = write.Write(content);
             IntPtr ip = dimg.GetHbitmap();
             //再将图片显示出来

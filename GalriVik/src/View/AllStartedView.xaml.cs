@@ -38,8 +38,8 @@ namespace GalriVik.View
         }
 
         /// <summary>
-        /// Builds the hotspot download URL on local port 9876 and renders it as a QR code of the
-        /// given size in pixels.
+        /// Builds the hotspot download URL on the file server's default port and renders it as a QR
+        /// code of the given size in pixels.
         /// </summary>
         public void AllStarted(int iwidth, int iheight)
         {
@@ -52,9 +52,9 @@ namespace GalriVik.View
                 string key = Uri.EscapeDataString(ZapyaSecureManager.Instance.Base64Encrypt(Engine.Instance.HotspotPwd));
                 string ipHashId = getKey(ZapyaSecureManager.Instance.ToMD5(ssidname));
                 string userId = ApiConfig.Instance.UserId;
-                string t = string.Format("sid={0}&t=4&k={1}&ps={2}&u={3}", Uri.EscapeDataString(ssidname), ipHashId, key, Uri.EscapeDataString(userId));
+                string query = string.Format("sid={0}&t=4&k={1}&ps={2}&u={3}", Uri.EscapeDataString(ssidname), ipHashId, key, Uri.EscapeDataString(userId));
 
-                url = string.Format("http://{0}:9876/download/?{1}", LocalIpManager.Instance.GetLocalHotspotIp(), t);
+                url = string.Format("http://{0}:{1}/download/?{2}", LocalIpManager.Instance.GetLocalHotspotIp(), DmTransferConsts.DefaultHttpPort, query);
 
                 this.img_qrcode.Height = iheight;
                 this.img_qrcode.Width = iwidth;

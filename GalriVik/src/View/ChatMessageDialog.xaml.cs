@@ -85,7 +85,7 @@ namespace GalriVik.View
             {
                 if (m_workqueue.Count > 0)
                 {
-                    DmChatTransferItem item = (DmChatTransferItem)m_workqueue.Dequeue();
+                    DmChatTransferItem item = m_workqueue.Dequeue();
                     // Sent items are dequeued without being drawn, because SendUIOperation already
                     // drew them. Drawing them here would show them twice.
                     if (item.Direction == TransferDirection.DIRECTION_RECEIVE)
@@ -172,7 +172,7 @@ namespace GalriVik.View
             }
             // Order: send, record in history, draw locally, then clear the box. The history change
             // also queues the item, but sent items are not drawn twice.
-            Engine.Instance.Execute(new UICmdSendChatMsg(ChatSendTextBox.Text, (int)TransferDirection.DIRECTION_SEND, 0));
+            Engine.Instance.Execute(new UICmdSendChatMsg(ChatSendTextBox.Text, DmChatTransferItem.TypeText, 0));
             DmChatTransferManager.Instance.AddHistory(ChatSendTextBox.Text, TransferDirection.DIRECTION_SEND);
             SendUIOperation(ChatSendTextBox.Text);
             // Setting a WPF TextBox's Text to null leaves it empty.
@@ -256,9 +256,9 @@ namespace GalriVik.View
         private void Open(DmChatTransferItem item)
         {
             string filepath = "";
-            // Only type 2 records open. For items that are not sent, filepath stays empty, so
+            // Only file records open. For items that are not sent, filepath stays empty, so
             // File.Exists is false and nothing opens.
-            if (item != null && item.Type == 2)
+            if (item != null && item.Type == DmChatTransferItem.TypeFile)
             {
                 if (item.Direction == TransferDirection.DIRECTION_SEND)
                 {
@@ -300,7 +300,7 @@ namespace GalriVik.View
             lock (Records_ListView)
             {
                 DmChatTransferItem item = Records_ListView.SelectedItem as DmChatTransferItem;
-                if (item != null && item.Type == 2)
+                if (item != null && item.Type == DmChatTransferItem.TypeFile)
                 {
                     SaveFileDialog dlg = new SaveFileDialog();
                     dlg.AddExtension = true;
@@ -310,8 +310,7 @@ namespace GalriVik.View
                     {
                         // The download runs on a thread pool thread so the dialog is not blocked.
                         // The chosen file name is read inside the callback.
-                        System.Threading.WaitCallback workitem = null;
-                        workitem = delegate(object obj)
+                        System.Threading.WaitCallback workitem = delegate(object obj)
                         {
                             string fileName = dlg.FileName;
                             if (!SaveFileFromUrl(fileName, item.FilePath))
@@ -333,11 +332,11 @@ namespace GalriVik.View
         {
             try
             {
-                System.Uri theResponse = new Uri(url);
+                System.Uri uri = new Uri(url);
 
-                DmHttpClient.LeaveDotsAndSlashesEscaped(theResponse);
-                loger.Instance.Debug("save image from:" + theResponse);
-                System.Net.HttpWebRequest hwr = (System.Net.HttpWebRequest)System.Net.HttpWebRequest.Create(theResponse);
+                DmHttpClient.LeaveDotsAndSlashesEscaped(uri);
+                loger.Instance.Debug("save image from:" + uri);
+                System.Net.HttpWebRequest hwr = (System.Net.HttpWebRequest)System.Net.HttpWebRequest.Create(uri);
                 using (System.Net.HttpWebResponse res = (System.Net.HttpWebResponse)hwr.GetResponse())
                 using (Stream st = res.GetResponseStream())
                 using (FileStream fs = new FileStream(fileName, System.IO.FileMode.Create))
@@ -395,8 +394,7 @@ namespace GalriVik.View
             if (msg == ProcessMessageHelper.WM_COPYDATA)
             {
                 ProcessMessageHelper.CopyDataStruct cds = (ProcessMessageHelper.CopyDataStruct)Marshal.PtrToStructure(lParam, typeof(ProcessMessageHelper.CopyDataStruct));
-                string strData = cds.lpData;
-                strData = strData.Substring(4);
+                string strData = cds.lpData.Substring(4);
                 SendUIOperation(strData);
             }
             return hwnd;

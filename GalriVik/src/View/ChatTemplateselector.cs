@@ -56,7 +56,8 @@ namespace GalriVik.View
             // The cast throws InvalidCastException for any item that is not a DmChatTransferItem,
             // and NullReferenceException for a null item. When Content is null, none of the
             // branches below run and Template1 is returned.
-            if (((ZapyaUtilities.DmChatTransferItem)item).Content != null)
+            ZapyaUtilities.DmChatTransferItem chatItem = (ZapyaUtilities.DmChatTransferItem)item;
+            if (chatItem.Content != null)
             {
                 string strUrlRegex = @"(^(http|https|ftp):(\/\/|\\\\)" +
                  @"((\w)+[.]){1,}(net|com|cn|org|cc|tv|[0-9]{1,3})" +
@@ -64,7 +65,7 @@ namespace GalriVik.View
                  @"(((([?](\w)+){1}[=]*))*((\w)+){1}" +
                  @"([\&](\w)+[\=](\w)+)*)*)";
 
-                Match match1 = Regex.Match(((ZapyaUtilities.DmChatTransferItem)item).Content,
+                Match match1 = Regex.Match(chatItem.Content,
                        strUrlRegex, RegexOptions.IgnoreCase | RegexOptions.Singleline);
 
                 // Anchored at both ends, so only text that is a link as a whole matches; the
@@ -75,20 +76,20 @@ namespace GalriVik.View
                  @"(?>(((([?](\w)+){1}[=]*))*((\w)+){1}" +
                  @"([\&](\w)+[\=](\w)+)*)*))$";
 
-                Match match2 = Regex.Match(((ZapyaUtilities.DmChatTransferItem)item).Content,
+                Match match2 = Regex.Match(chatItem.Content,
                        strUrlRegex2, RegexOptions.IgnoreCase | RegexOptions.Singleline);
 
-                // Both patterns are evaluated before Type is checked, even though only Type 1
-                // items use the results.
-                if (((ZapyaUtilities.DmChatTransferItem)item).Type == 1)
+                // Both patterns are evaluated before Type is checked, even though only text items
+                // use the results.
+                if (chatItem.Type == ZapyaUtilities.DmChatTransferItem.TypeText)
                 {
                     // Text that matches neither pattern gets the plain bubble: Template1 for sent,
                     // Template2 for received.
                     if (!match1.Success && !match2.Success)
                     {
-                        if (((ZapyaUtilities.DmChatTransferItem)item).Direction == ZapyaUtilities.TransferDirection.DIRECTION_SEND)
+                        if (chatItem.Direction == ZapyaUtilities.TransferDirection.DIRECTION_SEND)
                             return Template1;
-                        if (((ZapyaUtilities.DmChatTransferItem)item).Direction == ZapyaUtilities.TransferDirection.DIRECTION_RECEIVE)
+                        if (chatItem.Direction == ZapyaUtilities.TransferDirection.DIRECTION_RECEIVE)
                             return Template2;
                         // A direction that is neither send nor receive falls back to the sent
                         // layout.
@@ -96,9 +97,9 @@ namespace GalriVik.View
                     }
                     else
                     {
-                        if (((ZapyaUtilities.DmChatTransferItem)item).Direction == ZapyaUtilities.TransferDirection.DIRECTION_SEND)
+                        if (chatItem.Direction == ZapyaUtilities.TransferDirection.DIRECTION_SEND)
                             return Template3;
-                        if (((ZapyaUtilities.DmChatTransferItem)item).Direction == ZapyaUtilities.TransferDirection.DIRECTION_RECEIVE)
+                        if (chatItem.Direction == ZapyaUtilities.TransferDirection.DIRECTION_RECEIVE)
                             return Template4;
                         return Template3;
                     }
@@ -106,9 +107,9 @@ namespace GalriVik.View
                 else
                 {
                     // Non-text transfers with any other direction fall through to Template1.
-                    if (((ZapyaUtilities.DmChatTransferItem)item).Direction == ZapyaUtilities.TransferDirection.DIRECTION_SEND)
+                    if (chatItem.Direction == ZapyaUtilities.TransferDirection.DIRECTION_SEND)
                         return Template5;
-                    if (((ZapyaUtilities.DmChatTransferItem)item).Direction == ZapyaUtilities.TransferDirection.DIRECTION_RECEIVE)
+                    if (chatItem.Direction == ZapyaUtilities.TransferDirection.DIRECTION_RECEIVE)
                         return Template6;
                 }
             }

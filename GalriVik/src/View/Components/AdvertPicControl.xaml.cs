@@ -61,7 +61,7 @@ namespace GalriVik.View.Components
                         for (int i = 0; i < jarray.Count; i++)
                         {
                             JObject obj2 = JObject.Parse(jarray[i].ToString());
-                            AdvertPicControl.SourceItem item = new AdvertPicControl.SourceItem(obj2);
+                            SourceItem item = new SourceItem(obj2);
                             this.sourceList.Add(item);
                         }
                         this.rollNum = this.sourceList.Count;
@@ -75,7 +75,7 @@ namespace GalriVik.View.Components
                         this.Dispatcher.Invoke(new Action(delegate()
                         {
                             this.Begin();
-                        }), new object[0]);
+                        }));
                     }
                 }
                 catch (Exception ex)
@@ -99,7 +99,7 @@ namespace GalriVik.View.Components
                 {
                     for (int i = 0; i < this.sourceList.Count; i++)
                     {
-                        BitmapImage imgSource = this.GetImgSource(this.sourceList.ElementAt(i).iconUrl);
+                        BitmapImage imgSource = this.GetImgSource(this.sourceList[i].iconUrl);
                         if (imgSource != null)
                         {
                             // Freezing lets a bitmap built on this worker thread be used by the UI
@@ -108,7 +108,7 @@ namespace GalriVik.View.Components
                             {
                                 imgSource.Freeze();
                             }
-                            this.imageDic[this.sourceList.ElementAt(i).bannerId] = imgSource;
+                            this.imageDic[this.sourceList[i].bannerId] = imgSource;
                         }
                     }
                 }
@@ -167,11 +167,11 @@ namespace GalriVik.View.Components
         {
             get
             {
-                return (double)base.GetValue(AdvertPicControl.TimeHoldProperty);
+                return (double)GetValue(TimeHoldProperty);
             }
             set
             {
-                base.SetValue(AdvertPicControl.TimeHoldProperty, value);
+                SetValue(TimeHoldProperty, value);
             }
         }
 
@@ -183,23 +183,23 @@ namespace GalriVik.View.Components
         {
             get
             {
-                return (double)base.GetValue(AdvertPicControl.TimeChangeProperty);
+                return (double)GetValue(TimeChangeProperty);
             }
             set
             {
-                base.SetValue(AdvertPicControl.TimeChangeProperty, value);
+                SetValue(TimeChangeProperty, value);
             }
         }
 
-        public AdvertPicControl.StoryTypes StoryType
+        public StoryTypes StoryType
         {
             get
             {
-                return (AdvertPicControl.StoryTypes)base.GetValue(AdvertPicControl.StoryTypeProperty);
+                return (StoryTypes)GetValue(StoryTypeProperty);
             }
             set
             {
-                base.SetValue(AdvertPicControl.StoryTypeProperty, value);
+                SetValue(StoryTypeProperty, value);
             }
         }
 
@@ -234,8 +234,8 @@ namespace GalriVik.View.Components
                 if (this._storyboard_RightToLeft == null)
                 {
                     this._storyboard_RightToLeft = new Storyboard();
-                    this._storyboard_RightToLeft.Children.Add(this.CreateKeyFrameAnimation(0.0, -this.width, this.image1, new PropertyPath("(Canvas.Left)", new object[0])));
-                    this._storyboard_RightToLeft.Children.Add(this.CreateKeyFrameAnimation(this.width, 0.0, this.image2, new PropertyPath("(Canvas.Left)", new object[0])));
+                    this._storyboard_RightToLeft.Children.Add(this.CreateKeyFrameAnimation(0.0, -this.width, this.image1, new PropertyPath("(Canvas.Left)")));
+                    this._storyboard_RightToLeft.Children.Add(this.CreateKeyFrameAnimation(this.width, 0.0, this.image2, new PropertyPath("(Canvas.Left)")));
                     this._storyboard_RightToLeft.FillBehavior = FillBehavior.Stop;
                     this._storyboard_RightToLeft.Completed += this.storyboard_Completed;
                 }
@@ -250,8 +250,8 @@ namespace GalriVik.View.Components
                 if (this._storyboard_LeftToRight == null)
                 {
                     this._storyboard_LeftToRight = new Storyboard();
-                    this._storyboard_LeftToRight.Children.Add(this.CreateKeyFrameAnimation(0.0, this.width, this.image1, new PropertyPath("(Canvas.Left)", new object[0])));
-                    this._storyboard_LeftToRight.Children.Add(this.CreateKeyFrameAnimation(-this.width, 0.0, this.image2, new PropertyPath("(Canvas.Left)", new object[0])));
+                    this._storyboard_LeftToRight.Children.Add(this.CreateKeyFrameAnimation(0.0, this.width, this.image1, new PropertyPath("(Canvas.Left)")));
+                    this._storyboard_LeftToRight.Children.Add(this.CreateKeyFrameAnimation(-this.width, 0.0, this.image2, new PropertyPath("(Canvas.Left)")));
                     this._storyboard_LeftToRight.FillBehavior = FillBehavior.Stop;
                     this._storyboard_LeftToRight.Completed += this.storyboard_Completed;
                 }
@@ -266,8 +266,8 @@ namespace GalriVik.View.Components
                 if (this._storyboard_TopToBottom == null)
                 {
                     this._storyboard_TopToBottom = new Storyboard();
-                    this._storyboard_TopToBottom.Children.Add(this.CreateKeyFrameAnimation(0.0, this.height, this.image1, new PropertyPath("(Canvas.Top)", new object[0])));
-                    this._storyboard_TopToBottom.Children.Add(this.CreateKeyFrameAnimation(-this.height, 0.0, this.image2, new PropertyPath("(Canvas.Top)", new object[0])));
+                    this._storyboard_TopToBottom.Children.Add(this.CreateKeyFrameAnimation(0.0, this.height, this.image1, new PropertyPath("(Canvas.Top)")));
+                    this._storyboard_TopToBottom.Children.Add(this.CreateKeyFrameAnimation(-this.height, 0.0, this.image2, new PropertyPath("(Canvas.Top)")));
                     this._storyboard_TopToBottom.FillBehavior = FillBehavior.Stop;
                     this._storyboard_TopToBottom.Completed += this.storyboard_Completed;
                 }
@@ -282,8 +282,8 @@ namespace GalriVik.View.Components
                 if (this._storyboard_BottomToTop == null)
                 {
                     this._storyboard_BottomToTop = new Storyboard();
-                    this._storyboard_BottomToTop.Children.Add(this.CreateKeyFrameAnimation(0.0, -this.height, this.image1, new PropertyPath("(Canvas.Top)", new object[0])));
-                    this._storyboard_BottomToTop.Children.Add(this.CreateKeyFrameAnimation(this.height, 0.0, this.image2, new PropertyPath("(Canvas.Top)", new object[0])));
+                    this._storyboard_BottomToTop.Children.Add(this.CreateKeyFrameAnimation(0.0, -this.height, this.image1, new PropertyPath("(Canvas.Top)")));
+                    this._storyboard_BottomToTop.Children.Add(this.CreateKeyFrameAnimation(this.height, 0.0, this.image2, new PropertyPath("(Canvas.Top)")));
                     this._storyboard_BottomToTop.FillBehavior = FillBehavior.Stop;
                     this._storyboard_BottomToTop.Completed += this.storyboard_Completed;
                 }
@@ -301,7 +301,7 @@ namespace GalriVik.View.Components
                 if (this._storyboard_Opacity == null)
                 {
                     this._storyboard_Opacity = new Storyboard();
-                    this._storyboard_Opacity.Children.Add(this.CreateKeyFrameAnimation(0.0, 1.0, this.image2, new PropertyPath("(Image.Opacity)", new object[0])));
+                    this._storyboard_Opacity.Children.Add(this.CreateKeyFrameAnimation(0.0, 1.0, this.image2, new PropertyPath("(Image.Opacity)")));
                     this._storyboard_Opacity.FillBehavior = FillBehavior.Stop;
                     this._storyboard_Opacity.Completed += this.storyboard_Completed;
                 }
@@ -369,19 +369,19 @@ namespace GalriVik.View.Components
             loger.Instance.Debug("AdvertPicControl:BeginStory, rollnum" + this.rollNum);
             switch (this.StoryType)
             {
-            case AdvertPicControl.StoryTypes.RightToLeft:
+            case StoryTypes.RightToLeft:
                 this.storyboard_RightToLeft.Begin();
                 return;
-            case AdvertPicControl.StoryTypes.LeftToRight:
+            case StoryTypes.LeftToRight:
                 this.storyboard_LeftToRight.Begin();
                 return;
-            case AdvertPicControl.StoryTypes.TopToBottom:
+            case StoryTypes.TopToBottom:
                 this.storyboard_TopToBottom.Begin();
                 return;
-            case AdvertPicControl.StoryTypes.BottomToTop:
+            case StoryTypes.BottomToTop:
                 this.storyboard_BottomToTop.Begin();
                 return;
-            case AdvertPicControl.StoryTypes.Opacity:
+            case StoryTypes.Opacity:
                 this.storyboard_Opacity.Begin();
                 return;
             default:
@@ -404,19 +404,19 @@ namespace GalriVik.View.Components
                 this.image1.SetValue(Canvas.LeftProperty, 0.0);
                 this.image2.SetValue(Canvas.LeftProperty, this.width);
                 break;
-            case AdvertPicControl.StoryTypes.LeftToRight:
+            case StoryTypes.LeftToRight:
                 this.image1.SetValue(Canvas.LeftProperty, 0.0);
                 this.image2.SetValue(Canvas.LeftProperty, -this.width);
                 break;
-            case AdvertPicControl.StoryTypes.TopToBottom:
+            case StoryTypes.TopToBottom:
                 this.image1.SetValue(Canvas.TopProperty, 0.0);
                 this.image2.SetValue(Canvas.TopProperty, -this.height);
                 break;
-            case AdvertPicControl.StoryTypes.BottomToTop:
+            case StoryTypes.BottomToTop:
                 this.image1.SetValue(Canvas.TopProperty, 0.0);
                 this.image2.SetValue(Canvas.TopProperty, this.height);
                 break;
-            case AdvertPicControl.StoryTypes.Opacity:
+            case StoryTypes.Opacity:
                 this.image2.SetValue(UIElement.OpacityProperty, 0.0);
                 break;
             }
@@ -429,7 +429,7 @@ namespace GalriVik.View.Components
                     int index = this.n_index++ % this.sourceList.Count;
                     this.rollIndex = index;
                     int index2 = this.n_index % this.sourceList.Count;
-                    AdvertPicControl.SourceItem sourceItem = this.sourceList.ElementAt(index);
+                    SourceItem sourceItem = this.sourceList[index];
                     this.currentBannerID = sourceItem.bannerId;
                     this.currentBannerTitle = sourceItem.bannerTitle;
                     this.currentBannerUrl = sourceItem.bannerUrl;
@@ -445,7 +445,7 @@ namespace GalriVik.View.Components
                     }
                     this.image1.Source = source;
                     BitmapImage source2;
-                    if (!this.imageDic.TryGetValue(this.sourceList.ElementAt(index2).bannerId, out source2))
+                    if (!this.imageDic.TryGetValue(this.sourceList[index2].bannerId, out source2))
                     {
                         source2 = new BitmapImage(new Uri(Application.Current.TryFindResource("ZapyaAdimgurl") as string, UriKind.RelativeOrAbsolute));
                     }
@@ -498,9 +498,9 @@ namespace GalriVik.View.Components
 
         public static readonly DependencyProperty TimeHoldProperty = DependencyProperty.Register("TimeHold", typeof(double), typeof(AdvertPicControl), new PropertyMetadata(120.0));
         public static readonly DependencyProperty TimeChangeProperty = DependencyProperty.Register("TimeChange", typeof(double), typeof(AdvertPicControl), new PropertyMetadata(1.0));
-        public static readonly DependencyProperty StoryTypeProperty = DependencyProperty.Register("StoryType", typeof(AdvertPicControl.StoryTypes), typeof(AdvertPicControl), new PropertyMetadata(AdvertPicControl.StoryTypes.RightToLeft));
+        public static readonly DependencyProperty StoryTypeProperty = DependencyProperty.Register("StoryType", typeof(StoryTypes), typeof(AdvertPicControl), new PropertyMetadata(StoryTypes.RightToLeft));
         private int rollIndex = 0;
-        private List<AdvertPicControl.SourceItem> sourceList = new List<AdvertPicControl.SourceItem>();
+        private List<SourceItem> sourceList = new List<SourceItem>();
         private Dictionary<long, BitmapImage> imageDic = new Dictionary<long, BitmapImage>();
         private int n_index = 0;
         private string currentBannerUrl = "";

@@ -22,8 +22,8 @@ namespace GalriVik.View.Components
         {
             try
             {
-                base.DialogResult = new bool?(false);
-                base.Close();
+                DialogResult = false;
+                Close();
             }
             catch (Exception ex)
             {
@@ -35,8 +35,8 @@ namespace GalriVik.View.Components
         {
             try
             {
-                base.DialogResult = new bool?(true);
-                base.Close();
+                DialogResult = true;
+                Close();
             }
             catch (Exception ex)
             {
@@ -59,7 +59,7 @@ namespace GalriVik.View.Components
         /// </summary>
         private void OnCloseClick(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
-            base.Close();
+            Close();
         }
 
         private void Rectangle_MouseLeftButtonDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
@@ -68,7 +68,7 @@ namespace GalriVik.View.Components
             {
                 // DragMove throws if the left button is no longer down, which is why the exception
                 // is swallowed.
-                base.DragMove();
+                DragMove();
             }
             catch (Exception)
             {

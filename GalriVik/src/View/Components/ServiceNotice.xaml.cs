@@ -110,14 +110,13 @@ namespace GalriVik.View.Components
                 // 安装服务
                 if (!Utilities.IsServiceRunning("ZapyaService") && !Utilities.IsWindowsXp)
                 {
-                    string strApp = null;
                     string strPath = Process.GetCurrentProcess().MainModule.FileName;
                     strPath = strPath.Replace("\"", "");
                     // The folder is everything before the last backslash of the executable path,
                     // so C:\App\client.exe gives C:\App. With no backslash the index is -1,
                     // Substring throws, and the outer catch ends the handler silently.
                     int nindex = strPath.LastIndexOf("\\");
-                    strApp = strPath.Substring(0, nindex);//需要文件和文件夹区分
+                    string strApp = strPath.Substring(0, nindex);//需要文件和文件夹区分
                     try
                     {
                         Process.Start(strApp + "\\ZsSetup.exe");
