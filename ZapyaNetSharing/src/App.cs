@@ -46,18 +46,18 @@ namespace ZapyaNetSharing
             TransCmdManager.CreateInstance(8878);
             TransCmdManager.Instance.StartCmdServer();
             // 判断进程是否已经打开
-            Process[] process_ = Process.GetProcessesByName("ZapyaInternetSharing");
+            Process[] processes = Process.GetProcessesByName("ZapyaInternetSharing");
             // The list includes this process. With two or more, the branch below picks an entry
             // whose Id is not ours.
-            if (process_.Count() >= 2)
+            if (processes.Length >= 2)
             {
-                if (process_[0].Id == Process.GetCurrentProcess().Id)
+                if (processes[0].Id == Process.GetCurrentProcess().Id)
                 {
-                    HandleRunningInstance(process_[1]);
+                    HandleRunningInstance(processes[1]);
                 }
                 else
                 {
-                    HandleRunningInstance(process_[0]);
+                    HandleRunningInstance(processes[0]);
                 }
                 // 确保单例进程运行
                 Environment.Exit(0);
@@ -108,26 +108,25 @@ namespace ZapyaNetSharing
                 langflag = "zh-cn";
             }
             Collection<ResourceDictionary> mergedDictionaries = Application.Current.Resources.MergedDictionaries;
-            List<int> list = new List<int>();
-            list.Clear();
-            int num = 0;
+            List<int> languageIndices = new List<int>();
+            int dictionaryIndex = 0;
             foreach (ResourceDictionary resourceDictionary in mergedDictionaries)
             {
                 // A dictionary counts as a language pack only when its Source path contains
                 // "Languages/". Other merged dictionaries are kept.
                 if (resourceDictionary.Source.ToString().Contains("Languages/"))
                 {
-                    list.Add(num);
+                    languageIndices.Add(dictionaryIndex);
                 }
-                num++;
+                dictionaryIndex++;
             }
-            list.Reverse(); // remove from the end so the earlier indices do not shift
-            foreach (int index in list)
+            languageIndices.Reverse(); // remove from the end so the earlier indices do not shift
+            foreach (int index in languageIndices)
             {
                 mergedDictionaries.RemoveAt(index);
             }
-            ResourceDictionary resourceDictionary2 = new ResourceDictionary();
-            string uriString = string.Format("Languages/" + "zh-cn" + ".xaml", langflag.ToLower());
+            ResourceDictionary languageDictionary = new ResourceDictionary();
+            string uriString;
             try
             {
                 uriString = string.Format("Languages/{0}.xaml", langflag.ToLower());
@@ -137,15 +136,15 @@ namespace ZapyaNetSharing
 
                 uriString = "Languages/zh-cn.xaml";
             }
-            resourceDictionary2.Source = new Uri(uriString, UriKind.Relative);
+            languageDictionary.Source = new Uri(uriString, UriKind.Relative);
             try
             {
-                mergedDictionaries.Insert(0, resourceDictionary2);
+                mergedDictionaries.Insert(0, languageDictionary);
             }
             catch(Exception)
             {
-                resourceDictionary2.Source = new Uri("Languages/zh-cn.xaml", UriKind.Relative);
-                mergedDictionaries.Insert(0, resourceDictionary2);
+                languageDictionary.Source = new Uri("Languages/zh-cn.xaml", UriKind.Relative);
+                mergedDictionaries.Insert(0, languageDictionary);
             }
 
         }

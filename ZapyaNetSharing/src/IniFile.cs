@@ -198,13 +198,13 @@ namespace ZapyaNetSharing
                 throw new ArgumentNullException("sectionName");
             }
 
-            string[] nullSeperatedStrings = null;
+            string[] nullSeparatedStrings = null;
             int valLength;
             IntPtr ptr = Marshal.AllocCoTaskMem(MaxSectionSize * Marshal.SystemDefaultCharSize);
             try
             {
                 valLength = NativeMethods.GetPrivateProfileSection(sectionName, ptr, MaxSectionSize, m_path);
-                nullSeperatedStrings = ConvertNullSeperatedStringToStringArray(ptr, valLength);
+                nullSeparatedStrings = ConvertNullSeparatedStringToStringArray(ptr, valLength);
             }
             finally
             {
@@ -212,21 +212,21 @@ namespace ZapyaNetSharing
             }
 
             List<KeyValuePair<string, string>> retVal =
-                new List<KeyValuePair<string, string>>(nullSeperatedStrings.Length);
-            for (int i = 0; i < nullSeperatedStrings.Length; i++)
+                new List<KeyValuePair<string, string>>(nullSeparatedStrings.Length);
+            for (int i = 0; i < nullSeparatedStrings.Length; i++)
             {
                 // The split is at the first '=', so "a=b=c" gives key "a" and value "b=c".
                 // Duplicate keys are kept in file order.
-                int equalsIndex = nullSeperatedStrings[i].IndexOf('=');
+                int equalsIndex = nullSeparatedStrings[i].IndexOf('=');
                 if (equalsIndex < 0)
                 {
                     // A line without '=' is a key with an empty value.
-                    retVal.Add(new KeyValuePair<string, string>(nullSeperatedStrings[i], ""));
+                    retVal.Add(new KeyValuePair<string, string>(nullSeparatedStrings[i], ""));
                     continue;
                 }
 
-                string key = nullSeperatedStrings[i].Substring(0, equalsIndex);
-                string val = nullSeperatedStrings[i].Substring(equalsIndex + 1, nullSeperatedStrings[i].Length - equalsIndex - 1);
+                string key = nullSeparatedStrings[i].Substring(0, equalsIndex);
+                string val = nullSeparatedStrings[i].Substring(equalsIndex + 1, nullSeparatedStrings[i].Length - equalsIndex - 1);
 
                 retVal.Add(new KeyValuePair<string, string>(key, val));
             }
@@ -267,7 +267,7 @@ namespace ZapyaNetSharing
                 // missing section gives an empty array.
                 Int32 valLength = NativeMethods.GetPrivateProfileString(
                     sectionName, null, null, ptr, MaxSectionSize, m_path);
-                keyNames = ConvertNullSeperatedStringToStringArray(ptr, valLength);
+                keyNames = ConvertNullSeparatedStringToStringArray(ptr, valLength);
             }
             finally
             {
@@ -285,7 +285,7 @@ namespace ZapyaNetSharing
             try
             {
                 Int32 valLength = NativeMethods.GetPrivateProfileSectionNames(ptr, MaxSectionSize, m_path);
-                sectionNames = ConvertNullSeperatedStringToStringArray(ptr, valLength);
+                sectionNames = ConvertNullSeparatedStringToStringArray(ptr, valLength);
             }
             finally
             {
@@ -295,7 +295,7 @@ namespace ZapyaNetSharing
             return sectionNames;
         }
 
-        private static string[] ConvertNullSeperatedStringToStringArray(IntPtr ptr, int valLength)
+        private static string[] ConvertNullSeparatedStringToStringArray(IntPtr ptr, int valLength)
         {
             string[] retVal;
 
@@ -408,31 +408,29 @@ namespace ZapyaNetSharing
         {
             // The file lives at <LocalApplicationData>\PelvaDor\Zapya\ics.ini, and each folder
             // level is created if it is missing.
-            string config_path = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-            config_path += @"\PelvaDor";
-            if (!Directory.Exists(config_path))
+            string configPath = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+            configPath += @"\PelvaDor";
+            if (!Directory.Exists(configPath))
             {
-                Directory.CreateDirectory(config_path);
+                Directory.CreateDirectory(configPath);
             }
-            config_path += @"\Zapya";
-            if (!Directory.Exists(config_path))
+            configPath += @"\Zapya";
+            if (!Directory.Exists(configPath))
             {
-                Directory.CreateDirectory(config_path);
+                Directory.CreateDirectory(configPath);
             }
 
-            instance = new IniFile(config_path + @"\ics.ini");
+            instance = new IniFile(configPath + @"\ics.ini");
         }
 
         public string GetVirtualHost()
         {
-            string value;
             // A ';'-separated list of adapter names. The built-in list is returned only while the
             // key is missing from the file.
-            value = GetString("Info", "VirtualHost",
+            return GetString("Info", "VirtualHost",
                 "Microsoft Hosted Network Virtual Adapter;" +
                 "Microsoft 托管网络虚拟适配器;" +
                 "Microsoft Virtual WiFi Miniport Adapter;");
-            return value;
         }
 
         public void AddVirtualHost(string mynet)

@@ -72,17 +72,17 @@ namespace ZapyaNetSharing
                 // 获取zapya对应的卸载节点
                 string zapyaItemName = RegManager.ZapyaGUID;
 
-                RegistryKey myLocalMachine = Registry.LocalMachine;
+                RegistryKey localMachine = Registry.LocalMachine;
 
                 //遍历节点{26096B28-1A2B-416E-BC67-B9A0A1CBB10E}_is1
                 try
                 {
-                    RegistryKey ProgramFilesKey = myLocalMachine.OpenSubKey(
-                    string.Format(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall"));
+                    RegistryKey uninstallKey = localMachine.OpenSubKey(
+                    @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall");
                     string[] subKeysName;
                     try
                     {
-                        subKeysName = ProgramFilesKey.GetSubKeyNames(); //取得所有项
+                        subKeysName = uninstallKey.GetSubKeyNames(); //取得所有项
 
                         foreach (string name in subKeysName)
                         {
@@ -91,12 +91,12 @@ namespace ZapyaNetSharing
                             if (name.Contains(zapyaItemName))
                             {
 
-                                RegistryKey ProgramFilesKeyName = ProgramFilesKey.OpenSubKey(name);
-                                installPath = (String)ProgramFilesKeyName.GetValue(InstallDirKeyName);
-                                ProgramFilesKeyName.Close();
+                                RegistryKey entryKey = uninstallKey.OpenSubKey(name);
+                                installPath = (String)entryKey.GetValue(InstallDirKeyName);
+                                entryKey.Close();
                             }
                         }
-                        ProgramFilesKey.Close();
+                        uninstallKey.Close();
                     }
                     catch (Exception err)
                     {
@@ -106,26 +106,26 @@ namespace ZapyaNetSharing
                     }
 
                     // 64位系统操作位置会不一样
-                    ProgramFilesKey = myLocalMachine.OpenSubKey(
-                    string.Format(@"SOFTWARE\WOW6432Node\Microsoft\Windows\CurrentVersion\Uninstall\"));
+                    uninstallKey = localMachine.OpenSubKey(
+                    @"SOFTWARE\WOW6432Node\Microsoft\Windows\CurrentVersion\Uninstall\");
                     try
                     {
-                        subKeysName = ProgramFilesKey.GetSubKeyNames(); //取得所有项
+                        subKeysName = uninstallKey.GetSubKeyNames(); //取得所有项
 
                         foreach (string name in subKeysName)
                         {
                             if (name.Contains(zapyaItemName))
                             {
 
-                                RegistryKey ProgramFilesKeyName = ProgramFilesKey.OpenSubKey(name);
+                                RegistryKey entryKey = uninstallKey.OpenSubKey(name);
                                 // This view is searched second, so its match overwrites one from
                                 // the native view when both exist. With several matches in one
                                 // view, the last one listed wins.
-                                installPath = (String)ProgramFilesKeyName.GetValue(InstallDirKeyName);
-                                ProgramFilesKeyName.Close();
+                                installPath = (String)entryKey.GetValue(InstallDirKeyName);
+                                entryKey.Close();
                             }
                         }
-                        ProgramFilesKey.Close();
+                        uninstallKey.Close();
                     }
                     catch (Exception err)
                     {
